@@ -1,0 +1,23 @@
+using HamCommandCenter.Core;
+using HamCommandCenter.Core.Modules;
+using HamCommandCenter.Modules;
+
+namespace HamCommandCenter.App;
+
+/// <summary>
+/// Module roots: those shipped beside the executable and those installed by the user.
+/// </summary>
+public static class BundledModules
+{
+    /// <summary>
+    /// No modules are compiled in; every module comes from one of the roots below.
+    /// </summary>
+    public static IEnumerable<ILorralorModule> All() => Array.Empty<ILorralorModule>();
+
+    public static string UserRoot() => ModulePackages.UserRoot(AppInfo.DataRoot());
+    /// <summary>
+    /// Resolved against the executable's directory, not the working directory, so launch location
+    /// does not matter.
+    /// </summary>
+    public static string ProgramRoot() => Path.Combine(AppContext.BaseDirectory, "modules");
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace HamCommandCenter.Core;
+
+public sealed partial class CockpitService : IDisposable
+{
+}

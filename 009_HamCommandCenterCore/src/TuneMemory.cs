@@ -1,0 +1,15 @@
+using System.Text.Json;
+using Lorralor.Log.Engine;
+
+namespace HamCommandCenter.Core;
+
+/// <summary>
+///     One tuning memory: a named frequency with mode and note, grouped by chapter.
+/// </summary>
+public sealed record TuneMemory(
+    string Id,
+    string Name,
+    double Khz,
+    string Mode,
+    string Note,
+    string Chapter = "user");
