@@ -371,11 +371,11 @@ public static class AwardEngine
             Worked: rows.Count,
             ConfirmedAny: confirmedAny,
             ConfirmedLotw: confirmedLotw,
-            Deleted: deletedCount,
-            Total: dxccTotal,
-            Dxcc331: confirmedAny >= 331,
-            FullDxcc340: confirmedAny >= dxccTotal,
-            NeededForHonorRoll: Math.Max(dxccTotal - confirmedAny, 0),
+            DeletedWorked: deletedCount,
+            CurrentEntities: dxccTotal,
+            HonorRoll: confirmedAny >= 331,
+            HonorRollNumberOne: confirmedAny >= dxccTotal,
+            Needed: Math.Max(dxccTotal - confirmedAny, 0),
             Entities: all.OrderBy(x => x.Dxcc).ToArray());
     }
 
@@ -486,9 +486,9 @@ public static class AwardEngine
         return new WasStatusResult(
             mode,
             Worked: states.Count,
-            ConfirmedCredit: confirmed,
+            ConfirmedAny: confirmed,
             ConfirmedLotw: states.Values.Count(v => v.Level == "confirmed_lotw"),
-            Was: confirmed >= 50,
+            Complete: confirmed >= 50,
             States: states.Values.OrderBy(v => v.Slot).ToArray());
     }
 

@@ -153,63 +153,68 @@ internal sealed class QtWriter
 {
     private readonly System.Collections.Generic.List<byte> _buf = new(256);
 
-    public void WriteU32(uint value)
+    public QtWriter WriteU32(uint value)
     {
         // Each write appends big-endian bytes in call order, which must mirror the reader's field
         // order.
         Span<byte> tmp = stackalloc byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(tmp, value);
         _buf.AddRange(tmp.ToArray());
+        return this;
     }
 
-    public void WriteU64(ulong value)
+    public QtWriter WriteU64(ulong value)
     {
         Span<byte> tmp = stackalloc byte[8];
         BinaryPrimitives.WriteUInt64BigEndian(tmp, value);
         _buf.AddRange(tmp.ToArray());
+        return this;
     }
 
-    public void WriteI64(long value)
+    public QtWriter WriteI64(long value)
     {
         Span<byte> tmp = stackalloc byte[8];
         BinaryPrimitives.WriteInt64BigEndian(tmp, value);
         _buf.AddRange(tmp.ToArray());
+        return this;
     }
 
-    public void WriteI32(int value)
+    public QtWriter WriteI32(int value)
     {
         Span<byte> tmp = stackalloc byte[4];
         BinaryPrimitives.WriteInt32BigEndian(tmp, value);
         _buf.AddRange(tmp.ToArray());
+        return this;
     }
 
-    public void WriteF64(double value)
+    public QtWriter WriteF64(double value)
     {
         Span<byte> tmp = stackalloc byte[8];
         BinaryPrimitives.WriteInt64BigEndian(tmp, BitConverter.DoubleToInt64Bits(value));
         _buf.AddRange(tmp.ToArray());
+        return this;
     }
 
-    public void WriteU8(byte value) => _buf.Add(value);
+    public QtWriter WriteU8(byte value) { _buf.Add(value); return this; }
 
-    public void WriteBool(bool value) => _buf.Add(value ? (byte)1 : (byte)0);
+    public QtWriter WriteBool(bool value) { _buf.Add(value ? (byte)1 : (byte)0); return this; }
 
-    public void WriteUtf8(string? value)
+    public QtWriter WriteUtf8(string? value)
     {
         if (value is null)
         {
             // The all-ones length is the null marker, so null and an empty string stay distinct on
             // the wire.
-            WriteU32(uint.MaxValue);
-            return;
+            return WriteU32(uint.MaxValue);
         }
 
         var bytes = Encoding.UTF8.GetBytes(value);
         WriteU32((uint)bytes.Length);
         _buf.AddRange(bytes);
+        return this;
     }
 
-    public void WriteDateTime(DateTimeOffset value)
+    public QtWriter WriteDateTime(DateTimeOffset value)
     {
         var utc = value.ToUniversalTime();
         // Whole days since the epoch plus the epoch's Julian day, the inverse of JulianToDate.
@@ -217,7 +222,7 @@ internal sealed class QtWriter
         WriteI64(julian);
         WriteU32((uint)utc.TimeOfDay.TotalMilliseconds);
         // Always spec 1 with no offset, so the reader takes its UTC branch.
-        WriteU8(1); // UTC
+        return WriteU8(1); // UTC
     }
 
     public byte[] ToArray() => _buf.ToArray();
