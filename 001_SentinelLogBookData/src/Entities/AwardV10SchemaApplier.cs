@@ -122,3 +122,15 @@ public sealed class SpecialEvent
     public Guid Id { get; set; } = Guid.NewGuid();
     public Dictionary<string, object?> Extra { get; set; } = [];
 }
+
+/// <summary>A contest definition (seeded from ContestSeed, or added when a log first names it).</summary>
+public sealed class Contest
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    [MaxLength(64)] public string AdifId { get; set; } = "";
+    [MaxLength(64)] public string CabrilloName { get; set; } = "";
+    [MaxLength(200)] public string Name { get; set; } = "";
+    [MaxLength(32)] public string ExchangeKind { get; set; } = "custom";
+    [MaxLength(64)] public string Sponsor { get; set; } = "";
+    public Dictionary<string, object?> Extra { get; set; } = [];
+}

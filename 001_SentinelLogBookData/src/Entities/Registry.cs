@@ -38,3 +38,35 @@ public sealed class CallbookCache
     public DateTimeOffset FetchedAt { get; set; } = DateTimeOffset.UtcNow;
     public string Notes { get; set; } = "";
 }
+
+/// <summary>POTA park reference row.</summary>
+public sealed class RefPark
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    [MaxLength(24)] public string Ref { get; set; } = "";    // e.g. "US-0001"
+    [MaxLength(200)] public string Name { get; set; } = "";
+    [MaxLength(16)] public string Program { get; set; } = "pota";
+    [MaxLength(64)] public string Country { get; set; } = "";
+    [MaxLength(64)] public string Location { get; set; } = "";
+    public Dictionary<string, object?> Extra { get; set; } = [];
+}
+
+/// <summary>SOTA summit reference row.</summary>
+public sealed class RefSummit
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    [MaxLength(24)] public string Ref { get; set; } = "";    // e.g. "W7W/KG-001"
+    [MaxLength(200)] public string Name { get; set; } = "";
+    [MaxLength(64)] public string Association { get; set; } = "";
+    public int Points { get; set; }
+    public Dictionary<string, object?> Extra { get; set; } = [];
+}
+
+/// <summary>One island of an IOTA group; QSOs point at it through IotaIslandId.</summary>
+public sealed class RefIotaIsland
+{
+    public int IslandId { get; set; }
+    [MaxLength(16)] public string GroupRef { get; set; } = "";
+    [MaxLength(200)] public string Name { get; set; } = "";
+    public Dictionary<string, object?> Extra { get; set; } = [];
+}

@@ -11,7 +11,6 @@ using SentinelLogBook.Core.Adif;
 using SentinelLogBook.Core.Awards;
 using SentinelLogBook.Core.Identity;
 using SentinelLogBook.Core.Radio;
-using SentinelLogBook.Data.Identity;
 using SentinelLogBook.Data.Search;
 
 namespace SentinelLogBook.Data.HotPath;
