@@ -11,7 +11,6 @@ using SentinelLogBook.Host.Services;
 using Microsoft.EntityFrameworkCore;
 using SentinelLogBook.Core;
 using SentinelLogBook.Core.Catalog;
-using SentinelLogBook.Core.Sources;
 using SentinelLogBook.Host.Auth;
 
 namespace SentinelLogBook.Host.Api;
@@ -145,7 +144,7 @@ public static partial class EndpointMapper
             Principal p = ApiKeyAuth.Require(http, "read");
             var rows = await accounts.SavedSearches
                 .Where(s => s.UserId == p.UserId)
-                .OrderBy(s => s.CreatedAtUtc)
+                .OrderBy(s => s.CreatedAt)
                 .Select(s => new { s.Id, s.Name, query = s.QueryJson })
                 .ToListAsync(ct);
             // Each saved query is stored as raw JSON text and parsed again here, so it goes back

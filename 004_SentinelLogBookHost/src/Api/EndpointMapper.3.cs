@@ -6,19 +6,10 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using SentinelLogBook.Core.Adif;
-using SentinelLogBook.Core.Dashboard;
-using SentinelLogBook.Core.Ingest;
 using SentinelLogBook.Core.Settings;
-using SentinelLogBook.Core.Schema;
-using SentinelLogBook.Core.Search;
 using SentinelLogBook.Core.Security;
 using SentinelLogBook.Data.HotPath;
-using SentinelLogBook.Host.Import;
-using SentinelLogBook.Host.Integrations;
-using SentinelLogBook.Host.Realtime;
 using SentinelLogBook.Host.Settings;
-using global::SentinelLogBook.Host.Ingest;
-using global::SentinelLogBook.Host.Maintenance;
 
 using SentinelLogBook.Host.Auth;
 using SentinelLogBook.Host.Services;
@@ -107,7 +98,7 @@ public static partial class EndpointMapper
             var c = await awards.CompositesAsync(principal.OrganizationId, ct);
             // Only these three fields are exposed, so anything else on the composite result stays
             // out of the response.
-            return Results.Json(new { triple = c.Triple, mixedTriple = c.MixedTriple, dxccGrid = c.DxccGrid });
+            return Results.Json(new { fiveBand = c.FiveBand, trident = c.Trident, triplePlay = c.TriplePlay });
         });
         // These fixed routes are registered before the "/programs/{program}" catch-all and under
         // "/awards/", so they answer with the program code named in the path.

@@ -142,14 +142,14 @@ public static partial class EndpointMapper
             // the response body would look like a dead connection to a remote
             // caller behind tunnels/load balancers, so the response is kept
             // alive while the call is still running.
-            await WriteJsonKeepingAlive(http, sync.RunAllAsync(ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunAllAsync(ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/run/{channel}", async (HttpContext http, string channel, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
             // Manual path triggers run regardless of the period/Schedule toggle
             // (spec §5.1); the scheduler obeys enabled + period.
-            await WriteJsonKeepingAlive(http, sync.RunChannelAsync(channel, ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunChannelAsync(channel, ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/settings/test", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
@@ -159,7 +159,7 @@ public static partial class EndpointMapper
         v1.MapPost("/settings/test/{channel}", async (HttpContext http, string channel, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "read");
-            return Results.Json(await sync.ProbeAsync(channel, ct));
+            return Results.Json(await sync.RunProbeAsync(channel, ct));
         });
         // Next-run queue (spec §5.7), read from the scheduler's state file.
         // A missing file (fresh install / scheduler hasn't ticked yet) is not
@@ -188,17 +188,17 @@ public static partial class EndpointMapper
         v1.MapPost("/sync/schedule/sync", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunAllAsync(ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunAllAsync(ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/schedule/pull", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunPullAsync(ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunPullAsync(ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/schedule/push", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            // Push is the one schedule trigger that does not pass forceFetch: true. It passes null
+            // Push is the one schedule trigger that does not run as a manual download. It passes null
             // and two false flags instead.
             await WriteJsonKeepingAlive(http, sync.RunPushAsync(ct, null, false, false), ct);
         });
@@ -222,11 +222,11 @@ public static partial class EndpointMapper
             }
         });
         // Download and upload both run the whole "lotw" channel. They differ only in the flags
-        // passed: forceFetch here, two false flags on upload.
+        // passed: a manual download here, two false flags on upload.
         v1.MapPost("/sync/lotw/download", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("lotw", ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("lotw", ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/lotw/upload", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
@@ -237,25 +237,25 @@ public static partial class EndpointMapper
         v1.MapPost("/sync/clublog", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("clublog", ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("clublog", ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/clublog/fetch", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("clublog", ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("clublog", ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/qrz/fetch", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("qrz", ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("qrz", ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/sync/eqsl/inbox", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("eqsl", ct, forceFetch: true), ct);
+            await WriteJsonKeepingAlive(http, sync.RunChannelAsync("eqsl", ct, respectBreaker: false, userDownload: true), ct);
         });
         // As with LoTW, eQSL upload differs from the inbox route only in passing false flags
-        // instead of forceFetch.
+        // instead of a manual download.
         v1.MapPost("/sync/eqsl/upload", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");

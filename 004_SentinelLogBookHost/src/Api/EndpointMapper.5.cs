@@ -3,15 +3,12 @@ using System.Text.Json;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
 using SentinelLogBook.Core.Contest;
-using SentinelLogBook.Core.Perf;
-using SentinelLogBook.Core.Qrz;
 using SentinelLogBook.Core.Security;
 using SentinelLogBook.Core.Settings;
 using SentinelLogBook.Data;
 using SentinelLogBook.Data.Entities;
 using SentinelLogBook.Data.HotPath;
 using SentinelLogBook.Host.Auth;
-using SentinelLogBook.Host.Managers;
 using SentinelLogBook.Host.Services;
 using SentinelLogBook.Host.Settings;
 using SentinelLogBook.Host.Workers;
@@ -120,7 +117,7 @@ public static partial class EndpointMapper
                 categoryOverlay: q["category_overlay"].ToString() is { Length: > 0 } ovl ? ovl : null,
                 email: q["email"].ToString() is { Length: > 0 } em ? em : null,
                 gridLocator: q["grid_locator"].ToString() is { Length: > 0 } gl ? gl : null,
-                stateCqz: stateCqz,
+                sentZone: stateCqz,
                 sentQth: sentQth.Length > 0 ? sentQth : null);
             return Results.Text(text, "text/plain");
         });

@@ -62,7 +62,7 @@ public static class OnboardingEndpointMapper
                     string.IsNullOrWhiteSpace(input.AdminUsername) ? "admin" : input.AdminUsername,
                     input.Password,
                     ct,
-                    remoteEndpoint: http.Connection.RemoteIpAddress?.ToString());
+                    ip: http.Connection.RemoteIpAddress?.ToString());
                 // Session cookie and login body come from one shared helper so every flow that
                 // ends signed in issues identical credentials.
                 return await IssueSessionAsync(http, accounts, session, ct);

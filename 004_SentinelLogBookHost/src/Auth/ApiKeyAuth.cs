@@ -74,7 +74,7 @@ public static class ApiKeyAuth
         var scopes = key.Scopes;
         if (StationMode.Enabled && DradenoFamily.IsStationCompanionToken(token))
         {
-            scopes = ApiScopes.Known;
+            scopes = [.. ApiScopes.Known];
             SentinelLogBook.Core.Sync.ActivityLog.Write("auth",
                 "family station pass · " + key.Label);
         }

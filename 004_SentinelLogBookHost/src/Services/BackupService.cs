@@ -10,7 +10,7 @@ public sealed record PortableBackupResult(
     string? FileName,
     string? Path,
     IReadOnlyList<VaultFile> Files,
-    string? Reason);
+    string? Reason = null);
 
 /// <summary>
 /// One entry in the list of portable backups: file name, size in bytes and creation time in UTC.

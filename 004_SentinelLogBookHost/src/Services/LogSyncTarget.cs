@@ -89,3 +89,8 @@ public sealed record LogSyncPlan(LogEntry Current, LogEntry Primary, bool Curren
 /// HAM-LOG-264 / #424 — per-log count of contacts in the sync master, attributed by the source log.
 /// </summary>
 public sealed record MasterLogBreakdown(Guid SourceLogId, string LogName, int QsoCount);
+
+/// <summary>What the account's master mirror holds: totals, its time range, and counts per source log, band and mode.</summary>
+public sealed record MasterStats(
+    bool Exists, int Total, int DistinctDxcc, DateTimeOffset? First, DateTimeOffset? Last,
+    IReadOnlyList<MasterLogBreakdown> Logs, IReadOnlyDictionary<string, int> ByBand, IReadOnlyDictionary<string, int> ByMode);

@@ -50,7 +50,7 @@ public sealed class MasterDbService
                 .FirstOrDefaultAsync(l => l.OrganizationId == org.Id, ct)
                 ?? throw new InvalidOperationException("master.db has no logbook");
             var hot = new QsoHotPath(db.Database.GetDbConnection(), "sqlite");
-            await hot.UpsertAsync(org.Id, logbook.Id, fields, source, ct, excludeQrz: false, sourceLogId: sourceLogId);
+            await hot.UpsertAsync(org.Id, logbook.Id, fields, source, ct, confirmationsOnly: false, sourceLogId: sourceLogId);
         }
         catch
         {
@@ -127,7 +127,7 @@ public sealed class MasterDbService
                     // Each contact is tagged with its source log id, which GetStatsAsync later
                     // groups by for the per-log breakdown.
                     await hot.UpsertAsync(org.Id, logbook.Id, AdifLedger.ToFields(s), "master-rebuild", ct,
-                        excludeQrz: false, sourceLogId: log.Id);
+                        confirmationsOnly: false, sourceLogId: log.Id);
                     upserted++;
                 }
             }

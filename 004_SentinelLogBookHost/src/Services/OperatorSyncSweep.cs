@@ -177,7 +177,7 @@ public sealed class OperatorSyncSweep
                             .ConfigureAwait(false);
                         await ingest.ReconcileDxccAsync(org, ct).ConfigureAwait(false);
                         // Capped at 80 per operator per sweep; the rest is left for later sweeps.
-                        await ingest.FillEmptyDxccAsync(org, limit: 80, ct).ConfigureAwait(false);
+                        await ingest.FillEmptyDxccAsync(org, take: 80, ct).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {

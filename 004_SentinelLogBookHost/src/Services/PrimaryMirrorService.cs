@@ -273,7 +273,7 @@ public sealed class PrimaryMirrorQueue
 
             // Import the ADIF snapshot of the extra into the primary logbook.
             var counts = await ingest.ImportAdifIntoAsync(
-                job.PrimaryPath, adif, job.Source, replace: false, progress, ct, suppressExtraExport: true).ConfigureAwait(false);
+                job.PrimaryPath, adif, job.Source, confirmationsOnly: false, progress, ct).ConfigureAwait(false);
 
             // Created plus Updated; for example 40 new and 5 updated records give Copied = 45.
             job.Copied = counts.Created + counts.Updated;

@@ -8,6 +8,12 @@ namespace SentinelLogBook.Host.Services;
 /// </summary>
 public sealed record PushNotice(string Category, string Title, string Body);
 
+/// <summary>Delivers one push notice to one device: HttpApnsSender over APNs, MemoryApnsSender in the process.</summary>
+public interface IApnsSender
+{
+    Task SendAsync(AccountDevice device, PushNotice notice, InstallationProfile profile, CancellationToken ct);
+}
+
 /// <summary>Recording fake for tests (§9.2) — no APNs traffic, just what would have been sent.</summary>
 public sealed class MemoryApnsSender : IApnsSender
 {

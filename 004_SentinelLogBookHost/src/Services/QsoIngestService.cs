@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using SentinelLogBook.Core;
 using SentinelLogBook.Core.Adif;
 using SentinelLogBook.Core.Catalog;
-using SentinelLogBook.Core.Cluster;
 using SentinelLogBook.Core.Logs;
 using SentinelLogBook.Core.Sync;
 using SentinelLogBook.Data;

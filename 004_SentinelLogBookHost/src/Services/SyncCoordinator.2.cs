@@ -43,10 +43,10 @@ public sealed partial class SyncCoordinator
         // network request, not after: LoTW can spend most of a minute
         // generating a big "everything" report, and any import that runs
         // in the middle would otherwise be stuck waiting for HTTP.
-        try { await bkk.Database.CloseConnectionAsync(); } catch { }
+        try { await db.Database.CloseConnectionAsync(); } catch { }
 
         var url = LotwReport.QueryUrl(s.LotwUsername, s.LotwPassword, qsls, since, qsoStart, qsoEnd);
-        var client = bki.CreateClient();
+        var client = http.CreateClient();
         client.Timeout = TimeSpan.FromMinutes(10);
         client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SentinelLogBook/1.5.74");
 
@@ -110,7 +110,7 @@ public sealed partial class SyncCoordinator
         if (string.IsNullOrWhiteSpace(s.QrzLogbookKey)) return Bypass(QrzPullCursor);
         int qrzImported = 0, qrzCreated = 0, qrzUpdated = 0;
         object? qrzUploaded = null;
-        var qrzPlan = await bkm.ResolveAsync(ct);
+        var qrzPlan = await logSync.ResolveAsync(ct);
 
         if (pass != SyncPass.Push)
         {
@@ -156,7 +156,7 @@ public sealed partial class SyncCoordinator
 
         if (pass != SyncPass.Pull)
         {
-            var o = await OrganizationQuery.RequireAsync(bkk.Organizations, ct);
+            var o = await OrganizationQuery.RequireAsync(db.Organizations, ct);
             qrzUploaded = await PushQrzAsync(s, o.Id, ct);
         }
         // When no push ran (a pull-only pass), the channel reports success. A push result decides
@@ -178,8 +178,8 @@ public sealed partial class SyncCoordinator
     private async Task<object> SyncEqslAsync(SyncPass pass, CancellationToken ct, Core.Settings.StationSettings s)
     {
         if (string.IsNullOrWhiteSpace(s.EqslUser) || string.IsNullOrWhiteSpace(s.EqslPassword)) return Bypass("eqsl");
-        var o = await OrganizationQuery.RequireAsync(bkk.Organizations, ct);
-        var eqslPlan = await bkm.ResolveAsync(ct);
+        var o = await OrganizationQuery.RequireAsync(db.Organizations, ct);
+        var eqslPlan = await logSync.ResolveAsync(ct);
 
         int imported = 0, created = 0, updated = 0;
         object? eqslUploaded = null;
@@ -190,7 +190,7 @@ public sealed partial class SyncCoordinator
             ActivityLog.Write("eqsl", $"inbox RcvdSince={eqslSince}");
             var qs = $"UserName={Uri.EscapeDataString(s.EqslUser)}&Password={Uri.EscapeDataString(s.EqslPassword)}&RcvdSince={eqslSince}";
             if (!string.IsNullOrWhiteSpace(s.EqslQthNickname)) qs += $"&QTHNickname={Uri.EscapeDataString(s.EqslQthNickname)}";
-            var client = bki.CreateClient();
+            var client = http.CreateClient();
             client.Timeout = TimeSpan.FromMinutes(5);
             using var resp = await client.GetAsync("https://www.eQSL.cc/qslcard/DownloadInBox.cfm?" + qs, ct);
             var body = await resp.Content.ReadAsStringAsync(ct);
@@ -233,7 +233,7 @@ public sealed partial class SyncCoordinator
     {
         // These are records with no QRZ confirmation row in a sent or returned state. A "queued"
         // row or any other status still counts as pending.
-        var ids = await bkk.Qsos.AsNoTracking()
+        var ids = await db.Qsos.AsNoTracking()
             .Where(q => q.OrganizationId == orgId)
             .Where(q => !q.Confirmations.Any(c => c.Channel == "qrz" && (c.Status == "uploaded" || c.Status == "confirmed" || c.Status == "verified")))
             .Select(q => q.Id).ToListAsync(ct);
@@ -249,7 +249,7 @@ public sealed partial class SyncCoordinator
         {
             ct.ThrowIfCancellationRequested();
             var chunk = ids.Skip(i).Take(QrzInsertChunk).ToArray();
-            var adi = await bkl.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = chunk, Take = chunk.Length }, ct);
+            var adi = await ingest.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = chunk, Take = chunk.Length }, ct);
             // A chunk that exports no ADIF is skipped without counting it as a chunk or an error.
             if (string.IsNullOrWhiteSpace(adi) || !adi.Contains("<EOH>", StringComparison.OrdinalIgnoreCase)) continue;
 
@@ -321,7 +321,7 @@ public sealed partial class SyncCoordinator
     private async Task MarkQrzUploadedAsync(IReadOnlyList<Guid> ids, CancellationToken ct)
     {
         // Record that a record was uploaded without downgrading anything else.
-        var existing = await bkk.QsoConfirmations
+        var existing = await db.QsoConfirmations
             .Where(c => ids.Contains(c.QsoId) && c.Channel == "qrz")
             .ToListAsync(ct);
         var known = existing.Select(c => c.QsoId).ToHashSet();
@@ -339,7 +339,7 @@ public sealed partial class SyncCoordinator
         // inserts together.
         foreach (var id in ids.Where(id => !known.Contains(id)))
         {
-            bkk.QsoConfirmations.Add(new QsoConfirmation
+            db.QsoConfirmations.Add(new QsoConfirmation
             {
                 QsoId = id,
                 Channel = "qrz",
@@ -347,11 +347,11 @@ public sealed partial class SyncCoordinator
                 SentAt = DateTimeOffset.UtcNow,
             });
         }
-        await bkk.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     private async Task<List<Guid>> UnsentQsoIdsAsync(Guid orgId, string channel, CancellationToken ct)
-        => await bkk.Qsos.AsNoTracking()
+        => await db.Qsos.AsNoTracking()
             .Where(q => q.OrganizationId == orgId)
             .Where(q => !q.Confirmations.Any(c => c.Channel == channel && SentStatuses.Contains(c.Status)))
             .Select(q => q.Id).ToListAsync(ct);
@@ -366,7 +366,7 @@ public sealed partial class SyncCoordinator
     {
         // An empty id list returns early, before any query or save.
         if (ids.Count == 0) return;
-        var existing = await bkk.QsoConfirmations
+        var existing = await db.QsoConfirmations
             .Where(c => ids.Contains(c.QsoId) && c.Channel == channel)
             .ToListAsync(ct);
         var known = existing.Select(c => c.QsoId).ToHashSet();
@@ -386,7 +386,7 @@ public sealed partial class SyncCoordinator
         // queued or uploaded.
         foreach (var id in ids.Where(id => !known.Contains(id)))
         {
-            bkk.QsoConfirmations.Add(new QsoConfirmation
+            db.QsoConfirmations.Add(new QsoConfirmation
             {
                 QsoId = id,
                 Channel = channel,
@@ -394,7 +394,7 @@ public sealed partial class SyncCoordinator
                 SentAt = DateTimeOffset.UtcNow,
             });
         }
-        await bkk.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     private async Task<object> PushClublogAsync(Core.Settings.StationSettings s, Guid orgId, CancellationToken ct,
@@ -404,7 +404,7 @@ public sealed partial class SyncCoordinator
         var ids = await UnsentQsoIdsAsync(orgId, "clublog", ct);
 
         // Repair DXCC before exporting; re-read the pending list if anything changed.
-        var repaired = await bkl.ReconcileDxccAsync(orgId, ct);
+        var repaired = await ingest.ReconcileDxccAsync(orgId, ct);
         if (repaired > 0)
         {
             ActivityLog.Write(ClublogPullCursor, $"dxcc reconcile n={repaired}");
@@ -419,7 +419,7 @@ public sealed partial class SyncCoordinator
 
         // Take is set to the id count so the export is not capped at a default page size and
         // misses pending records.
-        var adi = await bkl.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = ids, Take = ids.Count }, ct);
+        var adi = await ingest.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = ids, Take = ids.Count }, ct);
         if (string.IsNullOrWhiteSpace(adi) || !adi.Contains("<EOH>", StringComparison.OrdinalIgnoreCase))
         {
             ActivityLog.Write(ClublogPullCursor, $"ok 0 uploaded (ADIF empty for pending={ids.Count})");
@@ -428,7 +428,7 @@ public sealed partial class SyncCoordinator
 
         try
         {
-            var client = bki.CreateClient();
+            var client = http.CreateClient();
             client.Timeout = TimeSpan.FromMinutes(5);
             client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SentinelLogBook/1.5.74");
             using var form = new MultipartFormDataContent();
@@ -477,13 +477,13 @@ public sealed partial class SyncCoordinator
         var ids = await UnsentQsoIdsAsync(orgId, "eqsl", ct);
         if (ids.Count == 0) return new { success = true, uploaded = 0, total = 0 };
 
-        var adi = await bkl.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = ids, Take = ids.Count }, ct);
+        var adi = await ingest.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = ids, Take = ids.Count }, ct);
         if (string.IsNullOrWhiteSpace(adi) || !adi.Contains("<EOH>", StringComparison.OrdinalIgnoreCase))
             return new { success = true, uploaded = 0, total = ids.Count };
 
         try
         {
-            var client = bki.CreateClient();
+            var client = http.CreateClient();
             client.Timeout = TimeSpan.FromMinutes(2);
             var form = new Dictionary<string, string>
             {

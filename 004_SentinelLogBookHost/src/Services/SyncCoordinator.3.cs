@@ -20,8 +20,8 @@ public sealed partial class SyncCoordinator
         if (string.IsNullOrWhiteSpace(s.HrdlogCallsign) || string.IsNullOrWhiteSpace(s.HrdlogCode))
             return Bypass("hrdlog");
 
-        var org = await OrganizationQuery.RequireAsync(_db.Organizations, ct);
-        var plan = await _targets.ResolveAsync(ct);
+        var org = await OrganizationQuery.RequireAsync(db.Organizations, ct);
+        var plan = await logSync.ResolveAsync(ct);
         var imported = 0;
         var created = 0;
         var updated = 0;
@@ -29,7 +29,7 @@ public sealed partial class SyncCoordinator
 
         if (pass != SyncPass.Push)
         {
-            var http = _httpClients.CreateClient();
+            var http = this.http.CreateClient();
             http.Timeout = TimeSpan.FromMinutes(5);
             http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SentinelLogBook/1.5.74");
             var url = "https://robot.hrdlog.net/GetADIF.aspx?Callsign=" + Uri.EscapeDataString(s.HrdlogCallsign)
@@ -66,14 +66,14 @@ public sealed partial class SyncCoordinator
         var ids = await UnsentQsoIdsAsync(orgId, "hrdlog", ct);
         if (ids.Count == 0)
             return new { ok = true, uploaded = 0, considered = 0 };
-        var adif = await _ingest.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = ids, Take = ids.Count }, ct);
+        var adif = await ingest.ExportAdifAsync(orgId, new QsoSearchQuery { Ids = ids, Take = ids.Count }, ct);
         // An export with no header means none of the ids produced a record. This reports ok and
         // leaves the QSOs unmarked, so they are tried again next time.
         if (string.IsNullOrWhiteSpace(adif) || !adif.Contains("<EOH>", StringComparison.OrdinalIgnoreCase))
             return new { ok = true, uploaded = 0, considered = ids.Count };
         try
         {
-            var http = _httpClients.CreateClient();
+            var http = this.http.CreateClient();
             http.Timeout = TimeSpan.FromMinutes(5);
             http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SentinelLogBook/1.5.74");
             var form = new Dictionary<string, string>
@@ -119,18 +119,18 @@ public sealed partial class SyncCoordinator
             return Bypass("hamqth");
 
         // Upload-only: send just the QSOs not yet uploaded to HAMQTH.
-        var org = await OrganizationQuery.RequireAsync(_db.Organizations, ct);
+        var org = await OrganizationQuery.RequireAsync(db.Organizations, ct);
         var ids = await UnsentQsoIdsAsync(org.Id, "hamqth", ct);
         if (ids.Count == 0)
             return new { ok = true, source = "hamqth", uploaded = 0, considered = 0 };
         var query = new QsoSearchQuery { Ids = ids, Take = ids.Count };
-        var adif = await _ingest.ExportAdifAsync(org.Id, query, ct);
+        var adif = await ingest.ExportAdifAsync(org.Id, query, ct);
         if (string.IsNullOrWhiteSpace(adif) || !adif.Contains("<EOH>", StringComparison.OrdinalIgnoreCase))
             return new { ok = true, source = "hamqth", uploaded = 0, considered = ids.Count, reason = "nothing to send" };
 
         try
         {
-            var http = _httpClients.CreateClient();
+            var http = this.http.CreateClient();
             http.Timeout = TimeSpan.FromMinutes(5);
             http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SentinelLogBook/1.5.74");
             // HAMQTH's multipart file field is `f`, and `c` names whose log the file belongs to — the
@@ -193,23 +193,23 @@ public sealed partial class SyncCoordinator
 
         if (plan.CurrentIsPrimary)
         {
-            var org = await OrganizationQuery.RequireAsync(_db.Organizations, ct);
-            return await _ingest.ImportAdifDetailedAsync(org.Id, adif, source, wrapped, ct);
+            var org = await OrganizationQuery.RequireAsync(db.Organizations, ct);
+            return await ingest.ImportAdifDetailedAsync(org.Id, adif, source, wrapped, ct);
         }
 
         // A separate target: the full download goes into the primary log first.
-        var primary = await _ingest.ImportAdifIntoAsync(plan.Primary.Path, adif, source, false, wrapped, ct, false);
+        var primary = await ingest.ImportAdifIntoAsync(plan.Primary.Path, adif, source, false, wrapped, ct, false);
         if (kind == PullKind.QslDump)
             return new IngestCounts(primary.Processed, 0, 0, primary.Failed, primary.Created + primary.Updated);
-        // _db here is the current, non-primary log. When it holds no QSOs there is nothing for
+        // db here is the current, non-primary log. When it holds no QSOs there is nothing for
         // remote confirmations to match, so only the primary counts are returned.
-        var primaryHasQsos = await _db.Qsos.AnyAsync(ct);
+        var primaryHasQsos = await db.Qsos.AnyAsync(ct);
         if (!primaryHasQsos)
             return new IngestCounts(primary.Processed, 0, 0, primary.Failed, primary.Created + primary.Updated);
-        var orgLotw = await OrganizationQuery.RequireAsync(_db.Organizations, ct);
+        var orgLotw = await OrganizationQuery.RequireAsync(db.Organizations, ct);
         // The trailing true marks this as a second ingest into the current log, after the primary
         // already took the full download.
-        return await _ingest.ImportAdifDetailedAsync(orgLotw.Id, adif, source, wrapped, ct, true);
+        return await ingest.ImportAdifDetailedAsync(orgLotw.Id, adif, source, wrapped, ct, true);
     }
 
     /// <summary>Since stamp for a LoTW pull = the primary's cursor if it has one (falling back from
@@ -241,7 +241,7 @@ public sealed partial class SyncCoordinator
         var primary = await ResolveLotwSinceAsync(plan, "lotw_qsl", ct);
         // The extra widening only matters for a separate target with its own QSOs. The primary and
         // empty targets reuse the primary's stamp unchanged.
-        if (plan.CurrentIsPrimary || !await _db.Qsos.AnyAsync(ct))
+        if (plan.CurrentIsPrimary || !await db.Qsos.AnyAsync(ct))
             return primary;
 
         var rawExtra = await ReadCursorAsync("lotw_qsl", ct);
@@ -259,7 +259,7 @@ public sealed partial class SyncCoordinator
     private async Task<string?> EarliestQsoDayAsync(CancellationToken ct)
     {
         // Reached only after AnyAsync found rows, so MinAsync has at least one QSO to read.
-        var oldest = await _db.Qsos.AsNoTracking().MinAsync(q => q.StartUtc, ct);
+        var oldest = await db.Qsos.AsNoTracking().MinAsync(q => q.StartUtc, ct);
         // One day is stepped back so that confirmations stamped on the day of the first QSO still
         // fall inside the requested range.
         var day = oldest.UtcDateTime.AddDays(-1);
@@ -285,7 +285,7 @@ public sealed partial class SyncCoordinator
     private async Task<bool> LotwUploadWaitingAtAsync(string sqlitePath, CancellationToken ct)
     {
         // When the path names a different SQLite file, a short-lived context is opened on it and
-        // disposed before returning. The injected _db is used only for the current file.
+        // disposed before returning. The injected db is used only for the current file.
         if (!LogSyncPolicy.SameSqlite(sqlitePath, CurrentSqlitePath()))
         {
             await using var sourceDb = LogbookContextFactory.OpenSqlite(sqlitePath);
@@ -293,7 +293,7 @@ public sealed partial class SyncCoordinator
                 .AnyAsync(c => c.Channel == "lotw" && c.Status == "queued", ct);
         }
 
-        return await _db.QsoConfirmations.AsNoTracking()
+        return await db.QsoConfirmations.AsNoTracking()
             .AnyAsync(c => c.Channel == "lotw" && c.Status == "queued", ct);
     }
 
@@ -306,7 +306,7 @@ public sealed partial class SyncCoordinator
                 .AnyAsync(c => c.Channel == channel, ct);
         }
 
-        return await _db.QsoConfirmations.AsNoTracking().AnyAsync(c => c.Channel == channel, ct);
+        return await db.QsoConfirmations.AsNoTracking().AnyAsync(c => c.Channel == channel, ct);
     }
 
     private async Task<string?> ReadCursorAtAsync(string sqlitePath, string channel, CancellationToken ct)
@@ -365,7 +365,7 @@ public sealed partial class SyncCoordinator
         if (ids.Count == 0) return;
         // All matching rows are loaded in one query. Ids that have no row yet get a new confirmed
         // row, so a QSO ends up with at most one new row per channel from this call.
-        var rows = await _db.QsoConfirmations.Where(c => ids.Contains(c.QsoId) && c.Channel == channel).ToListAsync(ct);
+        var rows = await db.QsoConfirmations.Where(c => ids.Contains(c.QsoId) && c.Channel == channel).ToListAsync(ct);
         var known = rows.Select(c => c.QsoId).ToHashSet();
         foreach (var row in rows)
         {
@@ -373,14 +373,14 @@ public sealed partial class SyncCoordinator
             row.RcvdAt = DateTimeOffset.UtcNow;
         }
         foreach (var id in ids.Where(id => !known.Contains(id)))
-            _db.QsoConfirmations.Add(new QsoConfirmation
+            db.QsoConfirmations.Add(new QsoConfirmation
             {
                 QsoId = id,
                 Channel = channel,
                 Status = "confirmed",
                 RcvdAt = DateTimeOffset.UtcNow,
             });
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     /// <summary>
@@ -389,7 +389,7 @@ public sealed partial class SyncCoordinator
     /// </summary>
     private string? CurrentSqlitePath()
     {
-        var cs = _db.Database.GetConnectionString();
+        var cs = db.Database.GetConnectionString();
         if (string.IsNullOrWhiteSpace(cs)) return null;
         const string prefix = "Data Source=";
         var i = cs.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
@@ -403,24 +403,24 @@ public sealed partial class SyncCoordinator
 
     private async Task<string?> ReadCursorAsync(string channel, CancellationToken ct)
     {
-        var org = await OrganizationQuery.RequireAsync(_db.Organizations.AsNoTracking(), ct);
-        var row = await _db.SyncCursors.AsNoTracking()
+        var org = await OrganizationQuery.RequireAsync(db.Organizations.AsNoTracking(), ct);
+        var row = await db.SyncCursors.AsNoTracking()
             .FirstOrDefaultAsync(c => c.OrganizationId == org.Id && c.Channel == channel, ct);
         return string.IsNullOrWhiteSpace(row?.CursorValue) ? null : row.CursorValue;
     }
 
     private async Task WriteCursorAsync(string channel, string value, CancellationToken ct)
     {
-        var org = await OrganizationQuery.RequireAsync(_db.Organizations, ct);
-        var existing = await _db.SyncCursors.FirstOrDefaultAsync(c => c.OrganizationId == org.Id && c.Channel == channel, ct);
+        var org = await OrganizationQuery.RequireAsync(db.Organizations, ct);
+        var existing = await db.SyncCursors.FirstOrDefaultAsync(c => c.OrganizationId == org.Id && c.Channel == channel, ct);
         if (existing is null)
-            _db.SyncCursors.Add(new SyncCursor { OrganizationId = org.Id, Channel = channel, CursorValue = value });
+            db.SyncCursors.Add(new SyncCursor { OrganizationId = org.Id, Channel = channel, CursorValue = value });
         else
         {
             existing.CursorValue = value;
             existing.UpdatedAt = DateTimeOffset.UtcNow;
         }
-        await _db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(ct);
     }
 
     private async Task<object> ProbeLotwAsync(StationSettings s, CancellationToken ct)
@@ -431,7 +431,7 @@ public sealed partial class SyncCoordinator
         {
             var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
             var url = LotwReport.QueryUrl(s.LotwUsername, s.LotwPassword, false, today);
-            var http = _httpClients.CreateClient();
+            var http = this.http.CreateClient();
             // A short timeout keeps the login probe responsive, unlike the five-minute limit used
             // for full transfers.
             http.Timeout = TimeSpan.FromSeconds(20);

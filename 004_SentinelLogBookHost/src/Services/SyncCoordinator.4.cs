@@ -87,7 +87,7 @@ public sealed partial class SyncCoordinator
             // is not applied.
             var fromDate = DateOnly.FromDateTime(DateTime.UtcNow.AddDays(-1));
             var url = ClubLogMatches.QueryUrl(loginEmail, s.ClublogPassword, logbookCallsign, ClubLogApp.Resolve(s.ClublogApiKey), fromDate);
-            var http = httpFactory.CreateClient();
+            var http = this.http.CreateClient();
             http.Timeout = TimeSpan.FromSeconds(20);
             http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "SentinelLogBook/1.5.74");
             using var resp = await http.GetAsync(url, ct);

@@ -13,8 +13,8 @@ public sealed partial class SyncCoordinator
     {
         // Confirmations without a recorded send time are never considered, so they are never
         // pruned here.
-        var rows = await (from c in _db.QsoConfirmations
-                          join q in _db.Qsos on c.QsoId equals q.Id
+        var rows = await (from c in db.QsoConfirmations
+                          join q in db.Qsos on c.QsoId equals q.Id
                           where q.OrganizationId == orgId
                                 && c.Channel == "lotw"
                                 && (c.Status == "uploaded" || c.Status == "sent")
@@ -32,8 +32,8 @@ public sealed partial class SyncCoordinator
         if (falseUploads.Count == 0)
             return 0;
 
-        _db.QsoConfirmations.RemoveRange(falseUploads);
-        await _db.SaveChangesAsync(ct);
+        db.QsoConfirmations.RemoveRange(falseUploads);
+        await db.SaveChangesAsync(ct);
         return falseUploads.Count;
     }
 
@@ -55,8 +55,8 @@ public sealed partial class SyncCoordinator
             return new { ok = false, channel = ClublogPullCursor, reason = failure };
         }
 
-        var org = await OrganizationQuery.RequireAsync(_db.Organizations, ct);
-        var plan = await _logPlans.ResolveAsync(ct);
+        var org = await OrganizationQuery.RequireAsync(db.Organizations, ct);
+        var plan = await logSync.ResolveAsync(ct);
         var created = 0;
         var updated = 0;
 

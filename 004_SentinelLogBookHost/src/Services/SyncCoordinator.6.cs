@@ -32,10 +32,10 @@ public sealed partial class SyncCoordinator
         {
             if (Operator() is not { } op)
                 return new TqslUploadResult(false, 0, "no operator session — LoTW native signer requires a per-user session");
-            if (_keys is null)
+            if (secrets is null)
                 return new TqslUploadResult(false, 0, "no per-user certificate store available");
 
-            var certs = await _keys.ListCertificatesAsync(op.UserId, ct);
+            var certs = await secrets.ListCertificatesAsync(op.UserId, ct);
             if (certs.Count == 0)
                 return new TqslUploadResult(false, 0, "no LoTW certificate uploaded");
 
@@ -45,15 +45,15 @@ public sealed partial class SyncCoordinator
             // (currently-valid, newest) certificate so a mismatched-but-live cert still gets rejected by
             // LoTW itself rather than silently skipped here.
             var now = DateTimeOffset.UtcNow;
-            var stationCallsign = (_settings.BootstrapCallsign ?? "").Trim();
+            var stationCallsign = (this.settings.Current.BootstrapCallsign ?? "").Trim();
             // The fallback order is: a certificate whose subject callsign matches the configured
             // call, then any currently valid one, then the first listed. An expired first
             // certificate can still be picked, and the validity window below then filters its QSOs
             // to nothing.
-            var preferred = certs.FirstOrDefault(x => x.AutoUpload && IdentityBinding.MatchesConfigured(x.SubjectCallsign, stationCallsign))
-                ?? certs.FirstOrDefault(x => x.AutoUpload && x.NotBefore <= now && x.NotAfter > now)
+            var preferred = certs.FirstOrDefault(x => IdentityBinding.MatchesConfigured(x.Callsign, stationCallsign))
+                ?? certs.FirstOrDefault(x => x.ValidFrom <= now && x.ValidTo > now)
                 ?? certs[0];
-            var encrypted = await _keys.DecryptCertificateAsync(op.UserId, preferred.Id, ct);
+            var encrypted = await secrets.DecryptCertificateAsync(op.UserId, preferred.Id, ct);
             if (encrypted is null)
                 return new TqslUploadResult(false, 0, "certificate could not be decrypted");
 
@@ -92,7 +92,7 @@ public sealed partial class SyncCoordinator
 
                 // With no saved settings, an all-blank settings record is used, so the station
                 // location carries only the callsign and DXCC.
-                var settings = await _keys.GetSettingsAsync(op.UserId, ct)
+                var settings = await secrets.GetSettingsAsync(op.UserId, ct)
                     ?? new UserPlatformSettings("auto", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", null, null, "", "", "", "", "");
                 var location = LotwStationLocation.ForDxcc(
                     callsign,
@@ -115,7 +115,7 @@ public sealed partial class SyncCoordinator
                 var doneStatuses = new[] { "uploaded", "confirmed", "verified", "sent" };
                 // A QSO with any LoTW confirmation in a done status is excluded. A queued, failed
                 // or absent LoTW confirmation leaves it pending.
-                var queryQsos = _logbooks.Qsos
+                var queryQsos = db.Qsos
                     .AsNoTracking()
                     .Where(q => q.OrganizationId == orgId)
                     .Where(q => !q.Confirmations.Any(c => c.Channel == "lotw" && doneStatuses.Contains(c.Status)));
@@ -147,7 +147,7 @@ public sealed partial class SyncCoordinator
                 // assumed to match the operator's cert. The window-excluded remainder stays queued and goes
                 // out with a later certificate (CH-1-L2).
                 var inWindow = allPending
-                    .Where(q => LotwCertificate.WithinValidityWindow(q.StartUtc, cert.NotBeforeUtc, cert.NotAfterUtc.Value))
+                    .Where(q => cert.CoversQsoDate(q.StartUtc))
                     .ToList();
                 if (inWindow.Count == 0)
                 {
@@ -166,7 +166,7 @@ public sealed partial class SyncCoordinator
                 // without counts is not resent before its QSO report arrives. Queued rows with no
                 // SentAt are never held, so they become eligible again at once.
                 var holdFrom = now - LotwQueueHold;
-                var heldQsoIds = await _logbooks.QsoConfirmations
+                var heldQsoIds = await db.QsoConfirmations
                     .AsNoTracking()
                     .Where(c => c.Channel == "lotw" && c.Status == "queued")
                     .Select(c => new { c.QsoId, c.SentAt })
@@ -220,7 +220,7 @@ public sealed partial class SyncCoordinator
                     return new TqslUploadResult(false, 0, $"signing failed: {ex.Message}");
                 }
 
-                var http = _httpFactory.CreateClient();
+                var http = this.http.CreateClient();
                 var uploader = new LotwUploader(http);
                 var result = await uploader.UploadAsync(signed.Tq8, callsign, ct);
                 // These ids are captured before the reply is checked, so every status change below
@@ -283,3 +283,6 @@ public sealed partial class SyncCoordinator
         }
     }
 }
+
+/// <summary>What a native LoTW upload did: whether it went through, how many QSOs LoTW took, and why not.</summary>
+public sealed record TqslUploadResult(bool Ok, int Uploaded, string? Reason);

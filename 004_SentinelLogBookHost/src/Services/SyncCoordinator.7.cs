@@ -10,7 +10,7 @@ namespace SentinelLogBook.Host.Services;
 public sealed partial class SyncCoordinator
 {
     /// <summary>Which half of a round trip to run.</summary>
-    private enum SyncPass { All, Pull, Push }
+    public enum SyncPass { All, Pull, Push }
 
     /// <summary>
     /// Selects which report a pull fetches; only the two dump kinds exist here.

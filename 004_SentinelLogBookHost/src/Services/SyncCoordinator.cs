@@ -236,7 +236,7 @@ public sealed partial class SyncCoordinator
         SyncChannelReport report = (channel ?? "").Trim().ToLowerInvariant() switch
         {
             "lotw" => await SyncLotwAsync(pass, progress, ct, s),
-            ClublogPullCursor => await WrapAsync(ClublogPullCursor, () => SyncClublogAsync(pass, ct, s)),
+            ClublogPullCursor => await WrapAsync(ClublogPullCursor, () => SyncClublogAsync(s, pass, ct)),
             QrzPullCursor => await WrapAsync(QrzPullCursor, () => SyncQrzAsync(pass, ct, s)),
             "eqsl" => await WrapAsync("eqsl", () => SyncEqslAsync(pass, ct, s)),
             "hamqth" when pass != SyncPass.Pull => await WrapAsync("hamqth", () => SyncHamqthAsync(ct, s)),
@@ -269,16 +269,16 @@ public sealed partial class SyncCoordinator
         // Rate-limit wording is checked first, so a reason that mentions both a 429 and an auth
         // phrase counts as rate limiting.
         if (text.Contains("429") || text.Contains("rate") || text.Contains("too many"))
-            return ChannelPauseKind.RateLimited;
+            return ChannelPauseKind.Rate;
 
         if (text.Contains("403") || text.Contains("401") || text.Contains("forbidden") || text.Contains("unauthorized") ||
             text.Contains("auth fail") || text.Contains("invalid api") || text.Contains("invalid password") ||
             text.Contains("access denied") || text.Contains("login failed") ||
             text.Contains("not a callsign") || text.Contains("registered email"))
-            return ChannelPauseKind.AuthFailure;
+            return ChannelPauseKind.Auth;
 
         // Anything not recognised as rate limiting or an auth failure is treated as transient.
-        return ChannelPauseKind.Transient;
+        return ChannelPauseKind.Network;
     }
 
     /// <summary>Probes every channel in turn.</summary>
@@ -286,7 +286,7 @@ public sealed partial class SyncCoordinator
     {
         var map = new Dictionary<string, object>();
         foreach (var ch in new[] { "lotw", ClublogPullCursor, QrzPullCursor, "eqsl", "hamqth", "hrdlog", "api" })
-            map[ch] = await ProbeAsync(ch, ct);
+            map[ch] = await RunProbeAsync(ch, ct);
         return new { ok = true, channels = map };
     }
 
@@ -440,7 +440,7 @@ public sealed partial class SyncCoordinator
         if (pass != SyncPass.Pull)
         {
             progress?.Report("LoTW · upload…");
-            var upload = await TryLotwNativeUploadAsync(s, org.Id, ct);
+            var upload = await UploadToLotwNativeAsync(org.Id, ct);
             uploaded = upload.Uploaded;
             ok = upload.Ok;
             // On success the upload's reason is kept only when nothing was uploaded, to say why.

@@ -307,9 +307,35 @@ public sealed class SettingsStore
         {
             var key = ToSnake(prop.Name);
             if (StationSettings.SecretKeys.Contains(key) && prop.GetValue(s) is string value && value.Length > 0)
-                prop.SetValue(s, "********");
+                prop.SetValue(s, Mask);
         }
         return s;
+    }
+
+    /// <summary>What Masked shows in place of a set secret.</summary>
+    private const string Mask = "********";
+
+    /// <summary>A PUT /settings body as its keys and values; null when it is no JSON object.</summary>
+    public static async Task<Dictionary<string, JsonElement>?> ReadBodyAsync(HttpRequest request, CancellationToken ct)
+    {
+        try { return await JsonSerializer.DeserializeAsync<Dictionary<string, JsonElement>>(request.Body, cancellationToken: ct); }
+        catch (JsonException) { return null; }
+    }
+
+    /// <summary>Applies the keys a body names (snake_case or camelCase) over the current settings and saves
+    /// them. A secret sent back masked, as GET shows it, keeps its stored value.</summary>
+    public Task SaveAsync(IReadOnlyDictionary<string, JsonElement> changes, CancellationToken ct)
+    {
+        var s = Current;
+        foreach (var (name, el) in changes)
+        {
+            var key = ToSnake(name);
+            var text = el.ValueKind == JsonValueKind.String ? el.GetString() ?? "" : el.ToString();
+            if (StationSettings.SecretKeys.Contains(key) && text == Mask) continue;
+            Apply(s, key, text, el);
+        }
+        Save(s);
+        return Task.CompletedTask;
     }
 
     private static void ApplyStorageRoots(StationSettings settings)

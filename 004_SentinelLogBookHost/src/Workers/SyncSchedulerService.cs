@@ -153,7 +153,7 @@ public sealed class SyncSchedulerService : BackgroundService
             }
         }
 
-        await _sweep.RunAsync("scheduler-pull", push: false, ct);
+        await _sweep.RunAsync("scheduler-pull", pushOnly: false, ct);
 
         // last_sync marks that the sweep fanned out at all.
         state["last_sync"] = DateTimeOffset.UtcNow.ToString("o");
@@ -211,7 +211,7 @@ public sealed class SyncSchedulerService : BackgroundService
         // Pull and push each load the state file, change one key and save the whole dictionary.
         // Because the two loops run concurrently, one can overwrite a key the other just wrote.
         var state = LoadState();
-        await _sweep.RunAsync("scheduler-push", push: true, ct);
+        await _sweep.RunAsync("scheduler-push", pushOnly: true, ct);
         // last_push marks that the push sweep fanned out at all.
         state["last_push"] = DateTimeOffset.UtcNow.ToString("o");
         SaveState(state);

@@ -308,7 +308,7 @@ public sealed class WsjtxGatewayService : BackgroundService
             {
                 await _coalesce.OfferLogged(qso);
             }
-            else if (msg.Type == WsjtxMessageType.Logged
+            else if (msg.Type == WsjtxMessageType.LoggedAdif
                      && msg.Qso is { Count: > 0 } adifLogged)
             {
                 await _coalesce.OfferAdif(adifLogged);
