@@ -2,7 +2,8 @@ using System.Runtime.CompilerServices;
 
 namespace SentinelLogBook.Tests;
 
-/// <summary>Points the logbook's runtime root (SENTINEL_LOGBOOK) at a fresh temporary folder for the whole test run.</summary>
+/// <summary>Points the logbook's runtime root (SENTINEL_LOGBOOK) at a fresh temporary folder for the whole test run,
+/// in station mode (SENTINEL_LOCAL=1) as the daemon runs.</summary>
 internal static class TestRoot
 {
     public static string Path { get; private set; } = "";
@@ -12,6 +13,7 @@ internal static class TestRoot
     {
         Path = Directory.CreateTempSubdirectory("slb-tests-").FullName;
         Environment.SetEnvironmentVariable("SENTINEL_LOGBOOK", Path);
+        Environment.SetEnvironmentVariable("SENTINEL_LOCAL", "1");
     }
 
     /// <summary>A new empty file path under the root for one test's own log.</summary>

@@ -1,5 +1,6 @@
 using System.Globalization;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using SentinelLogBook.Core.Radio;
 using SentinelLogBook.Data.HotPath;
@@ -15,6 +16,7 @@ public static class QsoPdfReport
 
     public static byte[] Render(string reporterName, string querySummary, IReadOnlyList<QsoRow> rows, int total, bool truncated)
     {
+        GlobalFontSettings.FontResolver ??= new SystemFontResolver();
         using var doc = new PdfDocument();
         doc.Info.Title = "QSO report";
         var font = new XFont("DejaVu Sans", 8);
@@ -77,5 +79,31 @@ public static class QsoPdfReport
     {
         while (text.Length > 0 && gfx.MeasureString(text, font).Width > width - 4) text = text[..^1];
         return text;
+    }
+
+    /// <summary>Finds the report's sans-serif face among the system's fonts: DejaVu Sans or Liberation Sans
+    /// (Linux), else Arial (Windows).</summary>
+    private sealed class SystemFontResolver : IFontResolver
+    {
+        private static readonly string[] Folders =
+        [
+            "/usr/share/fonts", "/usr/local/share/fonts",
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fonts"),
+            Environment.GetFolderPath(Environment.SpecialFolder.Fonts),
+        ];
+        private static readonly string[] Regular = ["DejaVuSans.ttf", "LiberationSans-Regular.ttf", "arial.ttf"];
+        private static readonly string[] Bold = ["DejaVuSans-Bold.ttf", "LiberationSans-Bold.ttf", "arialbd.ttf"];
+
+        public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) =>
+            new(bold ? "bold" : "regular");
+
+        public byte[]? GetFont(string faceName)
+        {
+            foreach (var name in faceName == "bold" ? Bold : Regular)
+                foreach (var folder in Folders.Where(Directory.Exists))
+                    if (Directory.EnumerateFiles(folder, name, SearchOption.AllDirectories).FirstOrDefault() is { } file)
+                        return File.ReadAllBytes(file);
+            return null;
+        }
     }
 }

@@ -311,8 +311,8 @@ public sealed partial class SyncCoordinator
     {
         using var doc = JsonDocument.Parse(JsonSerializer.Serialize(one));
         var root = doc.RootElement;
-        // A missing "ok" counts as success; only an explicit false is a failure.
-        var ok = !root.TryGetProperty("ok", out var o) || o.ValueKind != JsonValueKind.False;
+        // The parts report "ok" or "success"; a missing flag counts as success, only an explicit false is a failure.
+        var ok = IsOk(root);
         var skipped = (root.TryGetProperty("bypass", out var by) && by.ValueKind == JsonValueKind.True) ||
                       (root.TryGetProperty("skipped", out var sk) && sk.ValueKind == JsonValueKind.True);
         var reason = root.TryGetProperty("reason", out var r) ? r.GetString() : null;
@@ -335,8 +335,12 @@ public sealed partial class SyncCoordinator
     private static bool ExtractOk(object obj)
     {
         using var doc = JsonDocument.Parse(JsonSerializer.Serialize(obj));
-        return !doc.RootElement.TryGetProperty("ok", out var o) || o.ValueKind != JsonValueKind.False;
+        return IsOk(doc.RootElement);
     }
+
+    private static bool IsOk(JsonElement root) =>
+        !(root.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.False)
+        && !(root.TryGetProperty("success", out var s) && s.ValueKind == JsonValueKind.False);
     private static string? ExtractString(object obj, string field)
     {
         using var doc = JsonDocument.Parse(JsonSerializer.Serialize(obj));
