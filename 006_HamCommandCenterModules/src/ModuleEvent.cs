@@ -6,11 +6,14 @@ public enum ActivationReason
 {
     Startup,
     Operator,
+    Selected,
+    Desk,
 }
 
 public enum LogStatus
 {
     Written,
+    Sent,
     Queued,
     Duplicate,
     Off,
@@ -22,6 +25,8 @@ public enum RxSource
     Tee,
     Read,
     Tail,
+    Radio,
+    RadioRecord,
 }
 
 public interface IStationClock
