@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using HamCommandCenter.Core;
-using Lorralor.Log.Engine;
 using AvaloniaApp = Avalonia.Application;
 
 namespace HamCommandCenter.App;

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Lorralor.Log.Engine;
 using HamCommandCenter.Core.Modules;
 using HamCommandCenter.Core.Radio;
 using HamCommandCenter.Core.Radio.Sdr;

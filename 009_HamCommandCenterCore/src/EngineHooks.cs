@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Lorralor.Log.Engine;
 using HamCommandCenter.Modules;
-using Phase2.FieldAwards;
 
 namespace HamCommandCenter.Core;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Lorralor.Log.Engine;
 
 namespace HamCommandCenter.Core
 {

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text.Json;
-using Lorralor.Log.Engine;
 
 namespace HamCommandCenter.Core;
 

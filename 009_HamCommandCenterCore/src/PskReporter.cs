@@ -1,4 +1,3 @@
-using Lorralor.Log.Engine;
 
 namespace HamCommandCenter.Core;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Lorralor.Log.Engine;
 
 namespace HamCommandCenter.Core;
 

@@ -1,4 +1,3 @@
-using HamCommandCenter.Log;
 
 namespace HamCommandCenter.Core.Radio;
 
