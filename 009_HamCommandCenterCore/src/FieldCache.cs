@@ -9,6 +9,7 @@ namespace HamCommandCenter.Core;
 public interface IBookStore
 {
     string GetKv(string key, string fallback);
+    void SetKv(string key, string value);
     int StationQsoCount();
     int PendingStationCount();
     List<HamLogRow> RecentStationQsos(int limit);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using HamCommandCenter.Modules;
 
 namespace HamCommandCenter.Core.Modules;
 
