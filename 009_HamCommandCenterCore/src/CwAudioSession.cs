@@ -33,7 +33,7 @@ public sealed class CwAudioSession : IDisposable
     // Any port already held is stopped first, so a failed open leaves the session closed rather
     // than on the old port.
     Close();
-    var port = radio.OpenPort(owner, exclusive: true);
+    var port = radio.OpenPort(owner, transmit: true);
 
     if (!port.TryStart(out error) || !radio.SourceReady)
     {

@@ -8,6 +8,8 @@ namespace HamCommandCenter.Core.Modules;
 /// </summary>
 public sealed partial class BuiltinDeskModule : ILorralorModule
 {
+    public ModuleManifest Manifest { get; }
+
     public BuiltinDeskModule(ModuleManifest manifest) => Manifest = manifest;
 
     public Task StartAsync(IStation station, CancellationToken ct) => Task.CompletedTask;

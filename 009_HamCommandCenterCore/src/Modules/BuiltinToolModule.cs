@@ -9,6 +9,8 @@ namespace HamCommandCenter.Core.Modules;
 /// </summary>
 public sealed partial class BuiltinToolModule : ILorralorModule
 {
+    public ModuleManifest Manifest { get; }
+
     public BuiltinToolModule(ModuleManifest manifest) => Manifest = manifest;
 
     public Task StartAsync(IStation station, CancellationToken ct) => Task.CompletedTask;

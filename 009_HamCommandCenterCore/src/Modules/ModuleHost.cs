@@ -173,18 +173,18 @@ public sealed class ModuleHost : IAsyncDisposable
                 if (string.Equals(_ptt.Owner, was, StringComparison.OrdinalIgnoreCase))
                     await _ptt.ForceRxAsync("left " + was).ConfigureAwait(false);
                 // A failed deactivate is logged and the switch still goes on to the next module.
-                await Guard(was, () => old.DeactivateAsync()).ConfigureAwait(false);
+                await Guard(was, () => old.DeactivateAsync(CancellationToken.None)).ConfigureAwait(false);
             }
             // With an unknown or empty id, want still becomes _active, and the desk shows no
             // module as lit.
             if (Find(want) is { } next &&
                 !await Guard(want,
-                    () => next.ActivateAsync(reason)).ConfigureAwait(false))
+                    () => next.ActivateAsync(reason, CancellationToken.None)).ConfigureAwait(false))
             {
                 // Activation failed: the shell switches it off again, and
                 // tells the desk the pick was refused. A module that cannot
                 // come up must not stay active.
-                await Guard(want, () => next.DeactivateAsync()).ConfigureAwait(false);
+                await Guard(want, () => next.DeactivateAsync(CancellationToken.None)).ConfigureAwait(false);
                 lock (_gate)
                 {
                     _active = "";
@@ -371,7 +371,7 @@ public sealed class ModuleHost : IAsyncDisposable
         {
             // Errors are swallowed, so each module still gets both calls and disposal reaches
             // every module.
-            try { await m.DeactivateAsync().ConfigureAwait(false); } catch { }
+            try { await m.DeactivateAsync(CancellationToken.None).ConfigureAwait(false); } catch { }
             try { await m.DisposeAsync().ConfigureAwait(false); } catch { }
         }
     }

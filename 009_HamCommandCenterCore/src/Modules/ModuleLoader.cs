@@ -163,6 +163,8 @@ public static partial class ModuleLoader
     {
         private string dir;
 
+        public ModuleLoadContext(string dir) : base(Path.GetFileName(dir)) => this.dir = dir;
+
         protected override Assembly? Load(AssemblyName name)
         {
             // Checked before the Program set, so a host assembly is refused even when the default

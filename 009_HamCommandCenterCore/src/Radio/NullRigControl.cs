@@ -62,9 +62,9 @@ public sealed class NullRigControl : IRigControl
         _type = string.IsNullOrWhiteSpace(settings.RigTypeName) ? "NONE" : settings.RigTypeName;
         ListenPort = settings.ResolvedListenPort();
         // Stays NotConfigured only when both the type is NONE and no Hamlib model is chosen; any
-        // configured rig shows as Stopped since nothing here can run it.
+        // configured rig shows as Disabled since nothing here can run it.
         var quiet = _type.Equals("NONE", StringComparison.OrdinalIgnoreCase) && settings.HamlibModelId <= 0;
-        Status = quiet ? RigStatus.NotConfigured : RigStatus.Stopped;
+        Status = quiet ? RigStatus.NotConfigured : RigStatus.Disabled;
         _detail = RigParamSets.StatusTextI18n(Status);
         // The type event fires before the status event, so listeners see the new type when
         // reacting to status.
