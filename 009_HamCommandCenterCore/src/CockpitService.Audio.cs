@@ -132,8 +132,8 @@ public sealed partial class CockpitService
             bool first = _healthAt == 0;
             _healthAt = now;
             long lost = 0, late = 0;
-            if (bya._scuLink is IcomLanLink icom) { var rx = icom.RxTotals; lost = rx.Item2; late = rx.Item3; }
-            else if (bya._scuLink is ScuUdpLink scu) { var rx = scu.RxTotals; lost = rx.Item2; late = rx.Item3; }
+            if (bya._scuLink is IcomLanLink icom) { var rx = icom.RxTotals; lost = rx.Item2; late = rx.Item1; }
+            else if (bya._scuLink is ScuUdpLink scu) { var rx = scu.RxTotals; lost = rx.Item2; late = rx.Item1; }
             long tap;
             lock (_tapGate) tap = _tapDroppedTotal;
             long dl = lost - _healthLost, dd = late - _healthLate, dt = tap - _healthTap;
@@ -180,7 +180,7 @@ public sealed partial class CockpitService
         {
             if (bya._rig.Settings.UsesRemoteDoor) return;
             var scope = RigScopeProfile.Resolve(bya._rig.Settings);
-            if (scope is not (RigScopeKind.ScuSpectrum or RigScopeKind.UsbSpectrumWaterfall)) return;
+            if (scope is not (RigScopeKind.Scu or RigScopeKind.Usb)) return;
             // Decimate4 yields one sample per four, so 960 input samples need 240 slots.
             int max = pcm48.Length / 4;
             if (max <= 0) return;

@@ -37,9 +37,6 @@ public sealed partial class CockpitService : IDisposable
         try { _af?.Dispose(); } catch { }
         _feeds.Dispose();
         _prop.Dispose();
-        _weather.Dispose();
-        _tropo.Dispose();
-        _power.Dispose();
         _hamlog.Dispose();
         HamLogHost.Shared.Dispose();
         _atr?.Dispose();
@@ -50,7 +47,6 @@ public sealed partial class CockpitService : IDisposable
         _settings.Dispose();
         _http.Dispose();
         _pskUpload.Dispose();
-        _rbnWeb.Dispose();
     }
 
     /// <summary>

@@ -353,7 +353,7 @@ public sealed partial class CockpitService : IDisposable
             {
                 // Each step has its own catch so a failed update check still lets telemetry run,
                 // and neither stops the next 30 minute beat.
-                try { await Updates.CheckAsync(manual: false, ct).ConfigureAwait(false); }
+                try { await Updates.CheckAsync(false, ct).ConfigureAwait(false); }
                 catch { /* rate-limited, network gone — asked again next beat */ }
                 try { await SendTelemetryIfDueAsync(ct).ConfigureAwait(false); }
                 catch { /* telemetry never blocks the station */ }
@@ -438,7 +438,7 @@ public sealed partial class CockpitService : IDisposable
     {
         string op = root.TryGetProperty("op", out var ov) && ov.ValueKind == JsonValueKind.String
             ? ov.GetString() ?? "" : "";
-        if (op == "check") { _ = Task.Run(() => Updates.CheckAsync(manual: true)); return; }
+        if (op == "check") { _ = Task.Run(() => Updates.CheckAsync(true)); return; }
         if (op != "install") return;
         // When the installer does not start, no flash is shown and the application is not asked to
         // close.
