@@ -32,7 +32,7 @@ public sealed partial class CockpitService
     private readonly HamLogClient _hamlog;
     private readonly FeedOrchestrator _feeds;
     private readonly ClusterModel _cluster;
-    private readonly RigBridgeEngine _rig = new();
+    private readonly RigBridgeEngine _rig;
     private readonly CatEngine _cat = new();
     private readonly EngineLog _moduleLog = new();
     private readonly DeskSession _session = new();
@@ -89,11 +89,51 @@ public sealed partial class CockpitService
             RaiseSpotsChanged();
         };
         _bookBackup = BookBackup.RunAtStart();
-        _rig.Load(_settings);
+        _rig = new RigBridgeEngine(RigFactory);
+        _rig.Settings.FromStore(_settings);
         _cat.Changed += () => Changed?.Invoke();
     }
 
     internal SettingsStore Settings => _settings;
+
+    /// <summary>The Hamlib install and its model list, behind every rig session.</summary>
+    public HamlibRigFactory RigFactory { get; } = new();
+
+    /// <summary>The radio bridge: the rig session and its settings.</summary>
+    public RigBridgeEngine Rig => _rig;
+
+    /// <summary>
+    /// The station's services: the log engine (the logbook daemon woken at its URL, started here when
+    /// it is installed beside the console), the spot feeds and the PSK Reporter upload.
+    /// </summary>
+    public void StartStation()
+    {
+        if (!_logOff)
+        {
+            var url = _settings.Get("hamlog.url", AppInfo.DefaultHamLogUrl);
+            HamLogHost.Shared.Wake(url, _settings.Get("hamlog.key", AppInfo.DefaultHamLogKey));
+            _hamlog.Configure(HamLogHost.Shared.Url.Length > 0 ? HamLogHost.Shared.Url : url,
+                _settings.Get("hamlog.user"), _settings.Get("hamlog.password"), peer: true);
+        }
+        var (dxHost, dxPort) = (_settings.Get("clusterHost", AppInfo.DefaultClusterHost),
+            int.TryParse(_settings.Get("clusterPort"), out var p) ? p : AppInfo.DefaultClusterPort);
+        var (rbnHost, rbnPort) = (_settings.Get("rbnHost", AppInfo.DefaultRbnHost),
+            int.TryParse(_settings.Get("rbnPort"), out var r) ? r : AppInfo.DefaultRbnPort);
+        _feeds.ConfigureClusters(dxHost, dxPort, rbnHost, rbnPort);
+        var here = StationLocator.TryParse(EffectiveMyGrid(), out var at) ? at : default;
+        _feeds.ApplyStation(EffectiveMyCall(), here.Lat, here.Lon);
+        _pskUpload.SetStation(EffectiveMyCall(), EffectiveMyGrid());
+        _pskUpload.Enabled = _settings.Get("psk.upload", "1") != "0";
+        _feeds.Start();
+        _pskUpload.Start();
+    }
+
+    /// <summary>The radio from the saved setup: the rig session, the CAT link and the ATR-1000.</summary>
+    public void StartEngines()
+    {
+        ApplyRadioFromSettings();
+        ApplyAtrLink();
+    }
 
     private PskReporterService _psk => _feeds.Psk;
 
@@ -135,11 +175,10 @@ public sealed partial class CockpitService
            && v.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? v.GetBoolean() : fallback;
 
-    /// <summary>Starts the rig bridge and the CAT poll on the rig's listen port.</summary>
+    /// <summary>Applies the saved rig (its session starts rigctld) and points the CAT poll at the rig's listen port.</summary>
     private void ApplyRadioFromSettings()
     {
         _rig.Load(_settings);
-        _rig.Apply();
         if (_rig.Settings.IsConfigured)
             _cat.Start(_rig.Settings.ConnectHost, _rig.Settings.ResolvedListenPort());
         else _cat.Stop();
@@ -269,10 +308,11 @@ public sealed partial class CockpitService
         foreach (var key in adif.Where(kv => kv.Value.Length == 0).Select(kv => kv.Key).ToList()) adif.Remove(key);
         AttachLocalCallbook(adif);
         var text = await _hamlog.LogAsync(adif).ConfigureAwait(false);
-        // "" means stored (and sent, with the daemon peer on); the queue marker means it waits for the peer.
+        // "" means stored, and sent when the daemon peer is on; without the peer, or with the queue
+        // marker, the QSO waits in the local book for the daemon.
         var status = text == HamLogClient.QueuedLocal ? LogStatus.Queued
             : text.Length > 0 ? LogStatus.Failed
-            : _hamlog.PeerEnabled ? LogStatus.Sent : LogStatus.Written;
+            : _hamlog.PeerEnabled ? LogStatus.Sent : LogStatus.Queued;
         return new LogResult(status, text);
     }
 

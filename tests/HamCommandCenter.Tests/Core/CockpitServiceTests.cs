@@ -1,0 +1,105 @@
+using System.Text.Json;
+using HamCommandCenter.Core;
+using HamCommandCenter.Core.Modules;
+using HamCommandCenter.Modules;
+using Xunit;
+
+namespace HamCommandCenter.Tests.Core;
+
+/// <summary>The console's central service as the app creates it, on a temporary data root.</summary>
+public class CockpitServiceTests
+{
+    /// <summary>A desk module that keeps the station it was started on.</summary>
+    private sealed class Logger() : DeskModuleBase(ModuleManifest.Parse("""{ "id": "logger", "name": "Logger" }"""))
+    {
+        public IStation Station => St;
+    }
+
+    private static string UiModule(string root, string id)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(root, id, "ui")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(dir, "module.json"), $$"""{ "id": "{{id}}", "name": "Greeter", "version": "1.0.0", "ui": { "desk": "ui/desk.html" } }""");
+        File.WriteAllText(Path.Combine(dir, "ui", "desk.html"), "<p>hello</p>");
+        return dir;
+    }
+
+    [Fact]
+    public async Task A_ui_only_module_loads_from_its_folder_and_switching_it_off_holds_at_the_next_start()
+    {
+        var root = ConsoleTestRoot.NewDir();
+        var user = Directory.CreateDirectory(Path.Combine(root, "modules")).FullName;
+        var program = Directory.CreateDirectory(Path.Combine(root, "program")).FullName;
+        var folder = UiModule(user, "greeter");
+
+        using (var core = new CockpitService(Path.Combine(root, "one.sqlite")))
+        {
+            await core.StartAsync(user, program, []);
+            Assert.IsType<WebDeskModule>(core.Modules.Find("greeter"));
+            Assert.Equal(folder, core.ModuleFolder("greeter"));
+            var row = Assert.Single(core.ModuleCatalog(), e => e.Row.Id == "greeter");
+            Assert.True(row.Row.Loaded);
+
+            core.SetModuleOn("greeter", false);
+            Assert.Contains(core.ModuleCatalog(), e => e.Row.Id == "greeter" && !e.On && e.NeedsRestart);
+        }
+
+        using (var core = new CockpitService(Path.Combine(root, "two.sqlite")))
+        {
+            await core.StartAsync(user, program, []);
+            Assert.Null(core.Modules.Find("greeter"));
+            core.RemoveModule("greeter");
+        }
+        Assert.True(Directory.Exists(folder));
+
+        using (var core = new CockpitService(Path.Combine(root, "three.sqlite")))
+        {
+            await core.StartAsync(user, program, []);
+            Assert.DoesNotContain(core.ModuleCatalog(), e => e.Row.Id == "greeter");
+        }
+        Assert.False(Directory.Exists(folder));
+    }
+
+    [Fact]
+    public async Task A_modules_qso_goes_through_the_log_engine_and_waits_in_the_local_book_while_no_daemon_answers()
+    {
+        var root = ConsoleTestRoot.NewDir();
+        var db = Path.Combine(root, "book.sqlite");
+        var logger = new Logger();
+        using (var core = new CockpitService(db))
+        {
+            await core.StartAsync(Path.Combine(root, "modules"), Path.Combine(root, "program"), [logger]);
+            var result = await logger.Station.LogBook.WriteAsync(new QsoDraft
+            {
+                Call = "ea4abc", FreqHz = 14_074_000, Mode = "FT8", RstSent = "-10", RstRcvd = "-12",
+                StartUtc = new DateTimeOffset(2026, 12, 1, 18, 30, 0, TimeSpan.Zero),
+            });
+            Assert.True(result.Ok, result.Text);
+        }
+        using var book = new FieldCache(db);
+        var (idem, fields) = Assert.Single(book.PendingStationQsos(10));
+        Assert.False(string.IsNullOrEmpty(idem));
+        Assert.Equal("EA4ABC", fields.First(kv => kv.Key.Equals("call", StringComparison.OrdinalIgnoreCase)).Value);
+        Assert.Equal("20m", fields.First(kv => kv.Key.Equals("band", StringComparison.OrdinalIgnoreCase)).Value);
+    }
+
+    [Fact]
+    public async Task The_shared_ptt_drops_a_transmission_whose_swr_stays_past_the_limit()
+    {
+        var keyed = new List<bool>();
+        var ptt = new PttArbiter(on => { lock (keyed) keyed.Add(on); return Task.FromResult(""); },
+            () => true, () => 14_074_000, hz => true)
+        {
+            Swr = () => new PttArbiter.SwrReading(4.5, Environment.TickCount64),
+            SwrLimit = () => 2.0,
+        };
+        var dropped = new TaskCompletionSource<string>();
+        ptt.Dropped += (owner, reason) => dropped.TrySetResult(owner + ": " + reason);
+
+        Assert.True(string.IsNullOrEmpty(await ptt.KeyAsync("ft8", TimeSpan.FromSeconds(30))));
+        var why = await dropped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.StartsWith("ft8", why);
+        Assert.Null(ptt.Owner);
+        lock (keyed) Assert.Equal(new[] { true, false }, keyed.Take(2));
+    }
+}
