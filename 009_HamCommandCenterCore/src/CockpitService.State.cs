@@ -111,9 +111,11 @@ public sealed partial class CockpitService
         if (!_logOff)
         {
             var url = _settings.Get("hamlog.url", AppInfo.DefaultHamLogUrl);
-            HamLogHost.Shared.Wake(url, _settings.Get("hamlog.key", AppInfo.DefaultHamLogKey));
-            _hamlog.Configure(HamLogHost.Shared.Url.Length > 0 ? HamLogHost.Shared.Url : url,
-                _settings.Get("hamlog.user"), _settings.Get("hamlog.password"), peer: true);
+            void Peer(string at) => _hamlog.Configure(at, _settings.Get("hamlog.user"), _settings.Get("hamlog.password"), peer: true);
+            // The daemon may come up on another port than asked: the log engine follows it.
+            HamLogHost.Shared.UrlChanged += Peer;
+            HamLogHost.Shared.StartWatchdog(url, _settings.Get("hamlog.key", AppInfo.DefaultHamLogKey));
+            Peer(HamLogHost.Shared.Url);
         }
         var (dxHost, dxPort) = (_settings.Get("clusterHost", AppInfo.DefaultClusterHost),
             int.TryParse(_settings.Get("clusterPort"), out var p) ? p : AppInfo.DefaultClusterPort);
