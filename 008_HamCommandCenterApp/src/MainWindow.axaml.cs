@@ -42,7 +42,7 @@ namespace HamCommandCenter.App
         private readonly Ellipse _pwrDot;       // mirrors the RIG button's state
         private readonly TextBlock _pwrText;    // "RIG ON/OFF" label on the button
         private bool _pwrBusy;                  // the link is re-keying — mark it, don't queue
-        private readonly Path _txPip;           // TX / SEND annunciator (turns red), in the top chrome
+        private readonly Avalonia.Controls.Shapes.Path _txPip;           // TX / SEND annunciator (turns red), in the top chrome
         private long _lastPushAt;
         private bool _dirty = true;
 
@@ -94,7 +94,7 @@ namespace HamCommandCenter.App
             _rigDot = this.FindControl<Ellipse>("RigDot")!;
             _pwrDot = this.FindControl<Ellipse>("PwrDot")!;
             _pwrText = this.FindControl<TextBlock>("PwrText")!;
-            _txPip = this.FindControl<Path>("TxPip")!;
+            _txPip = this.FindControl<Avalonia.Controls.Shapes.Path>("TxPip")!;
             // Sectioned chrome: desk color + solar + propagation are observable
             // sections bound up front (written by PaintRibbon).
             var chrome = this.FindControl<Border>("ChromeTop");

@@ -17,7 +17,7 @@ namespace HamCommandCenter.App.Views;
 /// operation; an artifact only exists when somebody opens it. That is why it
 /// can stay complete.
 /// </summary>
-public class HelpWindow : Window
+public partial class HelpWindow : Window
 {
     private readonly ListBox _topics;
     private readonly TextBlock _kicker;

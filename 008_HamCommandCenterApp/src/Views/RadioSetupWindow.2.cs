@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using HamCommandCenter.Core;
 using HamCommandCenter.Core.Radio;
-using ButtonBase = Avalonia.Controls.Primitives.ButtonBase;
 using SelectingItemsControl = Avalonia.Controls.Primitives.SelectingItemsControl;
 using ToggleButton = Avalonia.Controls.Primitives.ToggleButton;
 using System;

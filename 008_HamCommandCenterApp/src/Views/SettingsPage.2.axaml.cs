@@ -146,7 +146,7 @@ public partial class SettingsPage : UserControl
             }, name);
         }
 
-        Resources.AddDeferred("SetupTabItemTheme", _ => BuildSetupTabItemTheme());
+        ((ResourceDictionary)Resources).AddDeferred("SetupTabItemTheme", _ => CreateTabItemTheme());
 
         Styles.Add(new Style(x => x.OfType<HyperlinkButton>().Class("setup-link"))
         {

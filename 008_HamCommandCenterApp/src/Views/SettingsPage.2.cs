@@ -8,9 +8,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using HamCommandCenter.App;
 using HamCommandCenter.Core;
-using HamCommandCenter.Core.CockpitService;
+using static HamCommandCenter.Core.CockpitService;
 using HamCommandCenter.Core.Radio;
-using HamCommandCenter.Core.Webserver;
 using System;
 using System.Collections.Generic;
 

@@ -16,8 +16,6 @@ namespace HamCommandCenter.App.Views;
 
 public partial class SettingsPage : UserControl
 {
-    public SettingsPage() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>Flat tab header: muted mono caption, accent bar under the selected tab.</summary>
     internal static ControlTheme CreateTabItemTheme() => new(typeof(TabItem))
     {
