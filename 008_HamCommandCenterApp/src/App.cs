@@ -25,10 +25,10 @@ public partial class App : AvaloniaApp
         // Module loading runs on a pool thread and is blocked on, so no module-loading
         // continuation resumes on the UI thread this method occupies, and every module is loaded
         // before the window or deck needs one.
-        Task.Run(() => services.LoadModulesAsync(
-            BundledModules.All(),
+        Task.Run(() => services.StartAsync(
             BundledModules.UserRoot(),
-            BundledModules.ProgramRoot())).GetAwaiter().GetResult();
+            BundledModules.ProgramRoot(),
+            BundledModules.All())).GetAwaiter().GetResult();
 
         Deck = LoopbackDeck.Start(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "Assets")));
         // Set only after modules load, so folder lookups resolve through the loaded service.

@@ -389,6 +389,9 @@ public sealed partial class CockpitService
         public string Work => _views.TryGetValue("work", out var id) ? id : "rx";
 
         public void SetModule(string view, string id) => _views[view ?? ""] = (id ?? "").Trim().ToLowerInvariant();
+
+        /// <summary>How a view is shown ("dock", "pop", ...); "" when never set.</summary>
+        public string ViewOf(string view) => _views.TryGetValue(view, out var how) ? how : "";
     }
 
     /// <summary>The daily technical report: an id, the settings (secrets left out) and a summary, zipped.</summary>

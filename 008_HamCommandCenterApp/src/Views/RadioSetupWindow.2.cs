@@ -33,7 +33,7 @@ public partial class RadioSetupWindow : UserControl
         }
         if (!App.Services.TryActivateRigProfile(preset.Id))
         {
-            PresetSay(I18n.T("radio.preset.notNow"), error: true);
+            PresetSay(I18n.T("radio.preset.notNow"), bad: true);
             FillPresets();
             return;
         }
@@ -48,7 +48,7 @@ public partial class RadioSetupWindow : UserControl
         var typed = this.FindControl<TextBox>("PresetNameBox")?.Text?.Trim() ?? "";
         if (typed.Length == 0)
         {
-            PresetSay(I18n.T("radio.preset.noName"), error: true);
+            PresetSay(I18n.T("radio.preset.noName"), bad: true);
             return;
         }
         if (!await EnsureLanBindAllowedAsync())
@@ -62,13 +62,13 @@ public partial class RadioSetupWindow : UserControl
         }
         catch (Exception ex)
         {
-            PresetSay(ex.Message, error: true);
+            PresetSay(ex.Message, bad: true);
             return;
         }
         var error = App.Services.SaveRigProfileAs(typed);
         if (error.Length > 0)
         {
-            PresetSay(error, error: true);
+            PresetSay(error, bad: true);
             return;
         }
         FillPresets();
@@ -84,7 +84,7 @@ public partial class RadioSetupWindow : UserControl
         var error = App.Services.DeleteRigProfile(preset.Id);
         if (error.Length > 0)
         {
-            PresetSay(error, error: true);
+            PresetSay(error, bad: true);
             return;
         }
         FillPresets();

@@ -173,7 +173,7 @@ public partial class RadioSetupWindow : UserControl
             App.Services.Rig.Log.Write("test: {0}", ex.Message);
             ProbeText.Text = App.Services.Rig.Rig.StatusText;
             // When the rig reports no status text, this falls back to the generic error text.
-            if (string.IsNullOrWhiteSpace(ProbeText.Text)) ProbeText.Text = RigParamSets.StatusTextI18n(RigStatus.Error);
+            if (string.IsNullOrWhiteSpace(ProbeText.Text)) ProbeText.Text = RigParamSets.StatusTextI18n(RigStatus.NotResponding);
             ProbeText.Foreground = _danger;
         }
         finally { TestButton.IsEnabled = true; ApplyButton.IsEnabled = true; }
@@ -197,7 +197,7 @@ public partial class RadioSetupWindow : UserControl
         {
             App.Services.Rig.Log.Write("apply: {0}", ex.Message);
             ProbeText.Text = App.Services.Rig.Rig.StatusText;
-            if (string.IsNullOrWhiteSpace(ProbeText.Text)) ProbeText.Text = RigParamSets.StatusTextI18n(RigStatus.Error);
+            if (string.IsNullOrWhiteSpace(ProbeText.Text)) ProbeText.Text = RigParamSets.StatusTextI18n(RigStatus.NotResponding);
             ProbeText.Foreground = _danger;
         }
         finally { ApplyButton.IsEnabled = true; }

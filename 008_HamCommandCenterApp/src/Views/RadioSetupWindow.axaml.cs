@@ -163,16 +163,16 @@ public partial class RadioSetupWindow : UserControl
         {
             RigStatus.Online => I18n.T("radio.pill.online"),
             RigStatus.PortBusy => I18n.T("radio.pill.portBusy"),
-            RigStatus.Unreachable => I18n.T("radio.pill.notResponding"),
-            RigStatus.Configured => I18n.T("radio.pill.disabled"),
+            RigStatus.NotResponding => I18n.T("radio.pill.notResponding"),
+            RigStatus.Disabled => I18n.T("radio.pill.disabled"),
             _ => I18n.T("radio.pill.standby"),
         };
         var pillColor = rig.Status switch
         {
             RigStatus.Online => _ok,
             RigStatus.PortBusy => _danger,
-            RigStatus.Unreachable => _warn,
-            RigStatus.Configured => _accent,
+            RigStatus.NotResponding => _warn,
+            RigStatus.Disabled => _accent,
             _ => _muted,
         };
         StatusPillText.Foreground = pillColor;

@@ -100,7 +100,7 @@ public partial class RadioSetupWindow : UserControl
         _fillingPresets = false;
     }
 
-    private void PresetSay(string text, bool bad)
+    private void PresetSay(string text, bool bad = false)
     {
         ProbeText.Text = text;
         // The null fallback applies only to the muted brush; when bad is true and _danger is still

@@ -138,6 +138,8 @@ public sealed class CatEngine : IDisposable
 
     public Task<string> SetPassbandAsync(int hz) => SendAsync(HamlibNet.SetMode(Mode, hz));
 
+    public Task<string> SetPowerAsync(bool on) => SendAsync(HamlibNet.PowerStatSet + (on ? " 1" : " 0"));
+
     public Task<string> SetTunerAsync(bool on) => SendAsync(HamlibNet.SetTuner(on));
 
     public Task<string> SetOperatorPttAsync(bool on) => SendAsync(HamlibNet.SetPtt(on));
