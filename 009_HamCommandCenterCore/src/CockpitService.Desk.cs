@@ -250,6 +250,25 @@ public sealed partial class CockpitService
         Changed?.Invoke();
     }
 
+    /// <summary>
+    /// A tune from the desk: the module on the desk moves the dial; with no module there, or one that
+    /// does not tune, the rig is tuned directly.
+    /// </summary>
+    internal void TuneFromDesk(JsonElement root) => _ = Task.Run(async () =>
+    {
+        var reply = await Modules.HandleAsync(DeskModuleId, "tune", root).ConfigureAwait(false);
+        if (reply.Failed && (Modules.Find(DeskModuleId) is null || IsUnknownOp(reply, "tune")))
+        {
+            var hz = root.TryGetProperty("hz", out var h) && h.TryGetInt64(out var v) ? v : 0;
+            var mode = Js(root, "mode", "").ToUpperInvariant();
+            var r = hz > 0 ? await _cat.SetFreqAsync(hz).ConfigureAwait(false) : "tune: hz?";
+            if (r.Length == 0 && mode.Length > 0) r = await _cat.SetPhoneModeAsync(mode).ConfigureAwait(false);
+            _session.CatFlash = r.Length > 0 ? r : (mode + " " + (hz / 1000.0).ToString("0.000", CultureInfo.InvariantCulture)).Trim();
+        }
+        else _session.CatFlash = reply.Failed ? reply.Error : reply.Flash;
+        Changed?.Invoke();
+    });
+
     // ---- the ribbon ----
 
     public bool CatOn => _cat.Connected;

@@ -66,6 +66,7 @@ public sealed partial class CockpitService
     private CancellationTokenSource? _scanCts, _backgroundCts;
     private string? _deskStatus, _radioTrouble;
     private bool _scanLoaded, _atrOff, _rotorOff, _logOff;
+    private int _stationStarted;
     private List<ModuleRow> _moduleRows = new();
 
     /// <summary>Raised whenever something the desk shows has changed.</summary>
@@ -108,6 +109,8 @@ public sealed partial class CockpitService
     /// </summary>
     public void StartStation()
     {
+        // The desk calls this on every load of its page; the services start once.
+        if (Interlocked.Exchange(ref _stationStarted, 1) == 1) return;
         if (!_logOff)
         {
             var url = _settings.Get("hamlog.url", AppInfo.DefaultHamLogUrl);

@@ -49,8 +49,7 @@ public sealed class DeckMessageDispatcher
             case "radio": _core.ApplyRadioMessage(root); return true;
             case "module": _core.ApplyModuleMessage(root); return true;
             case "update": _core.ApplyUpdateMessage(root); return true;
-            // A tune goes to the module on the desk, which moves the rig through its station.
-            case "tune": _core.ApplyModuleMessage(Retag(root, _core.DeskModuleId, "tune")); return true;
+            case "tune": _core.TuneFromDesk(root); return true;
             case "set-module":
                 _core.SetModule(Text(root, "view"), Text(root, "how"));
                 _host.SyncPopWindows();
@@ -79,14 +78,4 @@ public sealed class DeckMessageDispatcher
 
     private static string Text(JsonElement root, string key)
         => root.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-
-    /// <summary>The same message addressed to a module op: {"mod": id, "op": op, ...the rest}.</summary>
-    private static JsonElement Retag(JsonElement root, string mod, string op)
-    {
-        var fields = new Dictionary<string, JsonElement>();
-        foreach (var p in root.EnumerateObject()) fields[p.Name] = p.Value;
-        fields["mod"] = JsonSerializer.SerializeToElement(mod);
-        fields["op"] = JsonSerializer.SerializeToElement(op);
-        return JsonSerializer.SerializeToElement(fields);
-    }
 }

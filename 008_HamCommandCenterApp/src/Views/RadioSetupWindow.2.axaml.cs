@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 
 namespace HamCommandCenter.App.Views;
@@ -1007,6 +1008,12 @@ public partial class RadioSetupWindow : UserControl
         ListenPortBox.TextChanged += OnListenPortChanged;
         BindAllBox.IsCheckedChanged += OnBindAllChanged;
         PttBox.SelectionChanged += OnPttChanged;
+
+        // The names set above are registered in this control's own scope, so FindControl finds them.
+        var scope = new NameScope();
+        foreach (var named in this.GetLogicalDescendants().OfType<Control>().Where(c => !string.IsNullOrEmpty(c.Name)))
+            scope.Register(named.Name!, named);
+        NameScope.SetNameScope(this, scope);
     }
 
     /// <summary>

@@ -1,0 +1,98 @@
+// The web desk's script. The console pushes snapshots through HamCommandCenter.apply(json) and the other calls
+// below; in a plain browser the page polls the loopback desk's /snapshot.json and posts to /command instead.
+(function () {
+  var params = new URLSearchParams(location.search);
+  var view = params.get('view') || '';
+  var hosted = function () { return window.__lorralorHosted && typeof window.invokeCSharpAction === 'function'; };
+  var $ = function (id) { return document.getElementById(id); };
+  var snap = {};
+
+  function send(message) {
+    if (hosted()) { window.invokeCSharpAction(JSON.stringify(message)); return; }
+    fetch('/command', { method: 'POST', body: JSON.stringify(message) }).catch(function () {});
+  }
+
+  if (view) {
+    ['desk', 'log', 'cluster', 'map'].forEach(function (id) { if (id !== view) $(id).classList.add('hidden'); });
+  }
+
+  function text(id, value) { $(id).textContent = value == null ? '' : String(value); }
+
+  function apply(json) {
+    var s = typeof json === 'string' ? JSON.parse(json) : json;
+    if (!s || s.same) return;
+    snap = s;
+    var st = s.station || {};
+    text('station', st.ok ? st.call + ' · ' + st.grid : 'station not set up');
+    var rig = s.rig || {};
+    text('rig', rig.connected ? (rig.hz / 1e6).toFixed(3) + ' MHz ' + rig.mode + ' ' + rig.band + (rig.ptt ? ' TX' : '') : 'CAT off');
+    var desk = s.desk || {};
+    text('work', (desk.work || '').toUpperCase());
+    text('flash', desk.flash || desk.status || '');
+    var mods = s.modules || {};
+    text('module', mods.active ? 'module ' + mods.active : (mods.desk ? 'desk ' + mods.desk : ''));
+    var log = s.log || {};
+    text('logStatus', (log.status || '') + (log.local != null ? ' · local book ' + log.local : ''));
+    var dx = s.dx || {};
+    text('dx', dx.call ? 'DX ' + dx.call + ' ' + (dx.grid || '') : '');
+    var rows = (s.spots || []).map(function (p) {
+      var tr = document.createElement('tr');
+      [String(p.utc || '').substr(11, 5), p.call, p.khz, p.mode, p.spotter].forEach(function (c) {
+        var td = document.createElement('td'); td.textContent = c == null ? '' : c; tr.appendChild(td);
+      });
+      tr.onclick = function () { send({ kind: 'tune', hz: Math.round(p.khz * 1000), mode: p.mode || '' }); };
+      return tr;
+    });
+    $('spots').replaceChildren.apply($('spots'), rows);
+  }
+
+  $('tune').onsubmit = function (e) {
+    e.preventDefault();
+    var khz = parseFloat($('tuneKhz').value);
+    if (khz > 0) send({ kind: 'tune', hz: Math.round(khz * 1000), mode: $('tuneMode').value.trim() });
+  };
+  $('lookup').onsubmit = function (e) {
+    e.preventDefault();
+    var call = $('lookupCall').value.trim();
+    if (call) send({ kind: 'lookup', call: call });
+  };
+
+  function rfScope(frame) {
+    var c = $('scope'), g = c.getContext('2d'), bins = (frame && frame.lv) || [];
+    g.clearRect(0, 0, c.width, c.height);
+    g.strokeStyle = '#3ec8e8';
+    g.beginPath();
+    for (var i = 0; i < bins.length; i++) {
+      var x = i * c.width / Math.max(1, bins.length - 1), y = c.height - bins[i] * c.height / 255;
+      if (i) g.lineTo(x, y); else g.moveTo(x, y);
+    }
+    g.stroke();
+  }
+
+  function toast(message) {
+    text('toast', message);
+    setTimeout(function () { text('toast', ''); }, 4000);
+  }
+
+  window.HamCommandCenter = {
+    apply: apply,
+    setOps: function (id) { snap.desk = snap.desk || {}; text('work', String(id || '').toUpperCase()); },
+    closeOps: function () { text('work', ''); },
+    setTool: function (id, on) { var el = $(id); if (el) el.classList.toggle('hidden', !on); },
+    setFeed: function () {},
+    rfScope: rfScope,
+    lorralorModLive: function (live) { if (live && live.id) text('module', 'module ' + live.id); },
+    logLookup: function (result) { $('lookupOut').textContent = JSON.stringify(result, null, 1); },
+    voacapSweep: function (matrix) { $('lookupOut').textContent = JSON.stringify(matrix); },
+    toast: toast,
+    send: send
+  };
+
+  // Outside the console window the page keeps itself fresh from the loopback desk.
+  setTimeout(function poll() {
+    if (hosted()) return;
+    fetch('/snapshot.json' + (view ? '?view=' + encodeURIComponent(view) : ''))
+      .then(function (r) { return r.json(); }).then(apply).catch(function () {})
+      .finally(function () { setTimeout(poll, 1000); });
+  }, 300);
+})();
