@@ -88,7 +88,8 @@ public partial class SettingsPage : UserControl
             return control;
         }
 
-        object? Res(string key) => this.FindResource(key);
+        // The page is built before it joins a window, so the application's resources are the fallback.
+        object? Res(string key) => this.TryFindResource(key, out var own) ? own : Application.Current?.FindResource(key);
 
         TextBlock Title(string name, string text) =>
             Named(new TextBlock { Text = text, Classes = { "section-title" } }, name);
