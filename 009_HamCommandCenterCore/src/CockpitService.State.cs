@@ -125,6 +125,12 @@ public sealed partial class CockpitService
         var (rbnHost, rbnPort) = (_settings.Get("rbnHost", AppInfo.DefaultRbnHost),
             int.TryParse(_settings.Get("rbnPort"), out var r) ? r : AppInfo.DefaultRbnPort);
         _feeds.ConfigureClusters(dxHost, dxPort, rbnHost, rbnPort);
+        // The spot sources the feeds poll; a setting points one elsewhere (a loopback stand-in, say).
+        _feeds.Summit.SpotUrl = _settings.Get("feeds.summitUrl", _feeds.Summit.SpotUrl);
+        _feeds.Pota.SpotUrl = _settings.Get("feeds.potaUrl", _feeds.Pota.SpotUrl);
+        _feeds.Psk.QueryUrl = _settings.Get("feeds.pskUrl", _feeds.Psk.QueryUrl);
+        var sota = _settings.Get("feeds.sotaUrl");
+        if (sota.Length > 0) _feeds.Hunt.SpotUrls = [sota];
         var here = StationLocator.TryParse(EffectiveMyGrid(), out var at) ? at : default;
         _feeds.ApplyStation(EffectiveMyCall(), here.Lat, here.Lon);
         _pskUpload.SetStation(EffectiveMyCall(), EffectiveMyGrid());

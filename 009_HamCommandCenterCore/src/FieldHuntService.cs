@@ -94,13 +94,16 @@ public sealed class FieldHuntService : IDisposable
         }
     }
 
+    /// <summary>The SOTA spot sources, tried in order; the settings may point them elsewhere.</summary>
+    public string[] SpotUrls { get; set; } =
+    {
+        "https://api-db2.sota.org.uk/api/spots/-1/all/all",
+        "https://api2.sota.org.uk/api/spots/-1/all/all",
+    };
+
     private async Task<string> DownloadAsync()
     {
-        string[] urls =
-        {
-            "https://api-db2.sota.org.uk/api/spots/-1/all/all",
-            "https://api2.sota.org.uk/api/spots/-1/all/all",
-        };
+        string[] urls = SpotUrls;
         Exception? last = null;
         foreach (string url in urls)
         {

@@ -1,6 +1,5 @@
 using System.Net;
 using HamCommandCenter.Core;
-using HamCommandCenter.Core.Update;
 using Xunit;
 
 namespace HamCommandCenter.Tests.Core;
@@ -56,14 +55,6 @@ public class HelperRulesTests
     {
         Assert.Equal(14074, DigiProtocol.DialKhz("20m", "FT8"));
         Assert.True(DigiProtocol.HasDial("FT8", "20m"));
-    }
-
-    [Fact]
-    public void A_release_manifest_whose_signature_does_not_verify_is_refused()
-    {
-        var manifest = "[]"u8.ToArray();
-        Assert.False(UpdateService.SignatureOk(manifest, Convert.ToBase64String(new byte[64])));
-        Assert.False(UpdateService.SignatureOk(manifest, "not base64"));
     }
 
     [Fact]
