@@ -331,7 +331,7 @@ public sealed partial class CockpitService
     internal LogNeed NeededFor(string call, string? band, string? mode, string? grid)
     {
         if (!_hamlog.MemoryReady) return LogNeed.None;
-        var entity = CtyCatalog.TryLookup(call, out var e) ? e.Name : "";
+        var entity = LogEngineHost.Entity(call);
         return new LogNeed
         {
             Ready = true,

@@ -83,6 +83,34 @@ public class CockpitServiceTests
     }
 
     [Fact]
+    public async Task The_setup_gives_the_identity_back_and_the_snapshot_carries_it_with_the_desk()
+    {
+        var root = ConsoleTestRoot.NewDir();
+        using var core = new CockpitService(Path.Combine(root, "setup.sqlite"));
+        await core.StartAsync(Path.Combine(root, "modules"), Path.Combine(root, "program"), [new Logger()]);
+        core.SetModule("work", "logger");
+
+        using (var bad = JsonDocument.Parse("""{ "call": "NOT A CALL", "grid": "IN80" }"""))
+            Assert.NotNull(core.ApplySetup(bad.RootElement));
+        Assert.False(core.Identity.Valid);
+        using (var good = JsonDocument.Parse("""{ "call": "ea4abc", "grid": "IN80do", "name": "Ana" }"""))
+            Assert.Null(core.ApplySetup(good.RootElement));
+        Assert.True(core.Identity.Valid);
+
+        using var setup = JsonDocument.Parse(core.SetupJson());
+        var station = setup.RootElement.GetProperty("station");
+        Assert.Equal(("EA4ABC", "IN80DO", "Ana"),
+            (station.GetProperty("call").GetString(), station.GetProperty("grid").GetString(), station.GetProperty("name").GetString()));
+
+        using var snap = JsonDocument.Parse(core.SnapshotJson());
+        Assert.Equal("EA4ABC", snap.RootElement.GetProperty("station").GetProperty("call").GetString());
+        Assert.Equal("logger", snap.RootElement.GetProperty("desk").GetProperty("work").GetString());
+        core.UseIncrementalSnapshots(true);
+        core.SnapshotJson();
+        Assert.Equal("""{"same":true}""", core.SnapshotJson());
+    }
+
+    [Fact]
     public async Task The_shared_ptt_drops_a_transmission_whose_swr_stays_past_the_limit()
     {
         var keyed = new List<bool>();
