@@ -88,7 +88,9 @@ public sealed partial class CockpitService
         {
             _cluster.Spots[spot.Key] = spot;
             RaiseSpotsChanged();
+            Changed?.Invoke();
         };
+        _feeds.Changed += () => Changed?.Invoke();
         _bookBackup = BookBackup.RunAtStart();
         _rig = new RigBridgeEngine(RigFactory);
         _rig.Settings.FromStore(_settings);
@@ -117,6 +119,7 @@ public sealed partial class CockpitService
             void Peer(string at) => _hamlog.Configure(at, _settings.Get("hamlog.user"), _settings.Get("hamlog.password"), peer: true);
             // The daemon may come up on another port than asked: the log engine follows it.
             HamLogHost.Shared.UrlChanged += Peer;
+            HamLogHost.Shared.Changed += () => Changed?.Invoke();
             HamLogHost.Shared.StartWatchdog(url, _settings.Get("hamlog.key", AppInfo.DefaultHamLogKey));
             Peer(HamLogHost.Shared.Url);
         }
