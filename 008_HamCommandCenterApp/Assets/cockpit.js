@@ -22,10 +22,10 @@
     var s = typeof json === 'string' ? JSON.parse(json) : json;
     if (!s || s.same) return;
     snap = s;
-    var st = s.station || {};
-    text('station', st.ok ? st.call + ' · ' + st.grid : 'station not set up');
-    var rig = s.rig || {};
-    text('rig', rig.connected ? (rig.hz / 1e6).toFixed(3) + ' MHz ' + rig.mode + ' ' + rig.band + (rig.ptt ? ' TX' : '') : 'CAT off');
+    var st = s.identity || {};
+    text('station', st.identityOk ? st.call + ' · ' + st.grid : 'station not set up');
+    var rig = s.radio || {};
+    text('rig', rig.catOn ? (rig.freq / 1e6).toFixed(3) + ' MHz ' + rig.mode + ' ' + rig.band + (rig.tx ? ' TX' : '') : 'CAT off');
     var desk = s.desk || {};
     text('work', (desk.work || '').toUpperCase());
     text('flash', desk.flash || desk.status || '');
@@ -33,8 +33,7 @@
     text('module', mods.active ? 'module ' + mods.active : (mods.desk ? 'desk ' + mods.desk : ''));
     var log = s.log || {};
     text('logStatus', (log.status || '') + (log.local != null ? ' · local book ' + log.local : ''));
-    var dx = s.dx || {};
-    text('dx', dx.call ? 'DX ' + dx.call + ' ' + (dx.grid || '') : '');
+    text('dx', rig.dx ? 'DX ' + rig.dx + ' ' + (rig.dxGrid || '') : '');
     var rows = (s.spots || []).map(function (p) {
       var tr = document.createElement('tr');
       [String(p.utc || '').substr(11, 5), p.call, p.khz, p.mode, p.spotter].forEach(function (c) {

@@ -335,20 +335,36 @@ public sealed partial class CockpitService
 
     public void EndSnapshotPass() => DeskPerf.NoteBuild(_pass.ElapsedMilliseconds, _passBytes, "main");
 
+    /// <summary>The station as the desk's panes see it this pass.</summary>
+    private StationState Station()
+    {
+        var id = Identity;
+        var atr = AtrMetersLive ? _atr : null;
+        return new StationState
+        {
+            Call = id.Callsign, Grid = id.Grid, Lat = id.Latitude, Lon = id.Longitude, IdentityOk = id.Valid,
+            Freq = _cat.FreqHz, Band = Geo.BandName(_cat.FreqHz / 1000d), Mode = _cat.Mode, Dx = Dx.Call, DxGrid = Dx.Grid,
+            Tx = _cat.PttOn, CatKind = RigLinkKind, CatHost = _rig.Settings.ConnectHost, CatOn = _cat.Connected,
+            CatHz = _cat.FreqHz, FreqB = _cat.TxHz, CatStatus = _rig.Rig.StatusText, Cat = CatLabel,
+            Tuner = AtrModuleOn && _atr != null ? AtrPttOwner : "", TunerOn = _atr is { Inline: true },
+            RigMode = _cat.Mode, Passband = _cat.PassbandHz, RigName = _rig.Settings.RigTypeName,
+            MetersHave = _cat.Connected, MetersLive = _cat.PttOn || atr != null,
+            Swr = atr?.Swr ?? _cat.Swr, Po = atr?.FwdWatts ?? _cat.PoWatts, Alc = _cat.Alc, Comp = _cat.Comp,
+            RxVu = RadioRxLevel.Vu, RxGainDb = RadioRxLevel.GainDb,
+            Mem = MemoryPanel(), Sdr = (_scuLink as HamCommandCenter.Core.Radio.Sdr.SdrDoor)?.State(),
+            ScopeSrc = ScopeSourceName,
+        };
+    }
+
     /// <summary>The desk's picture of the station; a pop-out asks for its own view.</summary>
     public string SnapshotJson(string? view = null)
     {
-        var id = Identity;
-        var json = JsonSerializer.Serialize(new
+        var station = Station();
+        var json = DeckSnapshotProjector.ToJson(new
         {
             view = view ?? "",
-            station = new { call = id.Callsign, grid = id.Grid, ok = id.Valid },
-            rig = new
-            {
-                connected = _cat.Connected, hz = _cat.FreqHz, mode = _cat.Mode, band = Geo.BandName(_cat.FreqHz / 1000d),
-                ptt = _cat.PttOn, link = RigLinkKind, scope = ScopeSourceName,
-            },
-            dx = new { call = Dx.Call, grid = Dx.Grid },
+            identity = DeckSnapshotProjector.Identity(station),
+            radio = DeckSnapshotProjector.Radio(station),
             desk = new { status = DeskStatus, flash = _session.CatFlash, surface = _deskSurface, work = WorkModule },
             modules = ModulesSnapshot(),
             live = ModuleLiveJson(),
@@ -357,7 +373,7 @@ public sealed partial class CockpitService
             log = new { status = HamLogHost.Shared.Status, alive = HamLogHost.Shared.Alive, local = SafeCount() },
             update = UpdateSnapshot(),
             lang = I18n.Code,
-        }, JsonOptions);
+        });
         // An incremental pass answers "same" when nothing changed since the last one.
         if (_incremental && view is null && json == _lastSnapshot) return """{"same":true}""";
         if (view is null) _lastSnapshot = json;

@@ -103,7 +103,9 @@ public class CockpitServiceTests
             (station.GetProperty("call").GetString(), station.GetProperty("grid").GetString(), station.GetProperty("name").GetString()));
 
         using var snap = JsonDocument.Parse(core.SnapshotJson());
-        Assert.Equal("EA4ABC", snap.RootElement.GetProperty("station").GetProperty("call").GetString());
+        var identity = snap.RootElement.GetProperty("identity");
+        Assert.Equal("EA4ABC", identity.GetProperty("call").GetString());
+        Assert.Equal(8, identity.GetProperty("geo").GetArrayLength());
         Assert.Equal("logger", snap.RootElement.GetProperty("desk").GetProperty("work").GetString());
         core.UseIncrementalSnapshots(true);
         core.SnapshotJson();
