@@ -278,8 +278,9 @@ public sealed partial class CockpitService
     public string RigLinkKind => _rig.Settings.Link.ToUpperInvariant();
     public string RibbonMode => _cat.Mode.Length > 0 ? _cat.Mode : _ops.Work.ToUpperInvariant();
     public bool RibbonTransmitting => _cat.PttOn;
-    public string GridConditions => _session.CatFlash;
-    public string PropConditions => Dx.Call.Length > 0 ? Dx.Call + (Dx.Grid.Length > 0 ? " " + Dx.Grid : "") : "";
+    // The solar and propagation cells stay blank: no solar-index or propagation fetcher is part of this program.
+    public string GridConditions => "";
+    public string PropConditions => "";
     public bool DxLive => _feeds.Dxc.Connected;
     public string WorkModule => DeskModuleId;
     public string DeskAux => _deskSurface == "log" ? "log" : MapModule == "dock" ? "map" : "";
