@@ -13,7 +13,7 @@ namespace HamCommandCenter.Tests.Core;
 public sealed class FeedTests : IDisposable
 {
     private readonly Process _stub;
-    private readonly int _clusterPort = FreePort(), _httpPort = FreePort();
+    private readonly int _clusterPort = ConsoleTestRoot.FreePort(), _httpPort = ConsoleTestRoot.FreePort();
 
     public FeedTests()
     {
@@ -32,14 +32,6 @@ public sealed class FeedTests : IDisposable
         _stub.Dispose();
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     [Fact]
     public async Task A_spot_sent_to_the_cluster_reaches_the_feeds_as_a_spot()
