@@ -3,7 +3,7 @@ using System.Globalization;
 namespace HamCommandCenter.Core.Radio;
 
 /// <summary>
-/// The Icom LAN door (RS-BA1 style remote on UDP 50001-50003 of the radio or its server). This build
+/// Stand-in for the Icom LAN door (RS-BA1 style remote on UDP 50001-50003 of the radio or its server). This build
 /// carries no Icom network client: the door reports itself unreachable and answers every command as
 /// not available, so the station falls back to a direct CAT link. Its receive-sequence accounting
 /// (RxSeqTrack) is shared with the OpenSCU door.
