@@ -208,9 +208,12 @@ public sealed partial class CockpitService
             return;
         }
         var (host, port) = _rig.Settings.AtrEndpoint;
-        _atr ??= new Atr1000Link();
+        if (_atr is null)
+        {
+            _atr = new Atr1000Link();
+            _atr.Updated += () => Changed?.Invoke();
+        }
         _atr.Configure(host, port);
-        _atr.Updated += () => Changed?.Invoke();
     }
 
     /// <summary>With the LOG module off the modules write to OffBook; else the daemon's log.</summary>

@@ -62,9 +62,10 @@ public sealed class CatEngine : IDisposable
                     await Task.Delay(2000, ct).ConfigureAwait(false);
                     continue;
                 }
+                var before = Reading();
                 foreach (var command in CatPollPlan.Commands(++_tick, PttOn, false))
                     Read(command, _link.Execute(command, TimeoutMs));
-                Changed?.Invoke();
+                if (Reading() != before) Changed?.Invoke();
                 await Task.Delay(200, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { return; }
@@ -74,6 +75,10 @@ public sealed class CatEngine : IDisposable
             }
         }
     }
+
+    /// <summary>What the desk shows of the rig: a poll that moves none of it raises no Changed.</summary>
+    private (long, long, string, int, bool, double, double, double, double) Reading()
+        => (FreqHz, TxHz, Mode, PassbandHz, PttOn, Swr, PoWatts, Alc, Comp);
 
     private void Read(string command, HamlibReply reply)
     {
