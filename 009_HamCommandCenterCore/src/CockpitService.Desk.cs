@@ -119,8 +119,7 @@ public sealed partial class CockpitService
     {
         _settings.Set("clusterHost", host.Trim());
         _settings.Set("clusterPort", port.ToString(CultureInfo.InvariantCulture));
-        _feeds.ConfigureClusters(host.Trim(), port, _settings.Get("rbnHost", AppInfo.DefaultRbnHost),
-            int.TryParse(_settings.Get("rbnPort"), out var r) ? r : AppInfo.DefaultRbnPort);
+        _feeds.ConfigureClusters(host.Trim(), port, _settings.Get("rbnHost", AppInfo.DefaultRbnHost), Port("rbnPort", AppInfo.DefaultRbnPort));
         Changed?.Invoke();
     }
 

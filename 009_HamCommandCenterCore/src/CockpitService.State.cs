@@ -123,11 +123,8 @@ public sealed partial class CockpitService
             HamLogHost.Shared.StartWatchdog(url, _settings.Get("hamlog.key", AppInfo.DefaultHamLogKey));
             Peer(HamLogHost.Shared.Url);
         }
-        var (dxHost, dxPort) = (_settings.Get("clusterHost", AppInfo.DefaultClusterHost),
-            int.TryParse(_settings.Get("clusterPort"), out var p) ? p : AppInfo.DefaultClusterPort);
-        var (rbnHost, rbnPort) = (_settings.Get("rbnHost", AppInfo.DefaultRbnHost),
-            int.TryParse(_settings.Get("rbnPort"), out var r) ? r : AppInfo.DefaultRbnPort);
-        _feeds.ConfigureClusters(dxHost, dxPort, rbnHost, rbnPort);
+        _feeds.ConfigureClusters(_settings.Get("clusterHost", AppInfo.DefaultClusterHost), Port("clusterPort", AppInfo.DefaultClusterPort),
+            _settings.Get("rbnHost", AppInfo.DefaultRbnHost), Port("rbnPort", AppInfo.DefaultRbnPort));
         // The spot sources the feeds poll; a setting points one elsewhere (a loopback stand-in, say).
         _feeds.Summit.SpotUrl = _settings.Get("feeds.summitUrl", _feeds.Summit.SpotUrl);
         _feeds.Pota.SpotUrl = _settings.Get("feeds.potaUrl", _feeds.Pota.SpotUrl);
@@ -150,6 +147,9 @@ public sealed partial class CockpitService
     }
 
     private PskReporterService _psk => _feeds.Psk;
+
+    /// <summary>A port kept in the settings; the fallback when it is missing or not a number.</summary>
+    private int Port(string key, int fallback) => int.TryParse(_settings.Get(key), out var port) ? port : fallback;
 
     private bool AtrMetersLive => _atr is { HasMeter: true };
 
@@ -180,7 +180,7 @@ public sealed partial class CockpitService
     }
 
     /// <summary>A string, or the fallback when the key is missing or not a string.</summary>
-    private static string Js(JsonElement root, string key, string fallback)
+    internal static string Js(JsonElement root, string key, string fallback)
         => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? fallback : fallback;
 

@@ -36,7 +36,7 @@ public sealed class DeckMessageDispatcher
     public string ExecuteJson(string body)
     {
         if (!TryParse(body, out var root)) return """{"ok":false,"error":"bad json"}""";
-        var kind = Text(root, "kind");
+        var kind = CockpitService.Js(root, "kind", "");
         var handled = Dispatch(kind, root);
         return JsonSerializer.Serialize(new { ok = handled, kind });
     }
@@ -51,14 +51,14 @@ public sealed class DeckMessageDispatcher
             case "update": _core.ApplyUpdateMessage(root); return true;
             case "tune": _core.TuneFromDesk(root); return true;
             case "set-module":
-                _core.SetModule(Text(root, "view"), Text(root, "how"));
+                _core.SetModule(CockpitService.Js(root, "view", ""), CockpitService.Js(root, "how", ""));
                 _host.SyncPopWindows();
                 return true;
-            case "lookup": Lookup(Text(root, "call")); return true;
+            case "lookup": Lookup(CockpitService.Js(root, "call", "")); return true;
             case "help": _host.OpenHelp(); return true;
             case "setup": _host.OpenSetup(); return true;
-            case "hamlog-setup": _host.OpenHamLogSetup(Text(root, "section")); return true;
-            case "nav": _host.SelectNav(Text(root, "page")); return true;
+            case "hamlog-setup": _host.OpenHamLogSetup(CockpitService.Js(root, "section", "")); return true;
+            case "nav": _host.SelectNav(CockpitService.Js(root, "page", "")); return true;
             case "adif-import": _host.PickAdifImport(); return true;
             default: return false;
         }
@@ -75,7 +75,4 @@ public sealed class DeckMessageDispatcher
             else back.Post(_ => _host.PushLookup(json), null);
         });
     }
-
-    private static string Text(JsonElement root, string key)
-        => root.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 }
