@@ -430,8 +430,8 @@ public sealed partial class CockpitService
             var before = copy.Count(kv => kv.Value.Length > 0);
             AttachLocalCallbook(copy);
             if (copy.Count(kv => kv.Value.Length > 0) == before) continue;
-            _cache.UpsertStationQso(HamLogClient.IdempotencyKey(copy.GetValueOrDefault("call", ""), copy.GetValueOrDefault("qso_date", ""),
-                copy.GetValueOrDefault("time_on", ""), copy.GetValueOrDefault("band"), copy.GetValueOrDefault("mode")), copy, false);
+            // The same key the log engine stored the QSO under, so the row is updated in place.
+            _cache.UpsertStationQso(AdifIo.KeyFor(copy), copy, false);
             filled++;
         }
         return I18n.TOr("log.enriched", "QSOs completed from the callbook: ") + filled;
