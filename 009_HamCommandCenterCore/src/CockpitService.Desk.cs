@@ -260,8 +260,7 @@ public sealed partial class CockpitService
         {
             var hz = root.TryGetProperty("hz", out var h) && h.TryGetInt64(out var v) ? v : 0;
             var mode = Js(root, "mode", "").ToUpperInvariant();
-            var r = hz > 0 ? await _cat.SetFreqAsync(hz).ConfigureAwait(false) : "tune: hz?";
-            if (r.Length == 0 && mode.Length > 0) r = await _cat.SetPhoneModeAsync(mode).ConfigureAwait(false);
+            var r = hz > 0 ? await _cat.TuneAsync(hz, mode).ConfigureAwait(false) : "tune: hz?";
             _session.CatFlash = r.Length > 0 ? r : (mode + " " + (hz / 1000.0).ToString("0.000", CultureInfo.InvariantCulture)).Trim();
         }
         else _session.CatFlash = reply.Failed ? reply.Error : reply.Flash;

@@ -72,9 +72,7 @@ public sealed partial class CockpitService
         public async Task<string> TuneAsync(long hz, string? mode)
         {
             await HaltIfRadiatingAsync().ConfigureAwait(false);
-            var r = await _core._cat.SetFreqAsync(hz).ConfigureAwait(false);
-            if (r.Length == 0 && !string.IsNullOrWhiteSpace(mode)) r = await _core._cat.SetPhoneModeAsync(mode).ConfigureAwait(false);
-            return r;
+            return await _core._cat.TuneAsync(hz, mode).ConfigureAwait(false);
         }
 
         public void ShowDial(long hz, string? mode)

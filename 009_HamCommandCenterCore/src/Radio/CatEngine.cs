@@ -139,6 +139,14 @@ public sealed class CatEngine : IDisposable
 
     public Task<string> SetFreqAsync(long hz) => SendAsync(HamlibNet.SetFreq(hz));
 
+    /// <summary>The dial, then the mode when one is given; "" when both took.</summary>
+    public async Task<string> TuneAsync(long hz, string? mode)
+    {
+        var r = await SetFreqAsync(hz).ConfigureAwait(false);
+        if (r.Length == 0 && !string.IsNullOrWhiteSpace(mode)) r = await SetPhoneModeAsync(mode).ConfigureAwait(false);
+        return r;
+    }
+
     public Task<string> SetPhoneModeAsync(string mode) => SendAsync(HamlibNet.SetMode(mode, PassbandHz));
 
     public Task<string> SetPassbandAsync(int hz) => SendAsync(HamlibNet.SetMode(Mode, hz));
