@@ -300,29 +300,12 @@ public sealed partial class CockpitService
     internal async Task<LogResult> WriteQsoAsync(QsoDraft qso)
     {
         if (_logOff) return LogResult.Off("LOG is off");
-        var inv = CultureInfo.InvariantCulture;
-        var start = qso.StartUtc.UtcDateTime;
-        var adif = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        var adif = HamLogClient.FieldsFrom(new LoggedQso
         {
-            ["call"] = qso.Call.Trim().ToUpperInvariant(),
-            ["qso_date"] = start.ToString("yyyyMMdd", inv),
-            ["time_on"] = start.ToString("HHmmss", inv),
-            ["freq"] = (qso.FreqHz / 1e6).ToString("0.000000", inv),
-            ["band"] = Geo.BandName(qso.FreqHz / 1000d),
-            ["mode"] = qso.Mode,
-            ["rst_sent"] = qso.RstSent,
-            ["rst_rcvd"] = qso.RstRcvd,
-            ["gridsquare"] = qso.Grid,
-            ["name"] = qso.Name,
-            ["qth"] = qso.Qth,
-            ["comment"] = qso.Comment,
-            ["tx_pwr"] = qso.TxPower,
-            ["prop_mode"] = qso.PropMode,
-            ["station_callsign"] = EffectiveMyCall(),
-            ["my_gridsquare"] = EffectiveMyGrid(),
-        };
-        if (qso.EndUtc is { } end) adif["time_off"] = end.UtcDateTime.ToString("HHmmss", inv);
-        foreach (var key in adif.Where(kv => kv.Value.Length == 0).Select(kv => kv.Key).ToList()) adif.Remove(key);
+            StartUtc = qso.StartUtc, EndUtc = qso.EndUtc, DxCall = qso.Call, FreqHz = (ulong)Math.Max(0, qso.FreqHz),
+            Mode = qso.Mode, RstSent = qso.RstSent, RstRcvd = qso.RstRcvd, DxGrid = qso.Grid, Name = qso.Name,
+            Qth = qso.Qth, Comments = qso.Comment, TxPower = qso.TxPower, PropMode = qso.PropMode,
+        }, EffectiveMyCall(), EffectiveMyGrid());
         AttachLocalCallbook(adif);
         var text = await _hamlog.LogAsync(adif).ConfigureAwait(false);
         // "" means stored, and sent when the daemon peer is on; without the peer, or with the queue

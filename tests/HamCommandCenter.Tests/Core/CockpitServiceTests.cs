@@ -70,7 +70,7 @@ public class CockpitServiceTests
             await core.StartAsync(Path.Combine(root, "modules"), Path.Combine(root, "program"), [logger]);
             var result = await logger.Station.LogBook.WriteAsync(new QsoDraft
             {
-                Call = "ea4abc", FreqHz = 14_074_000, Mode = "FT8", RstSent = "-10", RstRcvd = "-12",
+                Call = "ea4abc", FreqHz = 14_250_000, Mode = "USB", RstSent = "59", RstRcvd = "57",
                 StartUtc = new DateTimeOffset(2026, 12, 1, 18, 30, 0, TimeSpan.Zero),
             });
             Assert.True(result.Ok, result.Text);
@@ -78,8 +78,8 @@ public class CockpitServiceTests
         using var book = new FieldCache(db);
         var (idem, fields) = Assert.Single(book.PendingStationQsos(10));
         Assert.False(string.IsNullOrEmpty(idem));
-        Assert.Equal("EA4ABC", fields.First(kv => kv.Key.Equals("call", StringComparison.OrdinalIgnoreCase)).Value);
-        Assert.Equal("20m", fields.First(kv => kv.Key.Equals("band", StringComparison.OrdinalIgnoreCase)).Value);
+        string Field(string key) => fields.First(kv => kv.Key.Equals(key, StringComparison.OrdinalIgnoreCase)).Value;
+        Assert.Equal(("EA4ABC", "20M", "SSB", "USB"), (Field("call"), Field("band"), Field("mode"), Field("submode")));
     }
 
     [Fact]
