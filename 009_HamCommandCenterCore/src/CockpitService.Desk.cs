@@ -276,7 +276,7 @@ public sealed partial class CockpitService
     public string RigLinkKind => _rig.Settings.Link.ToUpperInvariant();
     public string RibbonMode => _cat.Mode.Length > 0 ? _cat.Mode : _ops.Work.ToUpperInvariant();
     public bool RibbonTransmitting => _cat.PttOn;
-    // The solar and propagation cells stay blank: no solar-index or propagation fetcher is part of this program.
+    // The solar and propagation cells stay blank: no solar-index or propagation fetcher is part of this program (README).
     public string GridConditions => "";
     public string PropConditions => "";
     public bool DxLive => _feeds.Dxc.Connected;
