@@ -36,17 +36,24 @@ public abstract class PolledFeed : IDisposable
     public void Start()
     {
         Load(_cache.GetKv(_cacheKey, ""));
-        _loop?.Cancel();
-        _loop = new CancellationTokenSource();
-        var ct = _loop.Token;
+        _loop = Repeat(_loop, FetchAsync, () => Interval);
+    }
+
+    /// <summary>Cancels the old loop and starts one that fetches, then waits the interval, until cancelled.</summary>
+    internal static CancellationTokenSource Repeat(CancellationTokenSource? old, Func<CancellationToken, Task> fetch, Func<TimeSpan> interval)
+    {
+        old?.Cancel();
+        var loop = new CancellationTokenSource();
+        var ct = loop.Token;
         _ = Task.Run(async () =>
         {
             while (!ct.IsCancellationRequested)
             {
-                await FetchAsync(ct).ConfigureAwait(false);
-                try { await Task.Delay(Interval, ct).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
+                await fetch(ct).ConfigureAwait(false);
+                try { await Task.Delay(interval(), ct).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
             }
         });
+        return loop;
     }
 
     private async Task FetchAsync(CancellationToken ct)
@@ -232,20 +239,7 @@ public sealed class PskReporterService : IDisposable
         return link;
     }
 
-    public void Start()
-    {
-        _loop?.Cancel();
-        _loop = new CancellationTokenSource();
-        var ct = _loop.Token;
-        _ = Task.Run(async () =>
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                await FetchAsync(ct).ConfigureAwait(false);
-                try { await Task.Delay(TimeSpan.FromMinutes(5), ct).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
-            }
-        });
-    }
+    public void Start() => _loop = PolledFeed.Repeat(_loop, FetchAsync, () => TimeSpan.FromMinutes(5));
 
     private async Task FetchAsync(CancellationToken ct)
     {
