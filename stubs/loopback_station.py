@@ -120,7 +120,7 @@ def seed(db, cluster_port, http_port):
         "feeds.summitUrl": web + "/dxsummit", "feeds.potaUrl": web + "/pota",
         "feeds.sotaUrl": web + "/sota", "feeds.pskUrl": web + "/psk",
         "update.url": web + "/updates/", "telemetry.on": "0", "psk.upload": "0",
-        "hamlog.url": "http://127.0.0.1:8000", "qrz.url": web + "/qrz",
+        "qrz.url": web + "/qrz",
     }
     os.makedirs(os.path.dirname(os.path.abspath(db)), exist_ok=True)
     with sqlite3.connect(db) as con:
