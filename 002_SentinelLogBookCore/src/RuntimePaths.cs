@@ -25,7 +25,9 @@ public static class RuntimePaths
     public static string LogsDir => Path.Combine(RuntimeDir, "logs");
     public static string LogsRegistryFile => Path.Combine(RuntimeDir, "logs.json");
     public static string OfficialCatalogDir => Path.Combine(DataDir, "catalogs", "official");
-    public static string BackupDir => Path.Combine(DataDir, "backups");
+    /// <summary>SENTINEL_BACKUP_DIR (set by a server's bootstrap) when given, else Root/data/backups.</summary>
+    public static string BackupDir => Environment.GetEnvironmentVariable("SENTINEL_BACKUP_DIR") is { } dir && !string.IsNullOrWhiteSpace(dir)
+        ? Path.GetFullPath(dir.Trim()) : Path.Combine(DataDir, "backups");
     public static string JobsDir => Path.Combine(RuntimeDir, "jobs");
     public static string SchedulerStateFile => Path.Combine(RuntimeDir, "scheduler.json");
     public static string SettingsFile => Path.Combine(RuntimeDir, "settings.json");

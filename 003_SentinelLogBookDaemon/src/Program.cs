@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Hosting;
 using SentinelLogBook.Core;
 using SentinelLogBook.Host;
 
@@ -90,9 +91,10 @@ internal static class Program
         }
         try
         {
-            // Blocks until Ctrl+C cancels the token; the cancellation is swallowed so the host is
-            // stopped in an orderly way below.
-            await Task.Delay(Timeout.Infinite, ct);
+            // Blocks until Ctrl+C cancels the token or the host's lifetime stops (SIGTERM, --stop); the
+            // cancellation is swallowed so the host is stopped in an orderly way below.
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct, app.Lifetime.ApplicationStopping);
+            await Task.Delay(Timeout.Infinite, stop.Token);
         }
         catch (OperationCanceledException)
         {

@@ -40,32 +40,33 @@ public static class RefsIngest
         var cap = Math.Clamp(limit <= 0 ? 50 : limit, 1, 200);
         var kind = (program ?? "").Trim().ToLowerInvariant();
         var outRows = new List<object>();
-        // An empty program searches all four tables. Each table also accepts its own aliases.
+        // An empty program searches all four tables. Each table also accepts its own aliases. Names
+        // are compared upper-cased, as the needle is.
         if (kind is "" or "pota" or "park" or "parks")
         {
             var query = db.RefParks.AsNoTracking();
-            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.Contains(needle));
+            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.ToUpper().Contains(needle));
             foreach (var r in await query.OrderBy(r => r.Ref).Take(cap).ToListAsync(ct))
                 outRows.Add(new { program = "pota", @ref = r.Ref, name = r.Name, country = r.Country });
         }
         if (kind is "" or "sota" or "summit" or "summits")
         {
             var query = db.RefSummits.AsNoTracking();
-            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.Contains(needle));
+            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.ToUpper().Contains(needle));
             foreach (var r in await query.OrderBy(r => r.Ref).Take(cap).ToListAsync(ct))
                 outRows.Add(new { program = "sota", @ref = r.Ref, name = r.Name, points = r.Points });
         }
         if (kind is "" or "iota")
         {
             var query = db.RefIotaGroups.AsNoTracking();
-            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.Contains(needle));
+            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.ToUpper().Contains(needle));
             foreach (var r in await query.OrderBy(r => r.Ref).Take(cap).ToListAsync(ct))
                 outRows.Add(new { program = "iota", @ref = r.Ref, name = r.Name, dxcc = r.Dxcc });
         }
         if (kind is "" or "wwff")
         {
             var query = db.RefWwffs.AsNoTracking();
-            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.Contains(needle));
+            if (needle.Length > 0) query = query.Where(r => r.Ref.Contains(needle) || r.Name.ToUpper().Contains(needle));
             foreach (var r in await query.OrderBy(r => r.Ref).Take(cap).ToListAsync(ct))
                 outRows.Add(new { program = "wwff", @ref = r.Ref, name = r.Name });
         }

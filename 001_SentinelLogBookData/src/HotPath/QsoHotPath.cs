@@ -1016,7 +1016,9 @@ VALUES (@Id, @Org, @Action, 'Qso', @Eid, '{}', @After, @Now);
         if (!string.IsNullOrWhiteSpace(q.Iota))
         {
             sql += " AND (UPPER(COALESCE(r.Iota,'')) LIKE @Iota OR EXISTS (SELECT 1 FROM qso_program_refs pr WHERE pr.QsoId=q.Id AND pr.Program='iota' AND pr.Ref LIKE @Iota))";
-            args.Add("Iota", "%" + q.Iota.Trim().ToUpperInvariant() + "%");
+            // As for the other programs, "Y" (or YES, *, ANY) means any IOTA reference: '_%' matches any non-empty one.
+            var iota = q.Iota.Trim().ToUpperInvariant();
+            args.Add("Iota", iota is "Y" or "YES" or "*" or "ANY" ? "_%" : "%" + iota + "%");
         }
 
         if (!string.IsNullOrWhiteSpace(q.Qsl))
@@ -1131,7 +1133,8 @@ VALUES (@Id, @Org, @Action, 'Qso', @Eid, '{}', @After, @Now);
             r.Qrz = QslMark(confLookup[r.Id].FirstOrDefault(c => c.Channel == "qrz").Status);
             r.Eqsl = QslMark(confLookup[r.Id].FirstOrDefault(c => c.Channel == "eqsl").Status);
             r.Clublog = QslMark(confLookup[r.Id].FirstOrDefault(c => c.Channel == "clublog").Status);
-            r.Gridsquare = Maidenhead.Display(r.Gridsquare);
+            // The grids are stored as a JSON list (or plain text); the list shows them as plain grids.
+            r.Gridsquare = string.Join(",", ParseGridJson(r.Gridsquare).Select(Maidenhead.Display));
         }
     }
 

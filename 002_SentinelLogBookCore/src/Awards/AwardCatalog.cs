@@ -205,6 +205,8 @@ public static class AwardCatalog
                   SlotFrom = "external_catalog",
                   ExternalCatalogField = "state",
                   RequireFields = new() { "state" },
+                  // Italian provinces only count from Italy (248) and Sardinia (225).
+                  AllowedDxcc = new() { 248, 225 },
                   Target = 110
               }),
         Rules("CANADAWARD", "Canadaward", "RAC",

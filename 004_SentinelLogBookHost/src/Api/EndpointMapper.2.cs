@@ -142,11 +142,11 @@ public static partial class EndpointMapper
         q.MapGet("/qsos/saved", async (HttpContext http, AccountDbContext accounts, CancellationToken ct) =>
         {
             Principal p = ApiKeyAuth.Require(http, "read");
-            var rows = await accounts.SavedSearches
+            // SQLite cannot order by a DateTimeOffset column: the rows are sorted once read.
+            var rows = (await accounts.SavedSearches
                 .Where(s => s.UserId == p.UserId)
-                .OrderBy(s => s.CreatedAt)
-                .Select(s => new { s.Id, s.Name, query = s.QueryJson })
-                .ToListAsync(ct);
+                .Select(s => new { s.Id, s.Name, query = s.QueryJson, s.CreatedAt })
+                .ToListAsync(ct)).OrderBy(s => s.CreatedAt);
             // Each saved query is stored as raw JSON text and parsed again here, so it goes back
             // to the client as an object rather than a string.
             return Microsoft.AspNetCore.Http.Results.Json(rows.Select(r => new

@@ -48,8 +48,9 @@ public static partial class EndpointMapper
             var settings = await http.RequestServices.GetRequiredService<UserSecretsService>().GetSettingsAsync(p.UserId, ct)
                 ?? new UserPlatformSettings("auto");
             // The status lookup uses the saved operator callsign, or the key's username when that
-            // is blank, upper-cased.
-            var callsign = FirstNonBlank(settings.OperatorCallsign, p.Username).ToUpperInvariant();
+            // is blank, upper-cased. Station mode's user ("local") is no callsign: blank, the log's
+            // STATION_CALLSIGN is used.
+            var callsign = FirstNonBlank(settings.OperatorCallsign, Core.StationMode.Enabled ? "" : p.Username).ToUpperInvariant();
             return Results.Json(await contests.StatusAsync(p.OrganizationId, adifId, ct, callsign));
         });
 

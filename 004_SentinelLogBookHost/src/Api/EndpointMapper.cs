@@ -95,10 +95,11 @@ public static partial class EndpointMapper
         MapWebSession(app);
         OnboardingEndpointMapper.MapOnboarding(app);
 
-        // Rate limit /v1 traffic and bind the request to the session's logbook.
+        // Rate limit /v1 traffic and bind /v1 and /api requests to the session's logbook.
         app.Use(async (ctx, next) =>
         {
-            if (ctx.Request.Path.StartsWithSegments("/v1"))
+            var v1Path = ctx.Request.Path.StartsWithSegments("/v1");
+            if (v1Path || ctx.Request.Path.StartsWithSegments("/api"))
             {
                 // Remote UIs poll /qsos/live frequently; per-IP throttle breaks those clients.
                 var live = ctx.Request.Path.StartsWithSegments("/v1/qsos/live");
@@ -106,7 +107,7 @@ public static partial class EndpointMapper
                 var download = IsOperatorDownload(ctx.Request.Path);
                 // Rate limiting runs before session resolution, so throttled callers are refused
                 // without touching account lookup.
-                if (!live && !download &&
+                if (v1Path && !live && !download &&
                     !ctx.RequestServices.GetRequiredService<RequestGate>().Allow(ctx))
                 {
                     ctx.Response.StatusCode = StatusCodes.Status429TooManyRequests;
@@ -133,7 +134,7 @@ public static partial class EndpointMapper
                 }
                 catch (ApiAuthException) { }
             }
-            // Non-/v1 paths skip both rate limiting and logbook binding entirely.
+            // Other paths skip both rate limiting and logbook binding entirely.
             await next(ctx);
         });
 

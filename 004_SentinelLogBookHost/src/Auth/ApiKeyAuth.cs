@@ -130,7 +130,8 @@ public static class ApiKeyAuth
     public static Principal RequireAdmin(HttpContext http, params string[] scopes)
     {
         var principal = RequireIdentity(http, scopes);
-        if (!principal.IsAdmin)
+        // Station mode's one local user is the station's operator and may do what an admin does.
+        if (!principal.IsAdmin && !StationMode.Enabled)
             throw new ApiAuthException(403, "this endpoint requires the admin role");
         return principal;
     }

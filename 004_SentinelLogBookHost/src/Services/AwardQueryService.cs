@@ -197,9 +197,10 @@ public sealed class AwardQueryService(LogbookDbContext db)
         // Complete if any single band reaches its target; the roll-up then shows that band's
         // counts, not a total across bands.
         var complete = perBand.Any(p => p.Complete);
-        // Best band for the roll-up row: a completed band, else the most-confirmed one.
+        // Best band for the roll-up row: a completed band, else the most-confirmed one, then the most
+        // worked.
         var best = perBand.FirstOrDefault(p => p.Complete)
-                   ?? perBand.OrderByDescending(p => p.Target > 0 ? (double)p.Confirmed / p.Target : 0).First();
+                   ?? perBand.OrderByDescending(p => p.Target > 0 ? (double)p.Confirmed / p.Target : 0).ThenByDescending(p => p.Worked).First();
         return new AwardProgramStatus(def.Code, def.Name, def.Sponsor, 1,
             best.Worked, best.Confirmed, best.Target, complete, best.Slots, def.Rules);
     }

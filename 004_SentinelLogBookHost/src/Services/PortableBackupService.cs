@@ -681,7 +681,7 @@ public sealed class PortableBackupService(
             var key = PasswordHash.NormalizeUsername(user.Callsign);
             if (!users.Add(key)) throw new InvalidOperationException("MASTER SLB contains duplicate user " + key);
             if (!IsPasswordHashWellFormed(user.PasswordHash)) throw new InvalidOperationException("MASTER SLB contains an invalid password hash for " + key);
-            if (user.Role is not ("op" or "org_admin")) throw new InvalidOperationException("MASTER SLB contains an invalid role for " + key);
+            if (user.Role is not ("op" or "org_admin" or "sysop")) throw new InvalidOperationException("MASTER SLB contains an invalid role for " + key);
         }
 
         foreach (var group in manifest.Logs.GroupBy(l => l.OwnerCallsign, StringComparer.OrdinalIgnoreCase))

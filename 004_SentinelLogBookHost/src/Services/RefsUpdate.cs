@@ -48,10 +48,14 @@ public static class RefsUpdate
                 fetched[file] = "failed: " + ex.Message;
             }
         }
+        // A refresh that fetched nothing is no update: the caller reports it failed (and retries).
+        if (!fetched.Values.Any(v => v is int))
+            throw new InvalidOperationException("no reference list could be fetched: " + string.Join(", ", fetched.Select(kv => kv.Key + "=" + kv.Value)));
         var active = await RefsIngest.IngestOfficialFilesAsync(db, folder, ct);
         var current = Path.GetFullPath(db.Database.GetDbConnection().DataSource);
         var others = 0;
-        foreach (var log in logs.All.Where(l => !string.Equals(Path.GetFullPath(l.Path), current, StringComparison.Ordinal) && File.Exists(l.Path)))
+        // An empty file is a log never given its schema (the registry's placeholder): nothing to fill.
+        foreach (var log in logs.All.Where(l => !string.Equals(Path.GetFullPath(l.Path), current, StringComparison.Ordinal) && File.Exists(l.Path) && new FileInfo(l.Path).Length > 0))
         {
             await using var other = LogbookContextFactory.OpenSqlite(log.Path);
             await RefsIngest.IngestOfficialFilesAsync(other, folder, ct);

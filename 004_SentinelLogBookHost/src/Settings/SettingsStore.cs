@@ -41,6 +41,7 @@ public sealed class SettingsStore
         {
             var created = new StationSettings();
             NormalizeTqsl(created);
+            ApplyStationMode(created);
             lock (_gate) _current = created;
             return Current;
         }
@@ -92,23 +93,28 @@ public sealed class SettingsStore
             portableSyncFlags = true;
         }
 
-        // Station mode overrides the stored values on every load and on every save, so the file
-        // cannot loosen these limits.
-        if (StationMode.Enabled)
-        {
-            s.ApiListen = "local";
-            s.ApiHost = "127.0.0.1";
-            s.BackupRequireSeparateDevice = false;
-            s.BackupAutoEnabled = true;
-            s.BackupAutoHours = 24;
-            s.BackupRetentionCount = 7;
-        }
+        ApplyStationMode(s);
 
         lock (_gate) _current = s;
         // This runs after _current is set, and Save replaces it again with its own normalized
         // copy.
         if (upgradeEncryption || portableSyncFlags) Save(s);
         return Current;
+    }
+
+    /// <summary>
+    /// Station mode overrides the stored values on every load (a first start without a file too) and on
+    /// every save, so the file cannot loosen these limits.
+    /// </summary>
+    private static void ApplyStationMode(StationSettings s)
+    {
+        if (!StationMode.Enabled) return;
+        s.ApiListen = "local";
+        s.ApiHost = "127.0.0.1";
+        s.BackupRequireSeparateDevice = false;
+        s.BackupAutoEnabled = true;
+        s.BackupAutoHours = 24;
+        s.BackupRetentionCount = 7;
     }
 
     /// <summary>
@@ -264,15 +270,7 @@ public sealed class SettingsStore
         RuntimePaths.EnsureRuntime();
         NormalizeTqsl(incoming);
 
-        if (StationMode.Enabled)
-        {
-            incoming.ApiListen = "local";
-            incoming.ApiHost = "127.0.0.1";
-            incoming.BackupRequireSeparateDevice = false;
-            incoming.BackupAutoEnabled = true;
-            incoming.BackupAutoHours = 24;
-            incoming.BackupRetentionCount = 7;
-        }
+        ApplyStationMode(incoming);
 
         var dict = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         // Keys come from the property names, so renaming a property changes its key in the file.

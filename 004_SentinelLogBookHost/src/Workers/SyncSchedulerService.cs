@@ -133,8 +133,7 @@ public sealed class SyncSchedulerService : BackgroundService
                     {
                         // The timestamp advances only on a successful backup, so a failed backup
                         // is retried on the next pull tick.
-                        state["last_backup"] = DateTimeOffset.UtcNow.ToString("o");
-                        SaveState(state);
+                        Stamp("last_backup");
                         _log.LogInformation("auto backup {Ok} files={Count}", result.Ok, result.Files.Count);
                     }
                     else
@@ -156,9 +155,8 @@ public sealed class SyncSchedulerService : BackgroundService
         await _sweep.RunAsync("scheduler-pull", pushOnly: false, ct);
 
         // last_sync marks that the sweep fanned out at all.
-        state["last_sync"] = DateTimeOffset.UtcNow.ToString("o");
         // Recorded even if individual operators failed inside the sweep.
-        SaveState(state);
+        Stamp("last_sync");
 
         // Automatic refs + CTY refresh
         if (!state.TryGetValue("last_refs", out var lastRef) || !DateTimeOffset.TryParse(lastRef, out var lastRefAt) ||
@@ -176,8 +174,7 @@ public sealed class SyncSchedulerService : BackgroundService
                     await RefsUpdate.RunAsync(ht, reg, dbx, ct);
                     // Stamped only after RunAsync completes, so a failed download is retried on
                     // the next tick rather than a week later.
-                    state["last_refs"] = DateTimeOffset.UtcNow.ToString("o");
-                    SaveState(state);
+                    Stamp("last_refs");
                     _log.LogInformation("official refs catalog updated");
                 }
             }
@@ -194,8 +191,7 @@ public sealed class SyncSchedulerService : BackgroundService
                 var (added, source) = await ClubLogCtyRefresh.RefreshAsync(ht, db, ct);
                 // As with refs, last_cty is written only on success, so failures retry on every
                 // pull tick.
-                state["last_cty"] = DateTimeOffset.UtcNow.ToString("o");
-                SaveState(state);
+                Stamp("last_cty");
                 _log.LogInformation("CTY catalog updated added={Added} source={Source}", added, source);
             }
             catch (Exception ex) { _log.LogWarning(ex, "CTY update failed"); }
@@ -208,13 +204,9 @@ public sealed class SyncSchedulerService : BackgroundService
     {
         if (_restore.IsSystemRestoring)
             return;
-        // Pull and push each load the state file, change one key and save the whole dictionary.
-        // Because the two loops run concurrently, one can overwrite a key the other just wrote.
-        var state = LoadState();
         await _sweep.RunAsync("scheduler-push", pushOnly: true, ct);
         // last_push marks that the push sweep fanned out at all.
-        state["last_push"] = DateTimeOffset.UtcNow.ToString("o");
-        SaveState(state);
+        Stamp("last_push");
     }
 
     private static Dictionary<string, string> LoadState()
@@ -223,6 +215,22 @@ public sealed class SyncSchedulerService : BackgroundService
         // every scheduled job due at once.
         try { return File.Exists(RuntimePaths.SchedulerStateFile) ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(RuntimePaths.SchedulerStateFile)) ?? new() : new(); }
         catch (Exception) { return new(); }
+    }
+
+    private static readonly object StateGate = new();
+
+    /// <summary>
+    /// Writes one key's time: the pull and push loops run concurrently, so each reads the file afresh
+    /// under one lock and changes only its own key.
+    /// </summary>
+    private static void Stamp(string key)
+    {
+        lock (StateGate)
+        {
+            var state = LoadState();
+            state[key] = DateTimeOffset.UtcNow.ToString("o");
+            SaveState(state);
+        }
     }
 
     private static void SaveState(Dictionary<string, string> state)

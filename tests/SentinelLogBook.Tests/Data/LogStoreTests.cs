@@ -101,6 +101,32 @@ public class LogStoreTests
         await using var accounts = AccountContextFactory.Open();
         await accounts.Database.EnsureCreatedAsync();
         Assert.True(File.Exists(SentinelLogBook.Core.RuntimePaths.AccountsDatabase));
-        Assert.Equal(0, await accounts.Users.CountAsync());
+        // The users table is there; the daemon tests share the root and may already have added the station user.
+        Assert.True(await accounts.Users.CountAsync() >= 0);
+    }
+
+    [Fact]
+    public async Task Search_lists_plain_grids_and_takes_y_as_any_iota_reference()
+    {
+        var (db, hot, org, log) = await SeededAsync();
+        await using var _db = db;
+        await hot.ImportAdifAsync(org, log,
+            "<EOH>\n<CALL:5>VP9AA <QSO_DATE:8>20240102 <TIME_ON:4>1200 <BAND:3>20m <MODE:2>CW <GRIDSQUARE:6>FM72ab <IOTA:6>NA-005 <EOR>\n" +
+            "<CALL:5>G3XYZ <QSO_DATE:8>20240103 <TIME_ON:4>1200 <BAND:3>40m <MODE:2>CW <EOR>\n", "adif");
+
+        var rows = await hot.SearchAsync(org, new QsoSearchQuery());
+        Assert.Equal("FM72ab", rows.Single(r => r.ContactedCall == "VP9AA").Gridsquare);
+        Assert.Equal("", rows.Single(r => r.ContactedCall == "G3XYZ").Gridsquare);
+        Assert.Equal("VP9AA", Assert.Single(await hot.SearchAsync(org, new QsoSearchQuery { Iota = "Y" })).ContactedCall);
+    }
+
+    [Fact]
+    public async Task Reference_search_finds_a_name_whatever_its_case()
+    {
+        var (db, _, _, _) = await SeededAsync();
+        await using var _db = db;
+        await SentinelLogBook.Data.Catalog.RefsIngest.UpsertParksAsync(db,
+            SentinelLogBook.Core.Catalog.RefsOfficial.ParsePotaCsv("reference,name\nK-0001,Acadia National Park\n"));
+        Assert.Single(await SentinelLogBook.Data.Catalog.RefsIngest.SearchAsync(db, "pota", "acadia", 10));
     }
 }

@@ -78,4 +78,20 @@ public class HostServicesTests
         Assert.False(overlap);
         Assert.InRange(balancer.ChunkSize(), 50, 200);
     }
+
+    [Fact]
+    public async Task Vucc_rolls_up_the_most_worked_band_and_waip_counts_only_italian_provinces()
+    {
+        var (db, hot, org) = await LogWithQsosAsync();
+        await using var _ = db;
+        await hot.ImportAdifAsync(org, (await db.Logbooks.FirstAsync()).Id,
+            "<EOH>\n<CALL:5>W1AAA <QSO_DATE:8>20240105 <TIME_ON:4>1200 <BAND:2>6m <MODE:3>FT8 <GRIDSQUARE:4>FN42 <STATION_CALLSIGN:4>K1AB <EOR>\n" +
+            "<CALL:5>W2BBB <QSO_DATE:8>20240105 <TIME_ON:4>1300 <BAND:2>6m <MODE:3>FT8 <GRIDSQUARE:4>FN20 <STATION_CALLSIGN:4>K1AB <EOR>\n" +
+            "<CALL:5>I1CCC <QSO_DATE:8>20240105 <TIME_ON:4>1400 <BAND:3>20m <MODE:3>SSB <STATE:2>TO <DXCC:3>248 <STATION_CALLSIGN:4>K1AB <EOR>\n", "adif");
+        var awards = new AwardQueryService(db);
+
+        Assert.Equal(2, (await awards.ProgramAsync(org, "VUCC", default)).Worked);
+        // W1XYZ's CT is Connecticut, not Catania.
+        Assert.Equal("TO", Assert.Single((await awards.ProgramAsync(org, "WAIP", default)).Slots).Slot);
+    }
 }
