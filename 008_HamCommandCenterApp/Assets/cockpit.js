@@ -34,6 +34,7 @@
     var log = s.log || {};
     text('logStatus', (log.status || '') + (log.local != null ? ' · local book ' + log.local : ''));
     text('dx', rig.dx ? 'DX ' + rig.dx + ' ' + (rig.dxGrid || '') : '');
+    drawPaths(s.map || {});
     var rows = (s.spots || []).map(function (p) {
       var tr = document.createElement('tr');
       [String(p.utc || '').substr(11, 5), p.call, p.khz, p.mode, p.spotter].forEach(function (c) {
@@ -66,6 +67,24 @@
       if (i) g.lineTo(x, y); else g.moveTo(x, y);
     }
     g.stroke();
+  }
+
+  // The great-circle paths on a plain longitude/latitude chart: short path solid, long path dashed.
+  function drawPaths(map) {
+    var c = $('paths'), g = c.getContext('2d');
+    g.clearRect(0, 0, c.width, c.height);
+    g.strokeStyle = '#234'; g.strokeRect(0, 0, c.width, c.height);
+    [[map.path, '#3ec8e8', []], [map.longPath, '#e8a03e', [4, 4]]].forEach(function (line) {
+      var pts = line[0] || [], last = null;
+      g.strokeStyle = line[1]; g.setLineDash(line[2]); g.beginPath();
+      pts.forEach(function (p) {
+        var x = (p[0] + 180) * c.width / 360, y = (90 - p[1]) * c.height / 180;
+        if (last === null || Math.abs(x - last) > c.width / 2) g.moveTo(x, y); else g.lineTo(x, y);
+        last = x;
+      });
+      g.stroke();
+    });
+    g.setLineDash([]);
   }
 
   function toast(message) {

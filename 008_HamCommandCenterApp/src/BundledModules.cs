@@ -10,9 +10,11 @@ namespace HamCommandCenter.App;
 public static class BundledModules
 {
     /// <summary>
-    /// No modules are compiled in; every module comes from one of the roots below.
+    /// The platform's built-in modules, compiled in: the RX desk and the rail's tools (map, log,
+    /// cluster). Every other module comes from one of the roots below.
     /// </summary>
-    public static IEnumerable<ILorralorModule> All() => Array.Empty<ILorralorModule>();
+    public static IEnumerable<ILorralorModule> All() =>
+        new ILorralorModule[] { BuiltinDeskModule.Receiver() }.Concat(BuiltinToolModule.All());
 
     public static string UserRoot() => ModulePackages.UserRoot(AppInfo.DataRoot());
     /// <summary>

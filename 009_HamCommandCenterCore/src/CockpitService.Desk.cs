@@ -109,6 +109,7 @@ public sealed partial class CockpitService
         DeskAdapt.SetOperatorPreset(_settings.Get(DeskAdapt.SettingTier, "auto"));
         if (S("lang").Length > 0) SetLanguage(S("lang"));
         _pskUpload.SetStation(call, grid);
+        ApplyStationToFeeds();
         _pskUpload.Enabled = _settings.Get("psk.upload", "1") != "0";
         if (!wasValid && Identity.Valid) StartEngines();
         Changed?.Invoke();
@@ -269,7 +270,8 @@ public sealed partial class CockpitService
 
     // ---- the ribbon ----
 
-    public bool CatOn => _cat.Connected;
+    /// <summary>The rig is linked and powered on, as the link last set or read its power.</summary>
+    public bool CatOn => _cat.Connected && _cat.PowerOn;
     public string CatLabel => _cat.Connected
         ? (_cat.FreqHz / 1e6).ToString("0.000", CultureInfo.InvariantCulture) + " " + _cat.Mode
         : RigParamSets.StatusTextI18n(_rig.Rig.Status);
@@ -371,6 +373,7 @@ public sealed partial class CockpitService
                 .Select(s => new { call = s.Callsign, khz = s.FrequencyKhz, mode = s.Mode, spotter = s.Spotter, utc = s.Utc, comment = s.Comment }),
             log = new { status = HamLogHost.Shared.Status, alive = HamLogHost.Shared.Alive, local = SafeCount() },
             update = UpdateSnapshot(),
+            map = MapSnapshot(),
             lang = I18n.Code,
         });
         // An incremental pass answers "same" when nothing changed since the last one.
@@ -379,6 +382,13 @@ public sealed partial class CockpitService
         DeskAdapt.NoteSnapBytes(json.Length);
         _passBytes += json.Length;
         return json;
+    }
+
+    /// <summary>The map view's great-circle paths from the station to the DX picked: short and long path.</summary>
+    private object MapSnapshot()
+    {
+        var (path, longPath) = MapModel.Paths(_prop, StationLocator.TryParse(EffectiveMyGrid(), out var at) ? new LatLon(at.Lat, at.Lon) : null);
+        return new { path, longPath };
     }
 
     public string HealthJson() => JsonSerializer.Serialize(new

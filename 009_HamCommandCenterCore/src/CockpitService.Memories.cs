@@ -163,16 +163,15 @@ public sealed partial class CockpitService : IDisposable
 
     private async Task TuneMemoryAsync(MemChannel ch)
     {
-        // One VFO write and, only if the mode differs, one mode write.
+        // One VFO write and, only if the mode or width differs, one mode write.
         ApplyFastVfo((ulong)ch.Hz);
         // Modes are compared in their Hamlib-mapped form, so the same mode named differently does
         // not count as a change.
         var modeChanged = !string.Equals(HamlibNet.MapMode(_cat.Mode ?? ""), ch.Mode, StringComparison.OrdinalIgnoreCase);
-        if (modeChanged) await _cat.SetPhoneModeAsync(ch.Mode).ConfigureAwait(false);
-        // A mode change can reset the passband on the radio, so the width is written again
-        // whenever the mode changed, even if it already matched.
-        if (ch.Width > 0 && (modeChanged || _cat.PassbandHz != ch.Width))
-            await _cat.SetPassbandAsync(ch.Width).ConfigureAwait(false);
+        // The mode and the memory's width go out in one write: the polled mode may still be the
+        // previous channel's, so a width written on its own would bring that mode back.
+        if (modeChanged || (ch.Width > 0 && _cat.PassbandHz != ch.Width))
+            await _cat.SetModeAsync(ch.Mode, ch.Width).ConfigureAwait(false);
     }
 
     private void StartScan()

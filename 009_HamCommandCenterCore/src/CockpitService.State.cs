@@ -131,12 +131,20 @@ public sealed partial class CockpitService
         _feeds.Psk.QueryUrl = _settings.Get("feeds.pskUrl", _feeds.Psk.QueryUrl);
         var sota = _settings.Get("feeds.sotaUrl");
         if (sota.Length > 0) _feeds.Hunt.SpotUrls = [sota];
-        var here = StationLocator.TryParse(EffectiveMyGrid(), out var at) ? at : default;
-        _feeds.ApplyStation(EffectiveMyCall(), here.Lat, here.Lon);
+        ApplyStationToFeeds();
         _pskUpload.SetStation(EffectiveMyCall(), EffectiveMyGrid());
         _pskUpload.Enabled = _settings.Get("psk.upload", "1") != "0";
         _feeds.Start();
         _pskUpload.Start();
+        // A station saved in an earlier run opens its saved rig at start, as Setup's first save does.
+        if (Identity.Valid) StartEngines();
+    }
+
+    /// <summary>The station's callsign and position (from its grid) for the spot feeds and clusters.</summary>
+    private void ApplyStationToFeeds()
+    {
+        var here = StationLocator.TryParse(EffectiveMyGrid(), out var at) ? at : default;
+        _feeds.ApplyStation(EffectiveMyCall(), here.Lat, here.Lon);
     }
 
     /// <summary>The radio from the saved setup: the rig session, the CAT link and the ATR-1000.</summary>

@@ -109,7 +109,7 @@ public static class HamlibNet
     public static string SetPowerStat(PowerStat stat) =>
         "+\\set_powerstat " + ((int)stat).ToString(CultureInfo.InvariantCulture);
 
-    public static string GetPower => "+\\get_powerstat";
+    public const string GetPower = "+\\get_powerstat";
 
     /// <summary>Set mode together with that mode's narrow passband (<see cref="NarrowPassbandHz"/>).</summary>
     public static string SetNarrowFilter(string mode)

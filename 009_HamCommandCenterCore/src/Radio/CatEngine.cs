@@ -31,6 +31,8 @@ public sealed class CatEngine : IDisposable
     public double Comp { get; private set; }
     public double PoWatts { get; private set; }
     public bool Connected => _link.Connected;
+    /// <summary>The rig's power as the link last set it or read it on connecting.</summary>
+    public bool PowerOn { get; private set; }
 
     public event Action? Changed;
 
@@ -57,10 +59,15 @@ public sealed class CatEngine : IDisposable
         {
             try
             {
-                if (!_link.Connected && !_link.TryConnect(_host, _port, TimeoutMs))
+                if (!_link.Connected)
                 {
-                    await Task.Delay(2000, ct).ConfigureAwait(false);
-                    continue;
+                    if (!_link.TryConnect(_host, _port, TimeoutMs))
+                    {
+                        await Task.Delay(2000, ct).ConfigureAwait(false);
+                        continue;
+                    }
+                    Read(HamlibNet.GetPower, _link.Execute(HamlibNet.GetPower, TimeoutMs));
+                    Changed?.Invoke();
                 }
                 var before = Reading();
                 foreach (var command in CatPollPlan.Commands(++_tick, PttOn, false))
@@ -107,6 +114,9 @@ public sealed class CatEngine : IDisposable
             case "+l RFPOWER_METER_WATTS":
                 PoWatts = Level(reply) ?? PoWatts;
                 break;
+            case HamlibNet.GetPower:
+                if (HamlibNet.TryParsePowerStat(reply.Lines, out var stat)) PowerOn = stat == PowerStat.On;
+                break;
             case "+l SWR":
                 if (Level(reply) is { } swr) { Swr = swr; SwrAtMs = Environment.TickCount64; }
                 break;
@@ -147,11 +157,20 @@ public sealed class CatEngine : IDisposable
         return r;
     }
 
-    public Task<string> SetPhoneModeAsync(string mode) => SendAsync(HamlibNet.SetMode(mode, PassbandHz));
+    /// <summary>A new mode with its normal passband (0), not the width of the mode it leaves.</summary>
+    public Task<string> SetPhoneModeAsync(string mode) => SetModeAsync(mode, 0);
+
+    /// <summary>Mode and passband in one write; a passband of 0 is the mode's normal width.</summary>
+    public Task<string> SetModeAsync(string mode, int passbandHz) => SendAsync(HamlibNet.SetMode(mode, passbandHz));
 
     public Task<string> SetPassbandAsync(int hz) => SendAsync(HamlibNet.SetMode(Mode, hz));
 
-    public Task<string> SetPowerAsync(bool on) => SendAsync(HamlibNet.PowerStatSet + (on ? " 1" : " 0"));
+    public async Task<string> SetPowerAsync(bool on)
+    {
+        var r = await SendAsync(HamlibNet.SetPower(on)).ConfigureAwait(false);
+        if (r.Length == 0) PowerOn = on;
+        return r;
+    }
 
     public Task<string> SetTunerAsync(bool on) => SendAsync(HamlibNet.SetTuner(on));
 
