@@ -496,7 +496,9 @@ namespace HamCommandCenter.App
             // again; a second subscription would double every Changed and WebMessage event.
             if (!_loopbackWired)
             {
-                App.Deck.SnapshotProvider = () => App.Services.SnapshotJson();
+                // A page polling over HTTP gets the whole snapshot: the window's own push keeps the
+                // incremental "same" answers to itself.
+                App.Deck.SnapshotProvider = () => App.Services.SnapshotJson("");
                 App.Deck.SnapshotForView = view => App.Services.SnapshotJson(view);
                 App.Deck.HealthProvider = () => App.Services.HealthJson();
                 // deck commands always run on the UI thread

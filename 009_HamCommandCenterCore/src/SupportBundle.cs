@@ -23,7 +23,7 @@ public static class SupportBundle
     /// <summary>Registros que se consideran recientes.</summary>
     public static readonly TimeSpan RecentLogs = TimeSpan.FromDays(7);
 
-    private const string Hidden = "(oculto)";
+    private static string Hidden => I18n.T("support.hidden");
 
     /// <summary>Carpetas de la carpeta de datos que se resumen en su totalidad en vez de listarlas fichero a fichero.</summary>
     private static readonly string[] Summed = ["tiles", "maps", "hamlib"];
@@ -101,7 +101,7 @@ public static class SupportBundle
             // smaller ones after it can still fit: with 40 MiB budget, a 30 MiB log then a 15 MiB
             // log skips the second, while a later 5 MiB log is still copied.
             if (CopyShared(zip, file, rel)) budget -= len;
-            else skipped.Add($"{rel} (no se pudo leer)");
+            else skipped.Add($"{rel} {I18n.T("support.unreadable")}");
         }
         if (skipped.Count > 0) Text(zip, "omitidos.txt", string.Join("\n", skipped) + "\n");
         return path;
@@ -144,12 +144,12 @@ public static class SupportBundle
     {
         var b = new StringBuilder();
         b.Append("Ham Console ").Append(AppBuild.UiVersion).Append('\n');
-        b.Append("Exportado: ").Append(utcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append(" UTC\n");
-        b.Append("Sistema: ").Append(RuntimeInformation.OSDescription)
+        b.Append(I18n.T("support.exported")).Append(": ").Append(utcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append(" UTC\n");
+        b.Append(I18n.T("support.system")).Append(": ").Append(RuntimeInformation.OSDescription)
          .Append(" (").Append(RuntimeInformation.OSArchitecture).Append(")\n");
         b.Append(".NET: ").Append(RuntimeInformation.FrameworkDescription)
          .Append(' ').Append(RuntimeInformation.ProcessArchitecture).Append('\n');
-        b.Append("Carpeta de datos: ").Append(dataRoot).Append('\n');
+        b.Append(I18n.T("support.dataRoot")).Append(": ").Append(dataRoot).Append('\n');
         if (!string.IsNullOrWhiteSpace(extra))
             b.Append('\n').Append(extra.TrimEnd()).Append('\n');
         return b.ToString();
@@ -168,7 +168,7 @@ public static class SupportBundle
         foreach (var dir in dirs)
         {
             b.Append(dir).Append('\n');
-            if (!Directory.Exists(dir)) { b.Append("  (no existe)\n"); continue; }
+            if (!Directory.Exists(dir)) { b.Append("  ").Append(I18n.T("support.missing")).Append('\n'); continue; }
             foreach (var sub in Directory.GetDirectories(dir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
             {
                 var mf = Path.Combine(sub, "module.json");
@@ -184,9 +184,9 @@ public static class SupportBundle
                         string S(string p) => root.TryGetProperty(p, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
                         line += "  id=" + S("id") + "  version=" + S("version") + "  core=" + S("core");
                     }
-                    else line += "  (sin module.json)";
+                    else line += "  " + I18n.T("support.noManifest");
                 }
-                catch (Exception ex) { line += "  (module.json ilegible: " + ex.GetType().Name + ")"; }
+                catch (Exception ex) { line += "  (" + I18n.T("support.badManifest") + ": " + ex.GetType().Name + ")"; }
                 b.Append(line).Append('\n');
             }
         }
@@ -204,7 +204,7 @@ public static class SupportBundle
     {
         var sb = new StringBuilder();
         sb.Append(dataRoot).Append('\n');
-        if (!Directory.Exists(dataRoot)) return sb.Append("  (no existe)").Append('\n').ToString();
+        if (!Directory.Exists(dataRoot)) return sb.Append("  ").Append(I18n.T("support.missing")).Append('\n').ToString();
 
         // Las carpetas de mapas y tiles se cuentan y se suman, no se vuelcan fichero a fichero (son miles).
         int lines = 0;
@@ -213,7 +213,7 @@ public static class SupportBundle
             FileInfo[] files;
             DirectoryInfo[] subs;
             try { files = dir.GetFiles(); subs = dir.GetDirectories(); }
-            catch (Exception ex) { sb.Append("  ").Append(rel).Append("/ (ilegible: ").Append(ex.GetType().Name).Append(')').Append('\n'); return; }
+            catch (Exception ex) { sb.Append("  ").Append(rel).Append("/ (").Append(I18n.T("support.unreadableDir")).Append(": ").Append(ex.GetType().Name).Append(')').Append('\n'); return; }
             foreach (var f in files.OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase))
             {
                 // The counter is shared across the whole recursion, so once 5000 files are listed
@@ -236,14 +236,14 @@ public static class SupportBundle
                     // may be partial without any notice.
                     try { foreach (var f in d.EnumerateFiles("*", SearchOption.AllDirectories)) { n++; bytes += f.Length; } } catch { }
                     sb.Append("  ").Append(r).Append("/  ").Append(n.ToString(CultureInfo.InvariantCulture))
-                      .Append(" archivos, ").Append(bytes.ToString(CultureInfo.InvariantCulture)).Append(" B").Append('\n');
+                      .Append(' ').Append(I18n.T("support.files")).Append(", ").Append(bytes.ToString(CultureInfo.InvariantCulture)).Append(" B").Append('\n');
                     continue;
                 }
                 Walk(d, r);
             }
         }
         Walk(new DirectoryInfo(dataRoot), "");
-        if (lines > 5000) sb.Append("  … (más de 5000 archivos, lista cortada)").Append('\n');
+        if (lines > 5000) sb.Append("  … ").Append(I18n.T("support.cut")).Append('\n');
         return sb.ToString();
     }
 

@@ -54,6 +54,9 @@ public class ConsoleWindowTests
             window.Show();
             Settle();
             Assert.Equal("EA4ABC · IN80DO", window.FindControl<TextBlock>("StationText")!.Text);
+            // The platform's built-in modules (the RX desk, map, log, cluster) are on the rail.
+            using (var health = JsonDocument.Parse(services.HealthJson()))
+                Assert.Equal(4, health.RootElement.GetProperty("modules").GetInt32());
 
             Click(window.FindControl<Button>("ToolSetup")!);
             Settle();

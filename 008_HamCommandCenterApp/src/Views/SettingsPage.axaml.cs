@@ -78,9 +78,10 @@ public partial class SettingsPage : UserControl
 
     private string CurrentHamUrl()
     {
-        // Local mode always uses the loopback endpoint. In remote mode a usable host takes
-        // precedence over a typed URL, and a loopback URL is treated as unset.
-        if (!StationLink.IsRemote(Tagged("HamModeBox", "local"))) return "http://127.0.0.1:8000";
+        // Local mode uses the loopback URL the console's own daemon answers on. In remote mode a
+        // usable host takes precedence over a typed URL, and a loopback URL is treated as unset.
+        if (!StationLink.IsRemote(Tagged("HamModeBox", "local")))
+            return HamLogHost.Shared.Url.Length > 0 ? HamLogHost.Shared.Url : "http://127.0.0.1:8000";
         var host = Get("HamHostBox");
         if (StationLink.IsUsableHost(host)) return StationLink.SentinelUrl(host);
         var url = Get("HamUrlBox");

@@ -157,10 +157,10 @@ public sealed class CatEngine : IDisposable
         return r;
     }
 
-    /// <summary>A new mode with its normal passband (0), not the width of the mode it leaves.</summary>
-    public Task<string> SetPhoneModeAsync(string mode) => SetModeAsync(mode, 0);
+    /// <summary>A new mode with that mode's default passband, not the width of the mode it leaves.</summary>
+    public Task<string> SetPhoneModeAsync(string mode) => SetModeAsync(mode, Sdr.SdrDsp.DefaultWidth(mode));
 
-    /// <summary>Mode and passband in one write; a passband of 0 is the mode's normal width.</summary>
+    /// <summary>Mode and passband in one write; a passband of 0 leaves the width unchanged.</summary>
     public Task<string> SetModeAsync(string mode, int passbandHz) => SendAsync(HamlibNet.SetMode(mode, passbandHz));
 
     public Task<string> SetPassbandAsync(int hz) => SendAsync(HamlibNet.SetMode(Mode, hz));
