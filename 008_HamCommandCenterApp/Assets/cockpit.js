@@ -35,6 +35,7 @@
     text('logStatus', (log.status || '') + (log.local != null ? ' · local book ' + log.local : ''));
     text('dx', rig.dx ? 'DX ' + rig.dx + ' ' + (rig.dxGrid || '') : '');
     drawPaths(s.map || {});
+    showUpdate((s.update || {}).items || []);
     var rows = (s.spots || []).map(function (p) {
       var tr = document.createElement('tr');
       [String(p.utc || '').substr(11, 5), p.call, p.khz, p.mode, p.spotter].forEach(function (c) {
@@ -67,6 +68,18 @@
       if (i) g.lineTo(x, y); else g.moveTo(x, y);
     }
     g.stroke();
+  }
+
+  // A downloaded, verified update: what it brings, and the button that installs it (the console restarts).
+  function showUpdate(items) {
+    var box = $('update');
+    if (!items.length) { box.replaceChildren(); return; }
+    var button = document.createElement('button');
+    button.textContent = 'INSTALL';
+    button.onclick = function () { send({ kind: 'update', op: 'install' }); };
+    box.replaceChildren(document.createTextNode('update ready: ' + items.map(function (u) {
+      return u.name + ' ' + (u.from ? u.from + ' → ' : '') + u.version;
+    }).join(', ') + ' '), button);
   }
 
   // The great-circle paths on a plain longitude/latitude chart: short path solid, long path dashed.

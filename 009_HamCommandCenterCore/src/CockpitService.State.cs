@@ -133,6 +133,9 @@ public sealed partial class CockpitService
         if (sota.Length > 0) _feeds.Hunt.SpotUrls = [sota];
         ApplyStationToFeeds();
         _pskUpload.SetStation(EffectiveMyCall(), EffectiveMyGrid());
+        // Where the reports go; a setting points them elsewhere (a loopback stand-in, say).
+        _pskUpload.TargetHost = _settings.Get("psk.host", PskReporterUpload.Host);
+        _pskUpload.TargetPort = Port("psk.port", PskReporterUpload.Port);
         _pskUpload.Enabled = _settings.Get("psk.upload", "1") != "0";
         _feeds.Start();
         _pskUpload.Start();
@@ -222,6 +225,8 @@ public sealed partial class CockpitService
             _atr.Updated += () => Changed?.Invoke();
         }
         _atr.Configure(host, port);
+        // The tuner comes up with its link: the WebSocket opens now, not on a later call.
+        _ = _atr.EnsureConnectedAsync();
     }
 
     /// <summary>With the LOG module off the modules write to OffBook; else the daemon's log.</summary>

@@ -150,6 +150,10 @@ public sealed class PskReporterUpload : IDisposable
     private CancellationTokenSource? _loop;
     private UdpClient? _udp;
 
+    /// <summary>Where the datagrams go: PSK Reporter's own host and port unless the settings say otherwise.</summary>
+    public string TargetHost { get; set; } = Host;
+    public int TargetPort { get; set; } = Port;
+
     /// <summary>Sends a packet. Injectable so the wire format is testable without a socket.</summary>
     public Func<byte[], bool>? Transmit { get; set; }
 
@@ -271,7 +275,7 @@ public sealed class PskReporterUpload : IDisposable
     private bool Send(byte[] packet)
     {
         if (Transmit != null) return Transmit(packet);
-        (_udp ??= new UdpClient(0)).Send(packet, packet.Length, Host, Port);
+        (_udp ??= new UdpClient(0)).Send(packet, packet.Length, TargetHost, TargetPort);
         return true;
     }
 

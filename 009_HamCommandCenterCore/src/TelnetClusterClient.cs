@@ -161,6 +161,8 @@ public sealed partial class TelnetClusterClient : IDisposable
         var m = DxLine().Match(line);
         if (!m.Success || !double.TryParse(m.Groups["khz"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var khz)) return null;
         var call = m.Groups["call"].Value.ToUpperInvariant();
+        // The same rule as the DX Summit feed: a call of fewer than three characters or no dial is no spot.
+        if (call.Length < 3 || khz <= 0) return null;
         var comment = m.Groups["comment"].Value.Trim();
         var spotter = m.Groups["de"].Value.TrimEnd(':').ToUpperInvariant();
         var band = Geo.BandName(khz);

@@ -13,6 +13,7 @@ internal static class ConsoleTestRoot
     {
         Path = Directory.CreateTempSubdirectory("hcc-tests-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path);
         Environment.SetEnvironmentVariable("APPDATA", Path);
     }
 

@@ -345,17 +345,38 @@ public sealed class UpdateService
         return sb.ToString();
     }
 
+    /// <summary>
+    /// The same steps through /bin/sh, where a release is a .tar.gz of files laid out as they stand
+    /// under the app's folder: wait for the console to exit, unpack each over that folder (the core
+    /// last), start the console again.
+    /// </summary>
+    public static string InstallShellScript(IReadOnlyList<ReadyUpdate> ready, int pid, string exe, string appDir)
+    {
+        static string Q(string s) => "'" + s.Replace("'", "'\\''") + "'";
+        var sb = new System.Text.StringBuilder();
+        sb.Append("#!/bin/sh\n");
+        sb.Append("# Ham Console update (" + DateTime.UtcNow.ToString("u", System.Globalization.CultureInfo.InvariantCulture) + ")\n");
+        sb.Append("while kill -0 " + pid + " 2>/dev/null; do sleep 1; done\n");
+        foreach (var r in ready.OrderBy(r => r.Entry.Kind == "core" ? 1 : 0))
+            sb.Append("tar -xzf " + Q(r.LocalPath) + " -C " + Q(appDir) + "\n");
+        sb.Append("cd " + Q(appDir) + " && nohup " + Q(exe) + " >/dev/null 2>&1 &\n");
+        return sb.ToString();
+    }
+
     public bool StartInstall()
     {
         var ready = Ready;
         if (ready.Count == 0) return false;
-        var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "HamCommandCenter.exe");
-        var script = Path.Combine(UpdatesDir(), "install-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".cmd");
-        File.WriteAllText(script, InstallScript(ready, Environment.ProcessId, exe), System.Text.Encoding.ASCII);
+        var windows = OperatingSystem.IsWindows();
+        var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, windows ? "HamCommandCenter.exe" : "HamCommandCenter");
+        var script = Path.Combine(UpdatesDir(), "install-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + (windows ? ".cmd" : ".sh"));
+        File.WriteAllText(script, windows ? InstallScript(ready, Environment.ProcessId, exe)
+            : InstallShellScript(ready, Environment.ProcessId, exe, AppContext.BaseDirectory), System.Text.Encoding.ASCII);
         _log("update: installing " + string.Join(", ", ready.Select(r => r.Entry.Name + " " + r.From + " -> " + r.Entry.Version)));
         // The script outlives this process; the caller is expected to exit so that the wait loop
         // can proceed.
-        Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true });
+        Process.Start(windows ? new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"") { UseShellExecute = false, CreateNoWindow = true }
+            : new ProcessStartInfo("/bin/sh", [script]) { UseShellExecute = false });
         return true;
     }
 }
