@@ -80,10 +80,11 @@ public static partial class EndpointMapper
     {
         // LoTW setup pieces (spec §5.6, M11): is TQSL installable, can the
         // operator's certificate sign? None of these upload anything.
-        v1.MapGet("/sync/lotw", (HttpContext http, SettingsStore store) =>
+        v1.MapGet("/sync/lotw", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "read");
-            var s = store.Current;
+            // The operator's own LoTW login, as the sync itself uses it.
+            var s = await sync.EffectiveSettingsAsync(ct);
             return Results.Json(new
             {
                 credentialsConfigured = !string.IsNullOrWhiteSpace(s.LotwUsername),

@@ -279,6 +279,9 @@ public sealed partial class SyncCoordinator
                 }
             }
 
+            // A refused key (RESULT=AUTH) uploads nothing, as the pull already treats it: no chunk will take.
+            if (QrzLooksLikeAuthFailure(body)) { errors.Add($"chunk {chunks}: QRZ refused the logbook key"); break; }
+
             uploaded += chunk.Length;
             await MarkQrzUploadedAsync(chunk, ct);
             // The pause follows only a successful chunk that is not the last one. Failed chunks
@@ -291,7 +294,7 @@ public sealed partial class SyncCoordinator
             uploaded,
             total = ids.Count,
             chunks,
-            reason = errors.Count == 0 ? null : errors.Take(5).ToArray()
+            reason = errors.Count == 0 ? null : string.Join("; ", errors.Take(5))
         };
     }
 

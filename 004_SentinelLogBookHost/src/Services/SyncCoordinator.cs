@@ -71,7 +71,7 @@ public sealed partial class SyncCoordinator
     }
 
     /// <summary>Platform credentials come from the requesting operator's account — several operators can sync at once, each with their own.</summary>
-    private async Task<StationSettings> EffectiveSettingsAsync(CancellationToken ct)
+    internal async Task<StationSettings> EffectiveSettingsAsync(CancellationToken ct)
     {
         StationSettings global = settings.Current;
         if (secrets is null) return global;
@@ -210,6 +210,13 @@ public sealed partial class SyncCoordinator
             ActivityLog.Write("sync", "canceled " + channel);
             return SyncChannelReport.Fail(channel, "canceled");
         }
+        // Any other failure (a host that cannot be reached, say) is the channel's failure, reported
+        // as the whole run reports it, not a reply cut off after its headers.
+        catch (Exception ex)
+        {
+            ActivityLog.Write("sync", "failed " + channel + ": " + ex.Message);
+            return SyncChannelReport.Fail(channel, ex.Message);
+        }
     }
 
     /// <summary>
@@ -315,7 +322,9 @@ public sealed partial class SyncCoordinator
         var ok = IsOk(root);
         var skipped = (root.TryGetProperty("bypass", out var by) && by.ValueKind == JsonValueKind.True) ||
                       (root.TryGetProperty("skipped", out var sk) && sk.ValueKind == JsonValueKind.True);
-        var reason = root.TryGetProperty("reason", out var r) ? r.GetString() : null;
+        // Some parts (Club Log, HRDLog) name their failure "error" rather than "reason".
+        var reason = root.TryGetProperty("reason", out var r) ? r.GetString()
+            : root.TryGetProperty("error", out var er) && er.ValueKind == JsonValueKind.String ? er.GetString() : null;
         // "created" is preferred, with "imported" as the fallback; a missing or non-integer value
         // counts as 0.
         var c = root.TryGetProperty("created", out var cEl) && cEl.TryGetInt32(out var cv) ? cv
