@@ -163,7 +163,7 @@ public sealed class CatEngine : IDisposable
     /// <summary>Mode and passband in one write; a passband of 0 leaves the width unchanged.</summary>
     public Task<string> SetModeAsync(string mode, int passbandHz) => SendAsync(HamlibNet.SetMode(mode, passbandHz));
 
-    public Task<string> SetPassbandAsync(int hz) => SendAsync(HamlibNet.SetMode(Mode, hz));
+    public Task<string> SetPassbandAsync(int hz) => SetModeAsync(Mode, hz);
 
     public async Task<string> SetPowerAsync(bool on)
     {
