@@ -60,6 +60,8 @@ public static class SentinelHost
         services.AddSingleton(store);
         services.AddHttpContextAccessor();
         services.AddHttpClient();
+        if (ServicesRedirectHandler.Configured() is { } servicesUrl)
+            services.ConfigureHttpClientDefaults(b => b.AddHttpMessageHandler(() => new ServicesRedirectHandler(servicesUrl)));
 
         services.AddSingleton<StationDesk>();
         services.AddSingleton<RequestGate>();
