@@ -331,9 +331,10 @@ public sealed partial class SyncCoordinator
               : (root.TryGetProperty("imported", out var iEl) && iEl.TryGetInt32(out var iv) ? iv : 0);
         var u = root.TryGetProperty("updated", out var uEl) && uEl.TryGetInt32(out var uv) ? uv : 0;
         var up = 0;
-        if (root.TryGetProperty("uploaded", out var upEl))
+        // Club Log and HRDLog name their upload result "push".
+        if (root.TryGetProperty("uploaded", out var upEl) || root.TryGetProperty("push", out upEl))
         {
-            // "uploaded" may be a plain number or an object holding its own "uploaded" count.
+            // The upload result may be a plain number or an object holding its own "uploaded" count.
             if (upEl.ValueKind == JsonValueKind.Number && upEl.TryGetInt32(out var nv)) up = nv;
             else if (upEl.ValueKind == JsonValueKind.Object && upEl.TryGetProperty("uploaded", out var nEl) && nEl.TryGetInt32(out var xv)) up = xv;
         }
