@@ -12,7 +12,7 @@
   (releases.sig) with the stand-in release key stubs/update-repo/release-private.pem through openssl.
 - A PSK Reporter receiver (UDP, IPFIX): decodes the reception reports the console uploads and keeps them.
 - --settings DB writes the console's settings (its SQLite file) so that every feed, the PSK Reporter upload,
-  the update check and the cluster point here, and telemetry is off.
+  the update check and the cluster point here, Setup's QRZ sign-in at stubs/outside_services.py, and telemetry is off.
 
 Usage: python3 stubs/loopback_station.py [--cluster-port 7373] [--http-port 8099] [--psk-port 4739]
        [--qrz-url URL] [--settings PATH] [--serve]
@@ -37,6 +37,8 @@ REPO = os.path.join(HERE, "update-repo")
 SPOTS = []
 REPORTS = []
 CLIENTS = []
+# The QRZ XML callbook of the daemon's outside-services stand-in (stubs/outside_services.py, its default port).
+QRZ_XML = "http://127.0.0.1:8098/xmldata.qrz.com/xml/current/"
 POTA_REF = re.compile(r"\b([A-Z0-9]{1,4}-\d{4,5})\b")
 SOTA_REF = re.compile(r"\b([A-Z0-9]{1,4}/[A-Z]{2}-\d{3})\b")
 MODES = ("CW", "SSB", "USB", "LSB", "FT8", "FT4", "AM", "FM", "RTTY", "PSK31")
@@ -222,7 +224,7 @@ def seed(db, cluster_port, http_port, psk_port, qrz_url):
         "feeds.summitUrl": web + "/dxsummit", "feeds.potaUrl": web + "/pota",
         "feeds.sotaUrl": web + "/sota", "feeds.pskUrl": web + "/psk",
         "update.url": web + "/updates/", "telemetry.on": "0", "psk.upload": "1",
-        "psk.host": "127.0.0.1", "psk.port": str(psk_port), "qrz.url": qrz_url or web + "/qrz",
+        "psk.host": "127.0.0.1", "psk.port": str(psk_port), "qrz.url": qrz_url or QRZ_XML,
     }
     os.makedirs(os.path.dirname(os.path.abspath(db)), exist_ok=True)
     with sqlite3.connect(db) as con:
@@ -240,7 +242,7 @@ def main():
     ap.add_argument("--cluster-port", type=int, default=7373)
     ap.add_argument("--http-port", type=int, default=8099)
     ap.add_argument("--psk-port", type=int, default=4739)
-    ap.add_argument("--qrz-url", help="the QRZ XML service the console's qrz.url points at")
+    ap.add_argument("--qrz-url", help="the QRZ XML service the console's qrz.url points at (default: " + QRZ_XML + ")")
     ap.add_argument("--settings", help="the console's settings database to point at this stand-in")
     ap.add_argument("--serve", action="store_true", help="run the services (the default without --settings)")
     args = ap.parse_args()
