@@ -298,6 +298,11 @@ def lotw_report(q):
 CLUBLOG_BANDS = {"70CM": "70", "23CM": "23", "13CM": "13"}
 
 
+def clublog_band(band):
+    band = band.upper()
+    return CLUBLOG_BANDS.get(band, band.rstrip("M"))
+
+
 def clublog_login(f):
     a = account("clublog", email=f.get("email", ""), password=f.get("password", ""))
     call = f.get("callsign", f.get("call", "")).upper()
@@ -329,10 +334,8 @@ def clublog(path, f, files):
         for r in load("clublog", call):
             other = match("clublog", call, r)
             if other and confirmed_at(r, other)[:10].replace("-", "") >= start:
-                w = when(r)
-                band = r["BAND"].upper()
-                rows.append([r["CALL"].upper(), r.get("_id", ""), w.strftime("%Y-%m-%d %H:%M:%S"),
-                             CLUBLOG_BANDS.get(band, band.rstrip("M")), r["MODE"].upper()])
+                rows.append([r["CALL"].upper(), r.get("_id", ""), when(r).strftime("%Y-%m-%d %H:%M:%S"),
+                             clublog_band(r["BAND"]), r["MODE"].upper()])
         return 200, "application/json", json.dumps(rows)
     if path == "putlogs.php":
         data = files.get("file", b"")
@@ -347,7 +350,7 @@ def clublog(path, f, files):
             recs = load("clublog", call)
             keep = [r for r in recs if not (r["CALL"].upper() == f.get("dxcall", "").upper()
                                             and r["QSO_DATE"] + r["TIME_ON"].ljust(6, "0") == at
-                                            and CLUBLOG_BANDS.get(r["BAND"].upper(), r["BAND"].upper().rstrip("M")) == f.get("bandid"))]
+                                            and clublog_band(r["BAND"]) == f.get("bandid"))]
             save("clublog", call, keep)
         return 200, "text/plain", "QSO OK\n" if len(keep) < len(recs) else "QSO Not Deleted\n"
     return 404, "text/plain", "not found\n"
@@ -405,6 +408,10 @@ def xml_escape(v):
     return html.escape(str(v), quote=False)
 
 
+def xml_fields(record):
+    return "".join("<%s>%s</%s>" % (k, xml_escape(v), k) for k, v in record.items())
+
+
 def callbook(call):
     with open(os.path.join(DATA, "callbook.json"), encoding="utf-8") as f:
         return next((r for r in json.load(f) if r["call"].upper() == call.upper()), None)
@@ -425,8 +432,7 @@ def qrz_xml(q):
     r = callbook(q.get("callsign", ""))
     if not r:
         return reply("<Session><Error>Not found: %s</Error><Key>%s</Key></Session>" % (xml_escape(q.get("callsign", "")), key))
-    fields = "".join("<%s>%s</%s>" % (k, xml_escape(v), k) for k, v in r.items())
-    return reply("<Callsign>%s</Callsign>\n<Session><Key>%s</Key></Session>" % (fields, key))
+    return reply("<Callsign>%s</Callsign>\n<Session><Key>%s</Key></Session>" % (xml_fields(r), key))
 
 
 # ── eQSL, HRDLog, HamQTH ─────────────────────────────────────────────────
@@ -486,7 +492,7 @@ def hamqth(path, f, files):
         mapped = {"callsign": r["call"], "nick": r.get("fname", ""), "adr_name": (r.get("fname", "") + " " + r.get("name", "")).strip(),
                   "qth": r.get("addr2", ""), "country": r.get("country", ""), "grid": r.get("grid", ""),
                   "cq": r.get("cqzone", ""), "itu": r.get("ituzone", ""), "iota": r.get("iota", "")}
-        return reply("<search>%s</search>" % "".join("<%s>%s</%s>" % (k, xml_escape(v), k) for k, v in mapped.items()))
+        return reply("<search>%s</search>" % xml_fields(mapped))
     if path == "prg_log_upload.php":
         a = account("hamqth", user=f.get("u", ""), password=f.get("p", ""))
         if not a:

@@ -7,7 +7,7 @@ namespace SentinelLogBook.Host;
 public sealed class ServicesRedirectHandler(Uri baseUri) : DelegatingHandler
 {
     public static Uri? Configured() =>
-        Uri.TryCreate(Environment.GetEnvironmentVariable("SENTINEL_SERVICES_URL")?.TrimEnd('/'), UriKind.Absolute, out var u) ? u : null;
+        Uri.TryCreate(Environment.GetEnvironmentVariable("SENTINEL_SERVICES_URL"), UriKind.Absolute, out var u) ? u : null;
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using SentinelLogBook.Core;
 using SentinelLogBook.Host;
@@ -13,22 +11,13 @@ namespace SentinelLogBook.Tests.Host;
 [Collection("daemon")]
 public class OutsideServicesTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>Starts the stand-in and the daemon pointed at it, signs the station user in to the services with
     /// <paramref name="logins"/>, runs the body, and clears the logins again.</summary>
     private static async Task WithServicesAsync(object logins, Func<HttpClient, HttpClient, Task> body)
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs", "outside_services.py"))) root = Path.GetDirectoryName(root)!;
-        var servicesPort = FreePort();
+        var servicesPort = DaemonTests.FreePort();
         using var services = Process.Start(new ProcessStartInfo("python3",
             $"stubs/outside_services.py --http-port {servicesPort} --smtp-port 0 --store {Directory.CreateTempSubdirectory("services-").FullName}")
             { WorkingDirectory = root, RedirectStandardOutput = true })!;
@@ -36,7 +25,7 @@ public class OutsideServicesTests
         using var servicesHttp = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{servicesPort}") };
 
         RuntimePaths.EnsureRuntime();
-        File.WriteAllText(RuntimePaths.SettingsFile, JsonSerializer.Serialize(new { api_port = FreePort() }));
+        File.WriteAllText(RuntimePaths.SettingsFile, JsonSerializer.Serialize(new { api_port = DaemonTests.FreePort() }));
         Environment.SetEnvironmentVariable("SENTINEL_SERVICES_URL", servicesHttp.BaseAddress.ToString());
         var app = SentinelHost.Build([]);
         await SentinelHost.StartAsync(app, CancellationToken.None);
