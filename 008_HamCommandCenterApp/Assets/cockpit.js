@@ -26,15 +26,20 @@
     text('station', st.identityOk ? st.call + ' · ' + st.grid : 'station not set up');
     var rig = s.radio || {};
     text('rig', rig.catOn ? (rig.freq / 1e6).toFixed(3) + ' MHz ' + rig.mode + ' ' + rig.band + (rig.tx ? ' TX' : '') : 'CAT off');
+    text('meter', rig.meterLive ? 'SWR ' + (+rig.swr).toFixed(2) + ' · PO ' + Math.round(rig.po) + ' W' + (rig.tuner ? ' · ' + rig.tuner.toUpperCase() : '') : '');
     var desk = s.desk || {};
     text('work', (desk.work || '').toUpperCase());
     text('flash', desk.flash || desk.status || '');
     var mods = s.modules || {};
     text('module', mods.active ? 'module ' + mods.active : (mods.desk ? 'desk ' + mods.desk : ''));
+    // The working module's own desk page (module.json ui.desk), served by the loopback desk under /modules/.
+    var page = ((mods.ui2 || {})[desk.work] || {}).desk || '', frame = $('modulePage');
+    if ((frame.getAttribute('src') || '') !== page) { if (page) frame.setAttribute('src', page); else frame.removeAttribute('src'); }
+    frame.classList.toggle('hidden', !page);
     var log = s.log || {};
     text('logStatus', (log.status || '') + (log.local != null ? ' · local book ' + log.local : ''));
     text('dx', rig.dx ? 'DX ' + rig.dx + ' ' + (rig.dxGrid || '') : '');
-    drawPaths(s.map || {});
+    drawPaths(s.map || {}, (s.psk || {}).links || [], st);
     showUpdate((s.update || {}).items || []);
     var rows = (s.spots || []).map(function (p) {
       var tr = document.createElement('tr');
@@ -82,9 +87,11 @@
     }).join(', ') + ' '), button);
   }
 
-  // The great-circle paths on a plain longitude/latitude chart: short path solid, long path dashed.
-  function drawPaths(map) {
+  // The great-circle paths on a plain longitude/latitude chart: short path solid, long path dashed;
+  // then a line from the station to each PSK Reporter link (who heard it, whom it heard), with the call.
+  function drawPaths(map, links, st) {
     var c = $('paths'), g = c.getContext('2d');
+    var at = function (lon, lat) { return [(lon + 180) * c.width / 360, (90 - lat) * c.height / 180]; };
     g.clearRect(0, 0, c.width, c.height);
     g.strokeStyle = '#234'; g.strokeRect(0, 0, c.width, c.height);
     [[map.path, '#3ec8e8', []], [map.longPath, '#e8a03e', [4, 4]]].forEach(function (line) {
@@ -98,6 +105,16 @@
       g.stroke();
     });
     g.setLineDash([]);
+    if (!st.identityOk) return;
+    var home = at(st.lon, st.lat);
+    g.font = '10px monospace';
+    links.forEach(function (l) {
+      if (!l.grid) return;
+      var p = at(l.lon, l.lat);
+      g.strokeStyle = g.fillStyle = l.role === 'heardme' ? '#7ee87e' : '#e8a03e';
+      g.beginPath(); g.moveTo(home[0], home[1]); g.lineTo(p[0], p[1]); g.stroke();
+      g.fillText(l.call, p[0] + 3, p[1] - 3);
+    });
   }
 
   function toast(message) {

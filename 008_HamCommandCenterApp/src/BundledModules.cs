@@ -10,11 +10,12 @@ namespace HamCommandCenter.App;
 public static class BundledModules
 {
     /// <summary>
-    /// The platform's built-in modules, compiled in: the RX desk and the rail's tools (map, log,
-    /// cluster). Every other module comes from one of the roots below.
+    /// The platform's built-in modules, compiled in: the RX desk, the rail's tools (map, log,
+    /// cluster) and the hidden device tools (atr, rotor, scu, icom). Every other module comes from
+    /// one of the roots below.
     /// </summary>
     public static IEnumerable<ILorralorModule> All() =>
-        new ILorralorModule[] { BuiltinDeskModule.Receiver() }.Concat(BuiltinToolModule.All());
+        new ILorralorModule[] { BuiltinDeskModule.Receiver() }.Concat(BuiltinToolModule.All()).Concat(BuiltinToolModule.Plugins());
 
     public static string UserRoot() => ModulePackages.UserRoot(AppInfo.DataRoot());
     /// <summary>

@@ -64,6 +64,7 @@ namespace HamCommandCenter.App
             if (!await ConfirmLeaveSettingsAsync("operations")) return;
             App.Services.SetDeskSurface("mosaic"); // MH-3: HTML mosaic is the default desk
             ShowPage("operations");
+            _deckDispatch.Dispatch("set-module", JsonSerializer.SerializeToElement(new { view = "work", how = tag }));
             DeckScript("HamCommandCenter.setOps(" + JsonSerializer.Serialize(tag) + ")");
             PaintRibbon();
         }

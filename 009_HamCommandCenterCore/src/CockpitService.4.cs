@@ -59,7 +59,7 @@ public sealed partial class CockpitService : IDisposable
             rows.Add(Row(f.Manifest, Actual(f.Folder), false));
         foreach (var m in platformModules.Concat(BuiltinToolModule.Plugins()))
             if (!rows.Any(r => r.Id == m.Manifest.Id))
-                rows.Add(Row(m.Manifest, "built-in", Modules.Find(m.Manifest.Id) is not null));
+                rows.Add(Row(m.Manifest, "built-in", Modules.Find(m.Manifest.Id) is not null && !off.Contains(m.Manifest.Id)));
         foreach (var problem in problems)
         {
             // The text before the first colon of a problem is taken as the module id; a problem

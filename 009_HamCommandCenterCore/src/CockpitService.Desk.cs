@@ -374,6 +374,7 @@ public sealed partial class CockpitService
             log = new { status = HamLogHost.Shared.Status, alive = HamLogHost.Shared.Alive, local = SafeCount() },
             update = UpdateSnapshot(),
             map = MapSnapshot(),
+            psk = new { links = _psk.State.Links },
             lang = I18n.Code,
         });
         // An incremental pass answers "same" when nothing changed since the last one.
@@ -443,7 +444,7 @@ public sealed partial class CockpitService
             _cache.UpsertStationQso(AdifIo.KeyFor(copy), copy, false);
             filled++;
         }
-        return I18n.TOr("log.enriched", "QSOs completed from the callbook: ") + filled;
+        return I18n.T("log.enriched", filled);
     });
 }
 

@@ -21,6 +21,10 @@ public static class HeadlessApp
         var root = Directory.CreateTempSubdirectory("hcc-app-tests-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
         Environment.SetEnvironmentVariable("APPDATA", root);
+        // A module the operator installed: a desk with its own page.
+        var greeter = Directory.CreateDirectory(Path.Combine(root, "HamCommandCenter", "modules", "greeter")).FullName;
+        File.WriteAllText(Path.Combine(greeter, "module.json"), """{ "id": "greeter", "name": "Greeter", "ui": { "desk": "desk.html" } }""");
+        File.WriteAllText(Path.Combine(greeter, "desk.html"), "<p>hello</p>");
     }
 
     public static AppBuilder BuildAvaloniaApp()
@@ -54,9 +58,17 @@ public class ConsoleWindowTests
             window.Show();
             Settle();
             Assert.Equal("EA4ABC · IN80DO", window.FindControl<TextBlock>("StationText")!.Text);
-            // The platform's built-in modules (the RX desk, map, log, cluster) are on the rail.
+            // The platform's built-in modules (the RX desk, map, log, cluster), the ATR-1000 tool, loaded
+            // even while off (rotor, scu and icom ship off), and the installed greeter.
             using (var health = JsonDocument.Parse(services.HealthJson()))
-                Assert.Equal(4, health.RootElement.GetProperty("modules").GetInt32());
+                Assert.Equal(6, health.RootElement.GetProperty("modules").GetInt32());
+
+            // A module's rail button makes it the working module, with its own desk page in the snapshot.
+            Click(Assert.IsType<Button>(window.FindControl<StackPanel>("ModeRail")!.Children.Single(b => (string?)b.Tag == "greeter")));
+            Settle();
+            Assert.Equal("greeter", services.WorkModule);
+            using (var snapshot = JsonDocument.Parse(services.SnapshotJson("")))
+                Assert.StartsWith("/modules/greeter/desk.html", snapshot.RootElement.GetProperty("modules").GetProperty("ui2").GetProperty("greeter").GetProperty("desk").GetString());
 
             Click(window.FindControl<Button>("ToolSetup")!);
             Settle();

@@ -60,6 +60,28 @@ public class CockpitServiceTests
     }
 
     [Fact]
+    public async Task The_atr_1000_tool_ships_off_and_once_enabled_comes_up_at_the_next_start()
+    {
+        var root = ConsoleTestRoot.NewDir();
+        var user = Path.Combine(root, "modules");
+        using (var core = new CockpitService(Path.Combine(root, "one.sqlite")))
+        {
+            await core.StartAsync(user, Path.Combine(root, "program"), BuiltinToolModule.Plugins());
+            var atr = Assert.Single(core.ModuleCatalog(), e => e.Row.Id == "atr");
+            Assert.False(atr.On || atr.Row.Loaded || atr.NeedsRestart || core.AtrModuleOn);
+
+            core.SetModuleOn("atr", true);
+            Assert.Contains(core.ModuleCatalog(), e => e.Row.Id == "atr" && e.On && e.NeedsRestart);
+        }
+        using (var core = new CockpitService(Path.Combine(root, "two.sqlite")))
+        {
+            await core.StartAsync(user, Path.Combine(root, "program"), BuiltinToolModule.Plugins());
+            var atr = Assert.Single(core.ModuleCatalog(), e => e.Row.Id == "atr");
+            Assert.True(atr.On && atr.Row.Loaded && !atr.NeedsRestart && core.AtrModuleOn);
+        }
+    }
+
+    [Fact]
     public async Task A_modules_qso_goes_through_the_log_engine_and_waits_in_the_local_book_while_no_daemon_answers()
     {
         var root = ConsoleTestRoot.NewDir();
@@ -74,6 +96,8 @@ public class CockpitServiceTests
                 StartUtc = new DateTimeOffset(2026, 12, 1, 18, 30, 0, TimeSpan.Zero),
             });
             Assert.True(result.Ok, result.Text);
+            // After an import the local book is filled from the callbook: the toast says how many.
+            Assert.Matches(@"^\d+ \D+$", await core.EnrichLocalLogCallbookAsync());
         }
         using var book = new FieldCache(db);
         var (idem, fields) = Assert.Single(book.PendingStationQsos(10));

@@ -14,6 +14,8 @@ namespace HamCommandCenter.Tests.Core;
 public sealed class FeedTests : IDisposable
 {
     private readonly Process _stub;
+    /// <summary>A console's settings, pointed by the stand-in at itself.</summary>
+    private readonly string _consoleDb = Path.Combine(ConsoleTestRoot.NewDir(), "console.sqlite");
     private readonly int _clusterPort = ConsoleTestRoot.FreePort(), _httpPort = ConsoleTestRoot.FreePort(), _pskPort = ConsoleTestRoot.FreePort();
 
     public FeedTests()
@@ -21,7 +23,8 @@ public sealed class FeedTests : IDisposable
         var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/loopback_station.py"));
         _stub = Process.Start(new ProcessStartInfo("python3")
         {
-            ArgumentList = { script, "--cluster-port", _clusterPort.ToString(), "--http-port", _httpPort.ToString(), "--psk-port", _pskPort.ToString() },
+            ArgumentList = { script, "--cluster-port", _clusterPort.ToString(), "--http-port", _httpPort.ToString(), "--psk-port", _pskPort.ToString(),
+                "--settings", _consoleDb, "--serve" },
             RedirectStandardOutput = true, UseShellExecute = false,
         })!;
         _stub.StandardOutput.ReadLine();   // the stand-in says when it listens
@@ -75,7 +78,7 @@ public sealed class FeedTests : IDisposable
     }
 
     [Fact]
-    public async Task A_heard_station_uploaded_to_the_psk_receiver_comes_back_in_the_query()
+    public async Task A_heard_station_uploaded_to_the_psk_receiver_comes_back_in_the_query_and_on_the_heard_stations_map()
     {
         using var upload = new PskReporterUpload { TargetHost = "127.0.0.1", TargetPort = _pskPort };
         upload.SetStation("EA4ABC", "IN80DO");
@@ -89,6 +92,16 @@ public sealed class FeedTests : IDisposable
         var report = System.Xml.Linq.XDocument.Parse(xml).Descendants("receptionReport").Single();
         Assert.Equal(("EA4ABC", "14075500", "-12", "FN42"), ((string?)report.Attribute("receiverCallsign"),
             (string?)report.Attribute("frequency"), (string?)report.Attribute("sNR"), (string?)report.Attribute("senderLocator")));
+
+        // K1ABC's console asks who heard it: the snapshot's map links carry EA4ABC where its grid lies.
+        using var core = new CockpitService(_consoleDb);
+        using (var setup = System.Text.Json.JsonDocument.Parse("""{ "call": "K1ABC", "grid": "FN42" }"""))
+            Assert.Null(core.ApplySetup(setup.RootElement));
+        core.StartStation();
+        var links = "[]";
+        for (var i = 0; i < 100 && links == "[]"; i++, await Task.Delay(100))
+            links = System.Text.Json.JsonDocument.Parse(core.SnapshotJson("")).RootElement.GetProperty("psk").GetProperty("links").GetRawText();
+        Assert.Matches("\"role\":\"heardme\",\"call\":\"EA4ABC\",\"grid\":\"IN80DO\".*\"lat\":40\\.", links);
     }
 
     [Fact]
