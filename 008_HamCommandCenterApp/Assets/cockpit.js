@@ -98,7 +98,7 @@
       var pts = line[0] || [], last = null;
       g.strokeStyle = line[1]; g.setLineDash(line[2]); g.beginPath();
       pts.forEach(function (p) {
-        var x = (p[0] + 180) * c.width / 360, y = (90 - p[1]) * c.height / 180;
+        var xy = at(p[0], p[1]), x = xy[0], y = xy[1];
         if (last === null || Math.abs(x - last) > c.width / 2) g.moveTo(x, y); else g.lineTo(x, y);
         last = x;
       });
