@@ -83,16 +83,15 @@ public static class CtyIngest
             // files.
             if (line.Length == 0 || line.StartsWith('#')) continue;
             var cols = SplitCsv(line);
-            // Rows with fewer than seven fields are skipped, since the ADIF number is read from
-            // the seventh column.
+            // Rows with fewer than seven fields are skipped.
             if (cols.Length < 7) continue;
             var prefix = cols[0].Trim().TrimStart('=').ToUpperInvariant();
             if (prefix.Length == 0) continue;
             // A failed parse leaves zero, so a row with an unreadable ADIF is still kept with Adif
             // 0.
-            int.TryParse(cols.ElementAtOrDefault(6), out var adif);
-            int.TryParse(cols.ElementAtOrDefault(2), out var cqz);
-            int.TryParse(cols.ElementAtOrDefault(3), out var ituz);
+            int.TryParse(cols.ElementAtOrDefault(2), out var adif);
+            int.TryParse(cols.ElementAtOrDefault(4), out var cqz);
+            int.TryParse(cols.ElementAtOrDefault(5), out var ituz);
             // A zone of zero is stored as null, and prefixes are cut to 16 characters, so
             // "=ABCDEFGHIJKLMNOPQR" becomes "ABCDEFGHIJKLMNOP".
             rows.Add(new CtyPrefix
@@ -100,7 +99,7 @@ public static class CtyIngest
                 Prefix = prefix.Length > 16 ? prefix[..16] : prefix,
                 Adif = adif,
                 Entity = cols.ElementAtOrDefault(1)?.Trim() ?? "",
-                Cont = cols.ElementAtOrDefault(4)?.Trim() ?? "",
+                Cont = cols.ElementAtOrDefault(3)?.Trim() ?? "",
                 Cqz = cqz != 0 ? cqz : null,
                 Ituz = ituz != 0 ? ituz : null,
                 Source = "cty.csv",
