@@ -160,7 +160,7 @@ public sealed class QsoProgramRef
     [MaxLength(16)] public string Program { get; set; } = "";
 
     /// <summary>sig | objective | origin | custom</summary>
-    [MaxLength(8)] public string Role { get; set; } = "";
+    [MaxLength(16)] public string Role { get; set; } = "";
 
     /// <summary>
     /// Program reference code; Role says which side of the contact it belongs to.
