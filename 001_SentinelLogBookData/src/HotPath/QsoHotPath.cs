@@ -271,6 +271,13 @@ WHERE Id=@Id
                     El = ParseDouble(Get(fields, "ANT_EL")),
                     AIndex = ParseInt(Get(fields, "A_INDEX")),
                     Sfi = ParseInt(Get(fields, "SFI")) }, ct));
+                var stored = await _conn.QuerySingleAsync<(string?, string?, string?, string?)>(Cmd(
+                    "SELECT q.Name, q.Qth, q.Comment, r.CountryName FROM qsos q LEFT JOIN qso_remote r ON r.QsoId = q.Id WHERE q.Id=@Id",
+                    new { Id = id }, ct));
+                name = stored.Item1 ?? "";
+                qth = stored.Item2 ?? "";
+                comment = stored.Item3 ?? "";
+                country = stored.Item4 ?? "";
             }
 
             await UpsertRefsAsync(id, fields, existing is not null, ct);
@@ -844,7 +851,7 @@ WHERE Id=@Id
         // Only the first eight characters are parsed, as yyyyMMdd in UTC. Shorter or invalid dates
         // give null, so a stored date is never overwritten with a bad one.
         if (raw.Length < 8) return null;
-        if (!DateTime.TryParseExact(raw[..8], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d)) return null;
+        if (!DateTime.TryParseExact(raw[..8], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var d)) return null;
         return new DateTimeOffset(d, TimeSpan.Zero);
     }
 
