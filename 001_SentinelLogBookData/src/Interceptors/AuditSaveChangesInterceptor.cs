@@ -60,8 +60,8 @@ public sealed class AuditSaveChangesInterceptor : SaveChangesInterceptor
             // modifications carry both snapshots.
             db.AuditLogs.Add(new AuditLog
             {
-                OrganizationId = orgId
-                    ?? TryOrgFrom(entry)
+                OrganizationId = TryOrgFrom(entry)
+                    ?? orgId
                     ?? Guid.Empty,
                 Action = ActionName(entry),
                 EntityType = entry.Metadata.ClrType.Name,
