@@ -485,7 +485,7 @@ public static class QsoQueryCompiler
         // strftime('%w') numbers the days 0 to 6 starting from Sunday.
         if (!int.TryParse(node.Value, out var d) || d < 0 || d > 6) throw new QsoQueryException("weekday 0-6 required");
         args.Add(p, d);
-        return "CAST(strftime('%w', q.StartUtc) AS INTEGER) = @" + p;
+        return "CAST(strftime('%w', q.StartUtc) AS INTEGER) " + (cmp == "ne" ? "<>" : "=") + " @" + p;
     }
 
     private static string CompileTime(string cmp, QsoQueryNode node, DynamicParameters args, string p)
@@ -596,7 +596,8 @@ public static class QsoQueryCompiler
                 parts.Add(ModeSql(one, args, p + (i++)));
             return parts.Count > 0 ? "(" + string.Join(" OR ", parts) + ")" : "1=0";
         }
-        return ModeSql(raw, args, p);
+        var one0 = ModeSql(raw, args, p);
+        return cmp == "ne" && one0 != "1=1" ? "NOT (" + one0 + ")" : one0;
     }
 
     private static string ModeSql(string raw, DynamicParameters args, string p)
@@ -655,14 +656,16 @@ public static class QsoQueryCompiler
     private static string CompileJson(string extract, string cmp, QsoQueryNode node, DynamicParameters args, string p)
     {
         if (cmp == "empty") return $"({extract} IS NULL OR {extract} = '')";
+        if (cmp == "not_empty") return $"COALESCE({extract},'') <> ''";
         var v = (node.Value ?? "").Trim().ToUpperInvariant();
-        // Only contains, prefix and suffix get LIKE wildcards. Every other operator falls back to
-        // equality.
+        // Only contains, prefix and suffix get LIKE wildcards. Every other operator except ne falls
+        // back to equality.
         args.Add(p, cmp is "contains" or "prefix" or "suffix" ? LikePat(cmp, v) : v);
         var expr = $"UPPER(COALESCE({extract},''))";
         return cmp switch
         {
             "eq" => expr + " = @" + p,
+            "ne" => expr + " <> @" + p,
             "contains" => expr + " LIKE @" + p,
             "prefix" => expr + " LIKE @" + p,
             "suffix" => expr + " LIKE @" + p,
@@ -904,7 +907,7 @@ public static class QsoQueryCompiler
         // The time is reduced to four HHMM digits compared as text against strftime('%H%M').
         // "14:30" gives "1430", "14" gives "1400", and "143059" is cut to "1430". Fewer than two
         // digits gives null.
-        return digits.Length >= 4 ? digits[..4] : digits.PadRight(4, '0');
+        return digits.Length >= 4 ? digits[..4] : digits.PadLeft(4, '0');
     }
 
     private static string EscapeLike(string value) =>
