@@ -11,9 +11,11 @@ public static class AdifLedger
 {
     public static IReadOnlyList<AdifConfirmation> ExtractConfirmations(IReadOnlyDictionary<string, string> fields)
     {
-        // Any APP_LOTW* field marks a LoTW-style export: LoTW may then take its received flag from
-        // QSL_RCVD, and no paper-card confirmation is read, so that QSL_RCVD is not counted twice.
-        var appLotw = fields.Keys.Any(k => k.StartsWith("APP_LOTW", StringComparison.OrdinalIgnoreCase));
+        // Any APP_LOTW* field without LOTW_QSL_RCVD or LOTW_QSL_SENT marks a LoTW-style export: LoTW
+        // may then take its received flag from QSL_RCVD, and no paper-card confirmation is read, so
+        // that QSL_RCVD is not counted twice.
+        var appLotw = fields.Keys.Any(k => k.StartsWith("APP_LOTW", StringComparison.OrdinalIgnoreCase))
+            && Get(fields, "LOTW_QSL_RCVD").Length == 0 && Get(fields, "LOTW_QSL_SENT").Length == 0;
         var confirmations = new List<AdifConfirmation>();
         Add(confirmations, fields, "lotw", "LOTW_QSL_RCVD", "LOTW_QSL_SENT", appLotw);
         Add(confirmations, fields, "eqsl", "EQSL_QSL_RCVD", "EQSL_QSL_SENT", false);
@@ -62,6 +64,14 @@ public static class AdifLedger
         // Starts from the stored raw fields so unmapped fields survive the export; typed values
         // then overwrite matching keys, case-insensitively.
         var fields = new Dictionary<string, string>(qso.Raw, StringComparer.OrdinalIgnoreCase);
+        // In a LoTW-style raw set QSL_RCVD holds LoTW's received flag; it moves to LOTW_QSL_RCVD and
+        // the other card fields are cleared, so only card confirmations fill them.
+        if (fields.Keys.Any(k => k.StartsWith("APP_LOTW", StringComparison.OrdinalIgnoreCase))
+            && Get(fields, "LOTW_QSL_RCVD").Length == 0 && Get(fields, "LOTW_QSL_SENT").Length == 0)
+        {
+            if (fields.Remove("QSL_RCVD", out var lotwRcvd)) Put(fields, "LOTW_QSL_RCVD", lotwRcvd);
+            fields.Remove("QSL_SENT"); fields.Remove("QSLRDATE"); fields.Remove("QSLSDATE");
+        }
         Put(fields, "CALL", qso.Call);
         Put(fields, "STATION_CALLSIGN", qso.StationCallsign);
         // Date and time are both taken in UTC so QSO_DATE and TIME_ON always describe the same
