@@ -209,7 +209,7 @@ public static class AwardEngine
             // confirmations count toward the total.
             if (!wantCred.Contains("any") && !wantCred.Contains("worked")
                 && wantCred.Contains("lotw") && level != "confirmed_lotw"
-                && !wantCred.Contains("card") && level != "confirmed_any")
+                && !wantCred.Contains("card"))
             {
                 level = "worked";
             }
