@@ -22,9 +22,11 @@ public static partial class WpxPrefix
         {
             string left = call[..slash];
             string right = call[(slash + 1)..];
-            // The shorter non-empty side of the slash is taken as the prefix source. For example,
+            // The shorter non-empty side of the slash is taken as the prefix source, except that a
+            // portable marker after the slash (P, M, MM, AM, QRP) is never used. For example,
             // "G/DL1ABC" uses "G", and "DL1ABC/P" uses "DL1ABC". A tie keeps the left side.
-            call = right.Length > 0 && right.Length < left.Length ? right : left;
+            bool marker = right is "P" or "M" or "MM" or "AM" or "QRP";
+            call = !marker && right.Length > 0 && right.Length < left.Length ? right : left;
         }
 
         var m = PrefixRx().Match(call);
