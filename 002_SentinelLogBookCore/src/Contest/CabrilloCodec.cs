@@ -225,9 +225,8 @@ public static class CabrilloCodec
         {
             theirCall = rest.Length >= 3 ? rest[2].ToUpperInvariant() : Get(rec, "THEIRCALL");
             sentExchange = rest.Length >= 2 ? rest[1] : "";
-            // A non-numeric fourth token is taken as not an RST, and the call token stands in for
-            // it.
-            if (rest.Length >= 4) rstRcvd = rest[3].All(char.IsDigit) ? rest[3] : rest[2];
+            // A non-numeric fourth token is taken as not an RST, and RST_RCVD is left blank.
+            if (rest.Length >= 4 && rest[3].All(char.IsDigit)) rstRcvd = rest[3];
             rcvdExchange = rest.Length >= 5 ? rest[4] : "";
             // Only a trailing 0 or 1 on a row of six or more tokens is taken as a transmitter
             // number.
@@ -243,9 +242,9 @@ public static class CabrilloCodec
             ["MODE"] = mode,
             ["CONTEST_ID"] = contestId
         };
-        // Cabrillo frequency is kHz; values of 100 or less are band labels or blanks and are not
+        // Cabrillo frequency is kHz; values under 1800 are band labels or blanks and are not
         // written. 14025 becomes "14.025".
-        if (int.TryParse(Get(rec, "FREQ"), out var f) && f > 100)
+        if (int.TryParse(Get(rec, "FREQ"), out var f) && f >= 1800)
             result["FREQ"] = (f / 1000.0).ToString("0.#####", CultureInfo.InvariantCulture);
         if (rstSent.Length > 0) result["RST_SENT"] = rstSent;
         if (sentExchange.Length > 0)
