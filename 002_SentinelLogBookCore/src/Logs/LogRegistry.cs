@@ -90,7 +90,7 @@ public sealed class LogRegistry
                     // main keeps its own path.
                     if (main.Locked && !PathsEqual(main.Path, sqliteDefault))
                     {
-                        _logs[_logs.FindIndex(l => l.Slug == "main")] = main with { Path = sqliteDefault };
+                        _logs[_logs.FindIndex(l => l.Slug.Equals("main", StringComparison.OrdinalIgnoreCase))] = main with { Path = sqliteDefault };
                         SaveUnlocked();
                     }
                 }
@@ -214,13 +214,13 @@ public sealed class LogRegistry
         {
             var existingSlugs = _logs.Select(l => l.Slug).ToHashSet(StringComparer.OrdinalIgnoreCase);
             string slug;
-            // The preferred slug is checked for emptiness, main and duplicates before it is
-            // trimmed, and it is not slugified.
+            // The preferred slug is slugified before it is checked against main and duplicates.
+            var preferred = Slugify(preferredSlug ?? "");
             if (!string.IsNullOrWhiteSpace(preferredSlug) &&
-                !preferredSlug.Equals("main", StringComparison.OrdinalIgnoreCase) &&
-                !existingSlugs.Contains(preferredSlug))
+                !preferred.Equals("main", StringComparison.OrdinalIgnoreCase) &&
+                !existingSlugs.Contains(preferred))
             {
-                slug = preferredSlug.Trim();
+                slug = preferred;
             }
             else
             {
