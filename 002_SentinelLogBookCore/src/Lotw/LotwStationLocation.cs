@@ -82,7 +82,7 @@ namespace SentinelLogBook.Core.Lotw
                 // Canada uses a province abbreviation.
                 var l when dxcc == 1 => l with { CaProvince = state },
                 // Russian entities use an oblast abbreviation.
-                var l when dxcc is 15 or 54 or 61 or 125 or 151 => l with { RuOblast = state },
+                var l when dxcc is 15 or 54 or 61 or 126 or 151 => l with { RuOblast = state },
                 // China uses a province abbreviation.
                 var l when dxcc == 318 => l with { CnProvince = state },
                 // Australia uses a state/territory abbreviation.
