@@ -58,17 +58,11 @@ public static class LocalCrypto
         if (!File.Exists(path))
             return false;
         // Strips trailing newlines so a key saved by a text editor still parses; a file of 32 or
-        // more raw bytes is taken as the key directly, before base64 is tried.
+        // more raw bytes is taken as the key directly, after base64 is tried.
         var raw = File.ReadAllBytes(path).AsSpan().Trim((byte)'\n').Trim((byte)'\r').ToArray();
-        if (raw.Length >= 32)
-        {
-            key = raw[..32];
-            return true;
-        }
-
         try
         {
-            // Shorter content is read as base64, e.g. 44 characters decode to 32 bytes.
+            // Content is first read as base64, e.g. 44 characters decode to 32 bytes.
             var parsed = Convert.FromBase64String(System.Text.Encoding.UTF8.GetString(raw));
             if (parsed.Length >= 32)
             {
@@ -79,6 +73,12 @@ public static class LocalCrypto
         catch (FormatException)
         {
             // leave key empty
+        }
+
+        if (raw.Length >= 32)
+        {
+            key = raw[..32];
+            return true;
         }
 
         return false;
