@@ -66,8 +66,7 @@ public static class OsSecretStore
             return;
         }
 
-        if (OperatingSystem.IsMacOS() && TryStoreCommand("security",
-                ["add-generic-password", "-U", "-s", ServiceName, "-a", Environment.UserName, "-w", ToPayload(normalized)]))
+        if (OperatingSystem.IsMacOS() && TryStoreKeychain(normalized))
         {
             TryDelete(RuntimePaths.ProtectedKeyFallbackFile);
             return;
@@ -158,9 +157,8 @@ public static class OsSecretStore
         }
         catch (CryptographicException)
         {
-            // A blob DPAPI cannot unwrap is returned as the key itself; callers only check its
-            // length.
-            return blob.Length >= 32 ? blob[..32] : blob;
+            // A blob DPAPI cannot unwrap yields an empty key, so the caller treats it as missing.
+            return Array.Empty<byte>();
         }
     }
 
@@ -177,6 +175,18 @@ public static class OsSecretStore
     }
 
     static bool TryStoreCommand(string file, string[] args) => Run(file, args, null) != null;
+
+    static bool TryStoreKeychain(byte[] key)
+    {
+        var payload = ToPayload(key);
+        // security -i reads the command on stdin, which keeps the secret out of the argument list.
+        var command = $"add-generic-password -U -s {ServiceName} -a \"{Environment.UserName}\" -w {payload}\n";
+        if (Run("security", ["-i"], command) == null)
+            return false;
+        return TryLoadCommand("security",
+                ["find-generic-password", "-s", ServiceName, "-a", Environment.UserName, "-w"], out var stored)
+            && stored.AsSpan().SequenceEqual(key);
+    }
 
     static bool TryStoreSecretTool(byte[] key)
     {
