@@ -20,7 +20,7 @@ public static class LotwReport
     {
         var now = utcNow.ToUniversalTime();
         // Formats a date only, e.g. on 2024-03-01 it gives "2024-01-02".
-        return now.UtcDateTime.AddDays(-CatchUpDays).ToString("yyyy-MM-dd");
+        return now.UtcDateTime.AddDays(-CatchUpDays).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ public static class LotwReport
         if (!DateTime.TryParseExact(text.Length >= 19 ? text[..19] : text, format,
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed))
             return text;
-        return parsed.AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss");
+        return parsed.AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     public static string? ReadAppField(string? adif, string name)
