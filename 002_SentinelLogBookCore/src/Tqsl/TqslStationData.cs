@@ -55,11 +55,15 @@ namespace SentinelLogBook.Core.Tqsl
             else
             {
                 // On non-Windows systems the fixed build path is probed first, ahead of the
-                // per-user and system paths.
-                list.Add(EmbeddedLinuxBinary);
+                // per-user and system paths, when it lies inside the current user's home.
                 var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 if (!string.IsNullOrWhiteSpace(home))
                 {
+                    if (EmbeddedLinuxBinary.StartsWith(home.TrimEnd('/') + "/", StringComparison.Ordinal))
+                    {
+                        list.Add(EmbeddedLinuxBinary);
+                    }
+
                     list.Add(Path.Combine(home, ".local", "opt", "trustedqsl-from-source", "bin", "tqsl"));
                     list.Add(Path.Combine(home, ".local", "opt", "trustedqsl", "usr", "bin", "tqsl"));
                 }
