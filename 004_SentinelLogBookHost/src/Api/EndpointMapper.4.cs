@@ -126,7 +126,7 @@ public static partial class EndpointMapper
                     } });
                 // Signing counts as working when the decompressed Tq8 output equals Gabbi.
                 var signs = SentinelLogBook.Core.Lotw.LotwSigner.Decompress(signed.Tq8) == signed.Gabbi;
-                return Results.Json(new { usable = signs, canSign = signs, validity = "not-run" });
+                return Results.Json(new { ok = true, hasCertificate = true, usable = signs, canSign = signs, validity = "not-run" });
             }
             catch (Exception ex)
             {
