@@ -175,8 +175,8 @@ public static partial class EndpointMapper
             // Fields absent from the body leave the stored value unchanged; this is a partial
             // update.
             using var doc = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: ct);
-            // Mutates the live settings object before validation, so a 400 below still leaves
-            // these edits in memory, unsaved.
+            // Edits the copy that Current hands out, so a 400 below leaves the live settings as
+            // they were.
             var s = store.Current;
             var root = doc.RootElement;
             if (TryBool(root, "wsjtx_udp_enabled", "wsjtxUdpEnabled", out var wEn))
