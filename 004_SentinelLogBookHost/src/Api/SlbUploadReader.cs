@@ -93,12 +93,15 @@ internal static class SlbUploadReader
                     // Leaves the section stream open so the multipart reader can advance to the
                     // next part.
                     using var fieldReader = new StreamReader(section.Body, System.Text.Encoding.UTF8, false, 1024, true);
-                    var fieldValue = await fieldReader.ReadToEndAsync(ct);
-                    // Length is checked only after the whole field has been read in.
-                    if (fieldValue.Length > MaxFieldCharacters)
+                    var fieldBuffer = new char[MaxFieldCharacters + 1];
+                    var fieldLength = await fieldReader.ReadBlockAsync(fieldBuffer.AsMemory(), ct);
+                    // Reading stops one character past the cap, so an oversized field is never held whole.
+                    if (fieldLength > MaxFieldCharacters)
                     {
                         throw new InvalidOperationException($"multipart field '{name}' is too large");
                     }
+
+                    var fieldValue = new string(fieldBuffer, 0, fieldLength);
 
                     if (name == "password")
                     {
