@@ -141,13 +141,13 @@ public sealed class StationMailer : IStationMailer
         // finish.
         await proc.StandardInput.WriteAsync(raw.AsMemory(), ct);
         proc.StandardInput.Close();
-        // stderr is read to the end before the 25-second limit starts, so that limit covers only
-        // the wait for exit.
-        var stderr = await proc.StandardError.ReadToEndAsync(ct);
+        // The 25-second limit covers both reading stderr to the end and the wait for exit.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(25));
+        string stderr;
         try
         {
+            stderr = await proc.StandardError.ReadToEndAsync(timeout.Token);
             await proc.WaitForExitAsync(timeout.Token);
         }
         catch (OperationCanceledException)
