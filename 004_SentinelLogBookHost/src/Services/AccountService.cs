@@ -1399,6 +1399,7 @@ public sealed class AccountService
         _db.Logs.Remove(log);
 
         await _db.SaveChangesAsync(ct);
+        SqliteConnection.ClearAllPools();
         TryDeleteSqlite(log.Path);
         if (_desk.UserId == log.OwnerUserId)
             _registry.Remove(log.Slug);
