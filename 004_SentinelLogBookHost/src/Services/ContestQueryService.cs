@@ -122,7 +122,7 @@ public sealed class ContestQueryService
         var entry = await FindEntryAsync(orgId, adifId, ct);
         if (entry is null)
         {
-            // The id is echoed upper-cased, even though the lookup used the raw value.
+            // The id is echoed upper-cased, as the lookup used it.
             return new { ok = true, adifId = adifId.Trim().ToUpperInvariant(), stored = false };
         }
 
@@ -295,10 +295,9 @@ public sealed class ContestQueryService
 
     private async Task<Contest> EnsureContestAsync(string adifId, CancellationToken ct)
     {
-        // The lookup uses the adifId exactly as given, while new rows store it upper-cased. A
-        // lower-case id therefore misses an upper-cased row here and may add a duplicate contest,
-        // depending on the database collation.
-        var contest = await _db.Contests.FirstOrDefaultAsync(c => c.AdifId == adifId, ct);
+        // The lookup uses the adifId upper-cased, matching how new rows store it.
+        var key = adifId.ToUpperInvariant();
+        var contest = await _db.Contests.FirstOrDefaultAsync(c => c.AdifId == key, ct);
         if (contest is not null)
         {
             return contest;
@@ -320,9 +319,9 @@ public sealed class ContestQueryService
 
     private async Task<ContestEntry?> FindEntryAsync(Guid orgId, string adifId, CancellationToken ct)
     {
-        // This is the same exact-match lookup as EnsureContestAsync, so it is sensitive to case in
-        // the same way.
-        var contest = await _db.Contests.AsNoTracking().FirstOrDefaultAsync(c => c.AdifId == adifId, ct);
+        // This is the same upper-cased lookup as EnsureContestAsync.
+        var key = adifId.ToUpperInvariant();
+        var contest = await _db.Contests.AsNoTracking().FirstOrDefaultAsync(c => c.AdifId == key, ct);
         if (contest is null)
         {
             return null;
