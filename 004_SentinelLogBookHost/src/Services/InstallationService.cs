@@ -147,9 +147,9 @@ public sealed class InstallationService
         try{File.WriteAllText(probe,"ok");}
         catch(Exception ex){throw new InvalidOperationException(field+" root is not writable: "+ex.Message);}
         finally{try{File.Delete(probe);}catch{}}
-        // The separator is trimmed after GetFullPath, so a drive root such as C:\ comes back as
-        // C:, and Contains adds the separator again before comparing.
-        return full.TrimEnd(Path.DirectorySeparatorChar);
+        // The separator is trimmed after GetFullPath except on a drive root such as C:\, which
+        // keeps it, and Contains adds the separator again before comparing.
+        return full.Length>(Path.GetPathRoot(full)?.Length??0)?full.TrimEnd(Path.DirectorySeparatorChar):full;
     }
     private static bool SameDevice(string left,string right)=>string.Equals(DriveRoot(left),DriveRoot(right),StringComparison.Ordinal);
     private static string DriveRoot(string path)=>DriveInfo.GetDrives().Where(d=>d.IsReady).Select(d=>Path.GetFullPath(d.RootDirectory.FullName)).Where(root=>Contains(root,path)).OrderByDescending(root=>root.Length).FirstOrDefault()??Path.GetPathRoot(Path.GetFullPath(path))??"";
