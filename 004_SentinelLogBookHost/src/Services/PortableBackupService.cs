@@ -448,6 +448,7 @@ public sealed class PortableBackupService(
             var sourceLogs = manifest.Logs.Where(l => l.OwnerCallsign.Equals(sourceUser.Callsign, StringComparison.OrdinalIgnoreCase)).ToList();
             var existing = await accounts.GetOwnedLogCountAsync(target.Id, ct);
             string? selected = null;
+            var replaced = false;
             foreach (var entry in sourceLogs)
             {
                 var extracted = SlbArchive.ResolvePackFile(extract, entry.Database) ?? throw new InvalidOperationException("missing " + entry.Database);
@@ -455,9 +456,10 @@ public sealed class PortableBackupService(
                 // the bootstrap sysop's default log is overwritten and not kept beside the
                 // restored ones. Every later log is attached. Only the first attached log of a
                 // user without logs is created as selected.
-                var log = existing > 0 && selected is null
+                var log = existing > 0 && !replaced
                     ? await accounts.ReplaceSelectedDatabaseAsync(target.Id, extracted, ct, entry.Name, entry.Kind, entry.Slug)
                     : await accounts.ImportOwnedDatabaseAsync(target.Id, entry.Name, entry.Kind, extracted, entry.Slug, selected is null, ct);
+                replaced = true;
                 await ApplyRestoredLogFlagsAsync(target.Id, log.Slug, entry, restoreDisabled: true, ct);
                 // A disabled log is never made the selected log. The first enabled log is a
                 // fallback until the manifest's SelectedLog appears, and that slug then wins.
