@@ -37,7 +37,7 @@ public sealed class SyncRunGate
         if (DateTimeOffset.UtcNow - report.At > LotwQslFreshFor) return false;
         // Fresh only when the requested window starts no earlier than the remembered one, compared
         // ordinally on the normalized stamps.
-        return string.CompareOrdinal(LotwReport.SinceStamp(since), LotwReport.SinceStamp(report.Since)) <= 0;
+        return string.CompareOrdinal(LotwReport.SinceStamp(since), LotwReport.SinceStamp(report.Since)) >= 0;
     }
 
     /// <summary>
