@@ -305,9 +305,11 @@ public sealed class VaultService(
             purge = dated;
             if (weekday.Count > retain)
             {
-                var today = WeekdayStamp(DateTime.UtcNow);
+                var now = DateTime.UtcNow;
+                var today = WeekdayStamp(now);
                 var keepSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { today };
-                foreach (var w in weekday.OrderBy(s => s, StringComparer.OrdinalIgnoreCase))
+                foreach (var w in weekday.OrderBy(s => Enumerable.Range(0, 7).First(i =>
+                             WeekdayStamp(now.AddDays(-i)).Equals(s, StringComparison.OrdinalIgnoreCase))))
                 {
                     if (keepSet.Count >= retain) break;
                     keepSet.Add(w);
@@ -406,7 +408,7 @@ public sealed class VaultService(
             var files = Directory.GetFiles(dir);
             if (files.Length == 0) continue;
             var stamp = Path.GetFileName(dir);
-            if (stamp.Length < 8) continue;
+            if (stamp.Length < 8 && !LooksLikeWeekdayStamp(stamp)) continue;
             entries.Add(new BackupListItem(stamp, dir,
                 files.Select(f => Path.GetFileName(f) ?? f).ToArray(),
                 files.Sum(f => new FileInfo(f).Length)));
@@ -505,7 +507,8 @@ public sealed class VaultService(
             && url.StartsWith("postgres", StringComparison.OrdinalIgnoreCase)
             && log.Slug == "main")
         {
-            return await PgDumpAsync(stamp, ct);
+            return await PgDumpAsync(stamp, ct)
+                   ?? throw new InvalidOperationException("pg_dump failed for " + log.Slug);
         }
         return null;
     }
