@@ -298,6 +298,8 @@ public static class AdifIo
         double.TryParse(G("FREQ"), NumberStyles.Float, CultureInfo.InvariantCulture, out var f);
         var lotw = false; var lotwSent = false; var eqsl = false; var eqslSent = false;
         ApplyQslFlag(G("LOTW_QSL_RCVD"), ref lotw, ref lotwSent);
+        var lotwSentOnly = false;
+        ApplyQslFlag(G("LOTW_QSL_SENT"), ref lotwSentOnly, ref lotwSent);
         ApplyQslFlag(G("EQSL_QSL_RCVD"), ref eqsl, ref eqslSent);
         return new HamLogRow
         {
@@ -364,6 +366,7 @@ public static class AdifIo
                     q.TryGetValue("CQZ", out var cqz); q.TryGetValue("CONT", out var cont); q.TryGetValue("STATE", out var state);
                     if (string.IsNullOrEmpty(state)) q.TryGetValue("VE_PROV", out state); // Canada
                     q.TryGetValue("LOTW_QSL_RCVD", out var lotwRaw); q.TryGetValue("EQSL_QSL_RCVD", out var eqslRaw);
+                    q.TryGetValue("LOTW_QSL_SENT", out var lotwSentRaw);
                     // FREQ is in MHz but BandName takes kHz: 14.074 becomes 14074. A BAND present
                     // in the file is never overridden.
                     if (string.IsNullOrEmpty(band) && double.TryParse(freq, NumberStyles.Float, CultureInfo.InvariantCulture, out var mhz)) band = LogEngineHost.BandName(mhz * 1000);
@@ -376,6 +379,8 @@ public static class AdifIo
                         when = new DateTimeOffset(t, TimeSpan.Zero);
                     var lotw = false; var lotwSent = false; var eqsl = false; var eqslSent = false;
                     ApplyQslFlag(lotwRaw ?? "", ref lotw, ref lotwSent);
+                    var lotwSentOnly = false;
+                    ApplyQslFlag(lotwSentRaw ?? "", ref lotwSentOnly, ref lotwSent);
                     ApplyQslFlag(eqslRaw ?? "", ref eqsl, ref eqslSent);
                     rows.Add(new HamLogRow
                     {
@@ -399,11 +404,11 @@ public static class AdifIo
             var tail = body[(colon + 1)..];
             var parts = tail.Split(':');
             if (!int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var len) || len < 0) continue;
-            // Here the declared length is taken as characters, not through FieldSpan, so
-            // byte-counted non-ASCII values are cut differently than in ParseAdifRecords.
-            if (i + len > text.Length) break;
-            q[name2] = text.Substring(i, len).Trim();
-            i += len;
+            // The declared length is measured through FieldSpan, as in ParseAdifRecords.
+            var span = FieldSpan(text, i, len);
+            if (span < 0) break;
+            q[name2] = text.Substring(i, span).Trim();
+            i += span;
         }
         return rows;
     }
