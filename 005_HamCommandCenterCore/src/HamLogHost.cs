@@ -191,8 +191,8 @@ public sealed class HamLogHost : IDisposable
             {
                 try { await Task.Delay(TimeSpan.FromSeconds(6), ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }
-                // The network loop only ever marks the host dead. Recovery on a network address
-                // comes from Ping or Wake, which set it alive again.
+                // The network loop marks the host dead when Ping fails, and running again once
+                // Ping answers after an outage.
                 if (!Ping())
                 {
                     lock (_gate)
@@ -201,6 +201,16 @@ public sealed class HamLogHost : IDisposable
                         _status = LogText.T("core.hamOffline");
                     }
                     Changed?.Invoke();
+                }
+                else
+                {
+                    bool recovered;
+                    lock (_gate)
+                    {
+                        recovered = _status != LogText.T("host.running");
+                        _status = LogText.T("host.running");
+                    }
+                    if (recovered) { LastError = ""; Changed?.Invoke(); }
                 }
             }
         }, ct);
