@@ -84,8 +84,8 @@ public sealed record QsoDraft
 /// <summary>The outcome of handing a contact to a log, with a text for the operator.</summary>
 public readonly record struct LogResult(LogStatus Status, string Text)
 {
-    /// <summary>True when logging is off, or the contact was sent or queued.</summary>
-    public bool Ok => Status is LogStatus.Off or LogStatus.Sent or LogStatus.Queued;
+    /// <summary>True when logging is off, or the contact was written or queued.</summary>
+    public bool Ok => Status is LogStatus.Off or LogStatus.Written or LogStatus.Queued;
     /// <summary>
     /// The text explains why logging is off, and Ok still reports true for this status.
     /// </summary>

@@ -13,7 +13,6 @@ public enum ActivationReason
 public enum LogStatus
 {
     Written,
-    Sent,
     Queued,
     Duplicate,
     Off,

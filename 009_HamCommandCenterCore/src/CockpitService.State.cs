@@ -325,7 +325,7 @@ public sealed partial class CockpitService
         // marker, the QSO waits in the local book for the daemon.
         var status = text == HamLogClient.QueuedLocal ? LogStatus.Queued
             : text.Length > 0 ? LogStatus.Failed
-            : _hamlog.PeerEnabled ? LogStatus.Sent : LogStatus.Queued;
+            : _hamlog.PeerEnabled ? LogStatus.Written : LogStatus.Queued;
         return new LogResult(status, text);
     }
 
