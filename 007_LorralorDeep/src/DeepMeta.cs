@@ -91,10 +91,10 @@ public sealed class DeepMeta
     /// throwing.
     /// </summary>
     private static float F(string name, float d, JsonElement e)
-        => e.TryGetProperty(name, out var x) && x.TryGetSingle(out float v) ? v : d;
+        => e.TryGetProperty(name, out var x) && x.ValueKind == JsonValueKind.Number && x.TryGetSingle(out float v) ? v : d;
 
     private static int I(string name, int d, JsonElement e)
-        => e.TryGetProperty(name, out var x) && x.TryGetInt32(out int v) ? v : d;
+        => e.TryGetProperty(name, out var x) && x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out int v) ? v : d;
 
     /// <summary>
     /// Throws InvalidOperationException if the key holds a non-string, non-null value.
