@@ -186,7 +186,7 @@ public partial class RadioSetupWindow : UserControl
         SaveTo(App.Services.Rig.Settings);
         _appliedPort = App.Services.Rig.Settings.PortName;
         _appliedPttPort = App.Services.Rig.Settings.PttPortName;
-        ApplyButton.IsEnabled = false;
+        ApplyButton.IsEnabled = false; TestButton.IsEnabled = false;
         try
         {
             await Task.Run(OpenSavedRadio);
@@ -200,7 +200,7 @@ public partial class RadioSetupWindow : UserControl
             if (string.IsNullOrWhiteSpace(ProbeText.Text)) ProbeText.Text = RigParamSets.StatusTextI18n(RigStatus.NotResponding);
             ProbeText.Foreground = _danger;
         }
-        finally { ApplyButton.IsEnabled = true; }
+        finally { ApplyButton.IsEnabled = true; TestButton.IsEnabled = true; }
     }
 
     /// <summary>Apply persisted rig settings off the UI thread (rigctld restart can take ~2s).</summary>
