@@ -85,13 +85,14 @@ public static class AppInfo
         foreach (var candidate in LegacyDatabaseCandidates())
         {
             if (!File.Exists(candidate)) continue;
+            var walCopied = false;
             try
             {
                 var wal = candidate + "-wal";
                 // The -wal is copied before the main file so that changes not yet checkpointed
-                // travel with it. Overwrite is allowed because a stale -wal may still sit next to
-                // the target.
-                if (File.Exists(wal)) File.Copy(wal, path + "-wal", overwrite: true);
+                // travel with it. Overwrite is off so that a -wal belonging to a database created
+                // meanwhile is never replaced.
+                if (File.Exists(wal)) { File.Copy(wal, path + "-wal", overwrite: false); walCopied = true; }
                 // Overwrite is off: if the main file has appeared meanwhile, this throws and the
                 // legacy file is used instead of replacing the existing one.
                 File.Copy(candidate, path, overwrite: false);
@@ -99,9 +100,9 @@ public static class AppInfo
             }
             catch
             {
-                // Best-effort cleanup of the copied -wal; the legacy file stays intact
+                // Best-effort cleanup of the -wal copied here, if any; the legacy file stays intact
                 // and is used in place.
-                try { File.Delete(path + "-wal"); } catch { }
+                if (walCopied) { try { File.Delete(path + "-wal"); } catch { } }
                 // The current name stays absent here, so the next call tries the migration again.
                 return candidate;
             }
