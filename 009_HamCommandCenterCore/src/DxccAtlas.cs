@@ -142,7 +142,7 @@ public static class DxccAtlas
         new("FT8Z", "Amsterdam & St. Paul", "AF", -37.85, 77.53),
         new("FT", "French Southern Territories", "AF", -49.28, 69.35),
         new("FW", "Wallis & Futuna", "OC", -13.77, -177.16),
-        new("FY", "French Guiana", "SA", 3.93, -14.38),
+        new("FY", "French Guiana", "SA", 3.93, -53.13),
         new("G", "England", "EU", 52.36, -1.17),
         new("GD", "Isle of Man", "EU", 54.24, -4.55),
         new("GI", "Northern Ireland", "EU", 54.79, -6.49),
