@@ -537,7 +537,7 @@ public static partial class Geo
     /// </summary>
     public static int HopsForDistanceKm(double km) => km < 500 ? 0 : Math.Max(1, (int)Math.Ceiling(km / 3500.0));
 
-    /// <summary>Maximum nominal single-hop E-layer reach (horizon to horizon).</summary>
+    /// <summary>Nominal E-layer reach from a station to the reflection point it sees on the horizon.</summary>
     public static double EsMaxHopKm(double layerHeightKm = EsLayerHeightKm)
     {
         // This is the horizon angle acos(R/(R+h)) times R. Example: with h = 105 km it gives about
