@@ -27,7 +27,7 @@ public static class MapProjection
         var phi = lat * Math.PI / 180;
         // Example: at lat 0 the log term is 0, so y = 0.5. y grows downward, reaching 0 at
         // +MercatorLimit.
-        var y = .5 - Math.Log((1 + Math.Sin(phi)) / (1 - Math.Sin(phi))) / (2 * Math.PI);
+        var y = .5 - Math.Log((1 + Math.Sin(phi)) / (1 - Math.Sin(phi))) / (4 * Math.PI);
         return (NormLon(lon), y);
     }
 
