@@ -350,14 +350,18 @@ namespace HamCommandCenter.Core.Modules
             // an install staged after a removal is not undone by it.
             foreach (var marker in Directory.GetFiles(dir, "*" + OnSuffix))
             {
-                // An ".on" marker only takes the id off disabled.json. It never adds the id to
-                // enabled.json. A default-off module stays off through this marker unless
-                // enabled.json or an operator install also covers it.
+                // An ".on" marker takes the id off disabled.json, and for a default-off module
+                // also adds it to enabled.json, so the module is turned on.
                 var id = Path.GetFileNameWithoutExtension(marker).Trim().ToLowerInvariant();
                 try
                 {
                     var disabled = ReadList(userRoot, DisabledFile);
                     if (disabled.Remove(id)) WriteList(userRoot, DisabledFile, disabled);
+                    if (DefaultOff.Contains(id))
+                    {
+                        var on = ReadList(userRoot, EnabledFile);
+                        if (on.Add(id)) WriteList(userRoot, EnabledFile, on);
+                    }
                     File.Delete(marker);
                     log?.Invoke("module " + id + " turned on by its installer");
                 }
