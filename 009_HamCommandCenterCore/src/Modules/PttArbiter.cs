@@ -250,11 +250,19 @@ public sealed class PttArbiter : IPttArbiter
                 // than up to one step late.
                 await Task.Delay(remain < WatchStep ? remain : WatchStep, lease.Token).ConfigureAwait(false);
 
-                var fault = !_connected()
-                    ? "PTT: radio offline"
-                    : !_amateur(_freqHz())
-                        ? "PTT: frequency outside an amateur band"
-                        : "";
+                string fault;
+                try
+                {
+                    fault = !_connected()
+                        ? "PTT: radio offline"
+                        : !_amateur(_freqHz())
+                            ? "PTT: frequency outside an amateur band"
+                            : "";
+                }
+                catch (Exception ex)
+                {
+                    fault = "PTT: " + ex.Message;
+                }
                 misses = fault.Length > 0 ? misses + 1 : 0;
                 if (misses >= WatchMisses)
                 {
@@ -264,7 +272,15 @@ public sealed class PttArbiter : IPttArbiter
 
                 // A limit below 1.1 turns the SWR cut-off off.
                 if (!judgeSwr || SwrLimit is not { } limitFn) continue;
-                var limit = limitFn();
+                double limit;
+                try
+                {
+                    limit = limitFn();
+                }
+                catch
+                {
+                    continue;
+                }
                 if (limit < 1.1) continue;
 
                 SwrReading reading;
@@ -367,8 +383,9 @@ public sealed class PttArbiter : IPttArbiter
             // A reservation, a switch from reserved to keyed, or a new owner starts them fresh.
             var newWindow = !keyed || !_keyed || _owner != owner;
             _lease = lease;
+            // The same owner reserving over its keyed window leaves the radio keyed.
+            _keyed = keyed || (_keyed && _owner == owner);
             _owner = owner;
-            _keyed = keyed;
             if (newWindow)
             {
                 _txStartMs = Clock();
