@@ -17,6 +17,7 @@ public sealed class Atr1000Link : IDisposable
     private readonly object _gate = new();
     private readonly Dictionary<int, AtrMemory> _mem = new();
     private readonly List<byte> _buf = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     private string _host = "";
     private int _port = Port;
@@ -233,7 +234,8 @@ public sealed class Atr1000Link : IDisposable
         lock (_gate) _buf.RemoveRange(0, offset);
         // Each batch that held a Test frame gets one TestReplay answer, however many Test frames
         // it had.
-        if (sentSync) Send(Atr1000Codec.TestReplayFrame());
+        if (sentSync)
+            _ = Send(Atr1000Codec.TestReplayFrame()).ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         if (needNotify) NotifyThrottled();
     }
 
@@ -278,7 +280,15 @@ public sealed class Atr1000Link : IDisposable
         ClientWebSocket? ws;
         lock (_gate) ws = _ws;
         if (ws == null || ws.State != WebSocketState.Open) return Task.CompletedTask;
-        return SendAsync(ws, frame, CancellationToken.None);
+        return SendSerializedAsync(ws, frame);
+    }
+
+    // One send at a time on the socket.
+    private async Task SendSerializedAsync(ClientWebSocket ws, byte[] frame)
+    {
+        await _sendLock.WaitAsync().ConfigureAwait(false);
+        try { await SendAsync(ws, frame, CancellationToken.None).ConfigureAwait(false); }
+        finally { _sendLock.Release(); }
     }
 
     private static async Task SendAsync(ClientWebSocket ws, byte[] frame, CancellationToken cancel) =>
