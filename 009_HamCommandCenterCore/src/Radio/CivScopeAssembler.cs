@@ -39,7 +39,18 @@ public sealed class CivScopeAssembler
             // Capped at 1024 pixels; extra bytes are dropped.
             _pixels = new byte[CivScopeFrame.MaxPixels];
             ParseHeader(rest);
-            return false;
+            if (_got < _expect)
+                return false;
+            // A one-packet burst carries its pixels after the 11 header bytes.
+            if (rest.Length > 11)
+            {
+                int m = Math.Min(rest.Length - 11, _pixels.Length);
+                rest.Slice(11, m).CopyTo(_pixels);
+                _len = m;
+            }
+            frame = Finish(generation);
+            Reset();
+            return true;
         }
 
         // Packets with no open burst, or a count differing from packet 1, are ignored.
