@@ -687,9 +687,16 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
             return;
         WithTcp(tcp =>
         {
-            // The VFO switch result is not checked; FreqA is stored only when the following
-            // frequency write is acknowledged.
-            tcp.Execute("V VFOA", CommandTimeoutMs());
+            // An acknowledged VFO switch updates the cached VFO; FreqA is stored only when the
+            // following frequency write is acknowledged.
+            var v = tcp.Execute("V VFOA", CommandTimeoutMs());
+            if (v.Ok)
+            {
+                lock (_gate)
+                    _vfo = RigParam.VfoA;
+                Notify(RigParam.VfoA);
+            }
+
             var r = tcp.Execute("F " + value.ToString(CultureInfo.InvariantCulture), CommandTimeoutMs());
             if (r.Ok)
             {
@@ -819,7 +826,13 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                 // VFO A is selected again at the end, whatever VFO was active before.
                 tcp.Execute("V VFOB", CommandTimeoutMs());
                 tcp.Execute("M " + name + " 0", CommandTimeoutMs());
-                tcp.Execute("V VFOA", CommandTimeoutMs());
+                var v = tcp.Execute("V VFOA", CommandTimeoutMs());
+                if (v.Ok)
+                {
+                    lock (_gate)
+                        _vfo = RigParam.VfoA;
+                    Notify(RigParam.VfoA);
+                }
             }
 
             return true;
