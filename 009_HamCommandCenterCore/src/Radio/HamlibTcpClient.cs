@@ -156,21 +156,31 @@ public sealed class HamlibTcpClient : IDisposable
             var line = command.StartsWith('+') ? command : "+" + command;
             _writer.WriteLine(line);
             var got = new List<string>();
-            while (true)
+            try
             {
-                var reply = _reader.ReadLine()
-                    ?? throw new IOException("Hamlib closed the TCP connection.");
-                if (reply.StartsWith("RPRT ", StringComparison.Ordinal))
+                while (true)
                 {
+                    var reply = _reader.ReadLine()
+                        ?? throw new IOException("Hamlib closed the TCP connection.");
+                    if (reply.StartsWith("RPRT ", StringComparison.Ordinal))
+                    {
+                        got.Add(reply);
+                        return HamlibReply.Parse(got);
+                    }
                     got.Add(reply);
-                    return HamlibReply.Parse(got);
+                    // Caps a runaway reply at 400 non-terminator lines instead of reading forever.
+                    if (got.Count > 400)
+                    {
+                        throw new InvalidOperationException("Hamlib reply was too long.");
+                    }
                 }
-                got.Add(reply);
-                // Caps a runaway reply at 400 non-terminator lines instead of reading forever.
-                if (got.Count > 400)
-                {
-                    throw new InvalidOperationException("Hamlib reply was too long.");
-                }
+            }
+            catch
+            {
+                // An unfinished reply leaves unread data on the link; drop it so no later
+                // command reads it.
+                Disconnect();
+                throw;
             }
         }
     }
