@@ -598,8 +598,8 @@ public sealed class ScuUdpLink : IScuDoor, IDisposable, IRfScopeSource
         {
             uint cf = _latestScope?.CenterHz ?? 0;
             // The scope centre is trusted only within 30 kHz to 75 MHz, outside which it is
-            // treated as absent.
-            if (cf is >= 30000 and <= 75000000)
+            // treated as absent, and only while it is the latest streamed value noted within 500 ms.
+            if (cf is >= 30000 and <= 75000000 && cf == _streamHz && Environment.TickCount64 - _streamHzAt < 500)
             { hz = cf; return true; }
             hz = _streamHz;
             // A streamed frequency answers reads only for 500 ms after it was noted.
