@@ -400,8 +400,13 @@ internal sealed class RtlSdrDevice : IDisposable
         _run = false;
         if (wasRunning && _dev != IntPtr.Zero)
         {
-            try { RtlSdrNative.rtlsdr_cancel_async(_dev); }
-            catch { /* not open */ }
+            // Repeated until the reader exits: a cancel sent before the read has started is ignored.
+            for (var i = 0; i < 20; i++)
+            {
+                try { RtlSdrNative.rtlsdr_cancel_async(_dev); }
+                catch { /* not open */ }
+                try { if (_reader == null || _reader.Join(100)) break; } catch { break; }
+            }
         }
 
         // Both threads are joined before closing so neither touches the handle after rtlsdr_close.
