@@ -355,9 +355,10 @@ public sealed class SdrDoor : IScuDoor, IDisposable, IRfScopeSource
             audio = new short[SdrDsp.AudioFor(iq.Length)];
             hear = new short[audio.Length];
         }
-        // Process runs outside the gate lock, so Resume and the tuning commands can change mode
-        // and dial between blocks, but not while the DSP state is being assigned.
-        var n = dsp.Process(iq, audio);
+        // Process runs under the gate lock, so Resume and the tuning commands change mode
+        // and dial only between blocks.
+        int n;
+        lock (gate) n = dsp.Process(iq, audio);
         if (n > 0)
         {
             double a;
