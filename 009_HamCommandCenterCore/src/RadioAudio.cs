@@ -211,7 +211,8 @@ public sealed class RadioAudio
                 var demands = port.CanTransmit && first != null && !first.CanTransmit;
                 if (!demands && first != null && now - first.LastReadTicks < StaleReaderMs)
                     return port.TakeCopy(dest);
-                _ports.Remove(port);
+                if (!_ports.Remove(port))
+                    return 0;
                 _ports.Insert(0, port);
                 Note($"{port.Owner} reads (was {first?.Owner ?? "-"}{(demands ? ", desk" : ", quiet")})");
             }
