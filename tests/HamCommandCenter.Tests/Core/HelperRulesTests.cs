@@ -51,6 +51,14 @@ public class HelperRulesTests
     }
 
     [Fact]
+    public void The_mercator_map_puts_a_latitude_where_its_inverse_and_tiles_read_it()
+    {
+        var (x, y) = MapProjection.Mercator(10, 50);
+        Assert.Equal(50, MapProjection.InverseMercator(x, y).lat, 6);
+        Assert.Equal(0, MapProjection.Mercator(0, 85.0511).y, 3);
+    }
+
+    [Fact]
     public void Ft8_has_its_dial_on_20m()
     {
         Assert.Equal(14074, DigiProtocol.DialKhz("20m", "FT8"));

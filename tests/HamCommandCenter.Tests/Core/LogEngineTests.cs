@@ -17,6 +17,12 @@ public class LogEngineTests
         Assert.False(memory.Digi.HasCallSlot("K1ABC", "40m", "FT8"));
         Assert.False(memory.Digi.HasCall("EA4ABC"));
         Assert.Equal("main", book.GetKv("worked.slots-slug", ""));
+
+        // A local ADIF file counts its non-ASCII values in bytes, as Write does; the next field and record stay whole.
+        var rows = AdifIo.ParseAdif("<CALL:5>DL1AB<NAME:5>J\u00fcrg<BAND:3>40m<MODE:3>FT8<EOR><CALL:5>G3XYZ<EOR>");
+        Assert.Equal(["DL1AB", "G3XYZ"], rows.Select(r => r.Call));
+        memory.Apply(rows, true, "main");
+        Assert.True(memory.Digi.HasCallSlot("DL1AB", "40m", "FT8"));
     }
 
     [Fact]

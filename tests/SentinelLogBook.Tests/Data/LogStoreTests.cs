@@ -81,6 +81,15 @@ public class LogStoreTests
             new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
         var rows = await hot.SearchAsync(org, QsoQueryCompiler.ToSearchQuery(node));
         Assert.Equal("G3XYZ", Assert.Single(rows).ContactedCall);
+
+        // "ne" excludes the mode, and a three-digit morning time reads as 0304.
+        foreach (var (clause, call) in new[] { ("""{ "field": "mode", "operator": "ne", "value": "CW" }""", "DL1ABC"),
+                                                ("""{ "field": "time_utc", "operator": "eq", "value": "3:04" }""", "DL1ABC") })
+        {
+            node = System.Text.Json.JsonSerializer.Deserialize<QsoQueryNode>("""{ "op": "and", "clauses": [ """ + clause + " ] }",
+                new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
+            Assert.Equal(call, Assert.Single(await hot.SearchAsync(org, QsoQueryCompiler.ToSearchQuery(node))).ContactedCall);
+        }
     }
 
     [Fact]
@@ -93,6 +102,21 @@ public class LogStoreTests
         Assert.Single(await FtsIndex.MatchAsync(conn, "sqlite", "hans"));
         Assert.Single(await FtsIndex.MatchAsync(conn, "sqlite", "G3XYZ"));
         Assert.Empty(await FtsIndex.MatchAsync(conn, "sqlite", "nobody"));
+
+        // A confirmation download carries no NAME; the contact is still found by its name.
+        await hot.UpsertAsync(org, log, new Dictionary<string, string>
+        {
+            ["CALL"] = "DL1ABC", ["QSO_DATE"] = "20240102", ["TIME_ON"] = "030405", ["BAND"] = "20m", ["MODE"] = "FT8",
+            ["STATION_CALLSIGN"] = "K1AB", ["LOTW_QSL_RCVD"] = "Y",
+        }, "lotw", confirmationsOnly: true);
+        Assert.Single(await FtsIndex.MatchAsync(conn, "sqlite", "hans"));
+    }
+
+    [Fact]
+    public void A_cty_csv_row_gives_entity_number_continent_and_zones()
+    {
+        var row = Assert.Single(SentinelLogBook.Data.Catalog.CtyIngest.ParseCsv("1A,Sov Mil Order of Malta,246,EU,15,28,41.90,-12.43,-1.0,1A;"));
+        Assert.Equal((246, "EU", 15, 28), (row.Adif, row.Cont, row.Cqz, row.Ituz));
     }
 
     [Fact]

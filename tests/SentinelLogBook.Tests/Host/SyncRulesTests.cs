@@ -81,4 +81,14 @@ public class SyncRulesTests
         Assert.Equal("2024-05-06", LotwReport.SinceDate("2024-05-06 07:08:09"));
         Assert.True(LotwReport.IsEmpty("<EOH>"));
     }
+
+    [Fact]
+    public void A_remembered_lotw_qsl_report_serves_only_windows_it_covers()
+    {
+        var gate = new SyncRunGate();
+        var user = Guid.NewGuid();
+        gate.RememberLotwQsl(user, "2024-01-01");
+        Assert.True(gate.LotwQslFresh(user, "2024-02-01"));
+        Assert.False(gate.LotwQslFresh(user, "2023-12-01"));
+    }
 }
