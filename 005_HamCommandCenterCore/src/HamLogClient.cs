@@ -326,7 +326,7 @@ public sealed class HamLogClient : IDisposable, IDigiLogMemory
         try { await RefreshAsync().ConfigureAwait(false); }
         catch (Exception ex)
         {
-            // Never let a crash inside the catch-up loop kill the app (v0.10.8).
+            // Never let a crash inside the catch-up loop kill the app.
             var last = Environment.TickCount64;
             // Faults are reported at most once every 60,000 ms of tick count. Later faults in that
             // window are dropped.

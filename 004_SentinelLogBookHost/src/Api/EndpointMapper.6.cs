@@ -205,7 +205,7 @@ public static partial class EndpointMapper
             configuredWsjtxEnabled = station.WsjtxUdpEnabled,
             configuredWsjtxHost = station.WsjtxUdpHost,
             configuredWsjtxPort = station.WsjtxUdpPort,
-            // Flex SmartSDR multicast is joined when MulticastGroup is non-blank (1.5.31).
+            // Flex SmartSDR multicast is joined when MulticastGroup is non-blank.
             configuredWsjtxMulticastGroup = station.WsjtxMulticastGroup,
             configuredUdpListenPort = station.UdpListenPort,
         };

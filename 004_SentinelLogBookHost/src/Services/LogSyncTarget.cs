@@ -82,11 +82,11 @@ public sealed class LogSyncTarget(
     }
 }
 
-/// <summary>HAM-LOG-264 / #424 — what the canonical resolver decided.</summary>
+/// <summary>What the canonical resolver decided.</summary>
 public sealed record LogSyncPlan(LogEntry Current, LogEntry Primary, bool CurrentIsPrimary);
 
 /// <summary>
-/// HAM-LOG-264 / #424 — per-log count of contacts in the sync master, attributed by the source log.
+/// Per-log count of contacts in the sync master, attributed by the source log.
 /// </summary>
 public sealed record MasterLogBreakdown(Guid SourceLogId, string LogName, int QsoCount);
 

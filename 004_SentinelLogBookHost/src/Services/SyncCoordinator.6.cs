@@ -234,7 +234,7 @@ public sealed partial class SyncCoordinator
                     return new TqslUploadResult(false, 0, result.RejectReason ?? "LoTW rejected the upload");
                 }
 
-                // "File accepted" is not "QSO ingested" (QSO #50, 2026-07-03): LoTW can take the file and
+                // "File accepted" is not "QSO ingested": LoTW can take the file and
                 // still ingest zero QSOs -- a stale certificate the web form calls "Authentication failed",
                 // or an unrecognized TQSL/certificate. Marking those `uploaded` is what permanently froze
                 // the LoTW status. Only an ingest that positively reports the batch counts as done.
