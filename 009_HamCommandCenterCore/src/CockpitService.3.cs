@@ -1,7 +1,0 @@
-using System;
-
-namespace HamCommandCenter.Core;
-
-public sealed partial class CockpitService : IDisposable
-{
-}
