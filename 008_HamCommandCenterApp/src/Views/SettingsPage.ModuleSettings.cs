@@ -126,5 +126,5 @@ public partial class SettingsPage : UserControl
     /// Sets a button's caption to the translated text for the key, and skips a button that does not
     /// exist.
     /// </summary>
-    void nl(string name, string key) { if (this.Find<Button>(name) is { } b) b.Content = I18n.T(key); }
+    void SetButtonText(string name, string key) { if (this.Find<Button>(name) is { } b) b.Content = I18n.T(key); }
 }
