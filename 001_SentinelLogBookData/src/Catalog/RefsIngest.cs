@@ -17,7 +17,7 @@ public static class RefsIngest
         var wwff = await db.RefWwffs.CountAsync(ct);
         // Each flag turns true at its threshold. The sufficient flag below ignores IOTA, so a
         // catalog without island groups can still count as sufficient.
-        var coverage = new { pota = parks >= 5000, sota = summits >= 50_000, iota = iota >= 800, wwff = wwff >= 8000 };
+        var coverage = new { pota = parks >= RefsOfficial.PotaComplete, sota = summits >= RefsOfficial.SotaComplete, iota = iota >= RefsOfficial.IotaComplete, wwff = wwff >= RefsOfficial.WwffComplete };
         return new
         {
             data_available = true,

@@ -20,7 +20,7 @@ public sealed class SdrDoor : IScuDoor, IDisposable, IRfScopeSource
     private readonly object gate = new();
 
     private readonly SdrDsp dsp = new();
-    private readonly SdrSpectrum spec = new SdrSpectrum(1_536_000);
+    private readonly SdrSpectrum spec = new SdrSpectrum(SdrDsp.InputRate);
     private readonly Queue<short> rx = new Queue<short>();
     private short[] audio = new short[SdrDsp.AudioFor(256 * 1024)];
     private short[] hear = new short[SdrDsp.AudioFor(256 * 1024)];
@@ -123,7 +123,7 @@ public sealed class SdrDoor : IScuDoor, IDisposable, IRfScopeSource
             // so that the reopen still happens.
             try { dev?.Dispose(); } catch { }
             dev = null;
-            var first = RtlSdrDevice.TryOpen(index, 1_536_000, out var why);
+            var first = RtlSdrDevice.TryOpen(index, SdrDsp.InputRate, out var why);
             if (first == null) { status = "SDR: " + why; return false; }
             first.SetPpm(ppm);
             dev = first;
@@ -209,7 +209,7 @@ public sealed class SdrDoor : IScuDoor, IDisposable, IRfScopeSource
             var d = dev;
             var gains = d?.Gains.Select(g => g / 10.0).ToArray() ?? Array.Empty<double>();
             return new Panel(d?.Running == true, d == null ? "" : d.Product.Length > 0 ? d.Product : d.Name,
-                d?.TunerType.ToString() ?? "", 1_536_000, lo, gains,
+                d?.TunerType.ToString() ?? "", SdrDsp.InputRate, lo, gains,
                 gainTenths >= 0 ? gainTenths / 10.0 : -1, gainTenths < 0, rtlAgc, biasT, ppm, dsp.Mode, dsp.PassbandHz);
         }
     }
