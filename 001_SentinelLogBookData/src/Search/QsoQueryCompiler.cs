@@ -491,8 +491,8 @@ public static class QsoQueryCompiler
     private static string CompileTime(string cmp, QsoQueryNode node, DynamicParameters args, string p)
     {
         var a = CompactTime(node.From ?? node.Value);
-        // To falls back to Value. In "between" a missing To reuses From, and any other operator
-        // tests for the exact HHMM.
+        // To falls back to Value. In "between" a missing To reuses From, "ne" excludes the HHMM
+        // and any other operator tests for the exact HHMM.
         var b = CompactTime(node.To ?? node.Value);
         if (a is null) throw new QsoQueryException("time required");
         args.Add(p + "a", a);
@@ -501,7 +501,7 @@ public static class QsoQueryCompiler
             args.Add(p + "b", b ?? a);
             return $"strftime('%H%M', q.StartUtc) >= @{p}a AND strftime('%H%M', q.StartUtc) <= @{p}b";
         }
-        return "strftime('%H%M', q.StartUtc) = @" + p + "a";
+        return "strftime('%H%M', q.StartUtc) " + (cmp == "ne" ? "<>" : "=") + " @" + p + "a";
     }
 
     private static string CompileSince(QsoQueryNode node, DynamicParameters args, string p)
@@ -572,17 +572,18 @@ public static class QsoQueryCompiler
             return $"NOT EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}')";
         // "not_empty" and the any-style values match any reference in the program, whatever its
         // role.
+        var not = cmp == "ne" ? "NOT " : "";
         if (cmp == "not_empty" || v is "Y" or "YES" or "*" or "ANY")
-            return $"EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}')";
+            return not + $"EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}')";
         if (v is "MY" or "THEIR")
         {
             args.Add(p, v.ToLowerInvariant());
-            return $"EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}' AND p.Role=@{p})";
+            return not + $"EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}' AND p.Role=@{p})";
         }
         // Any other value matches as a substring of the reference. "K-0" finds every reference
         // that contains "K-0".
         args.Add(p, "%" + v + "%");
-        return $"EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}' AND p.Ref LIKE @{p})";
+        return not + $"EXISTS (SELECT 1 FROM qso_program_refs p WHERE p.QsoId=q.Id AND p.Program='{program}' AND p.Ref LIKE @{p})";
     }
 
     private static string CompileMode(string cmp, QsoQueryNode node, DynamicParameters args, string p)
@@ -636,10 +637,11 @@ public static class QsoQueryCompiler
     {
         var v = (node.Value ?? "").Trim().ToUpperInvariant();
         if (cmp == "empty") return "(q.SatName = '' AND UPPER(COALESCE(q.PropMode,'')) <> 'SAT')";
+        var not = cmp == "ne" ? "NOT " : "";
         if (v is "Y" or "YES" or "SAT" or "1" or "*" or "ANY" || cmp == "not_empty")
-            return "(q.SatName <> '' OR UPPER(q.PropMode) = 'SAT')";
+            return not + "(q.SatName <> '' OR UPPER(q.PropMode) = 'SAT')";
         args.Add(p, "%" + v + "%");
-        return "UPPER(q.SatName) LIKE @" + p;
+        return not + "(UPPER(q.SatName) LIKE @" + p + ")";
     }
 
     private static string CompileFlag(string sql, string cmp, QsoQueryNode node)
