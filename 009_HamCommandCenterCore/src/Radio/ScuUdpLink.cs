@@ -591,16 +591,11 @@ public sealed class ScuUdpLink : IScuDoor, IDisposable, IRfScopeSource
         return false;
     }
 
-    /// <summary>The latest scope center, or a recent streamed frequency, answers a frequency read without a round trip.</summary>
+    /// <summary>A recent streamed frequency (a scope frame's centre notes one too) answers a frequency read without a round trip.</summary>
     bool TryCachedFreq(out uint hz)
     {
         lock (_gate)
         {
-            uint cf = _latestScope?.CenterHz ?? 0;
-            // The scope centre is trusted only within 30 kHz to 75 MHz, outside which it is
-            // treated as absent, and only while it is the latest streamed value noted within 500 ms.
-            if (cf is >= 30000 and <= 75000000 && cf == _streamHz && Environment.TickCount64 - _streamHzAt < 500)
-            { hz = cf; return true; }
             hz = _streamHz;
             // A streamed frequency answers reads only for 500 ms after it was noted.
             return hz is >= 30000 and <= 75000000 && Environment.TickCount64 - _streamHzAt < 500;
