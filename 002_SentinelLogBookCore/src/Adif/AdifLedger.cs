@@ -14,8 +14,7 @@ public static class AdifLedger
         // Any APP_LOTW* field without LOTW_QSL_RCVD or LOTW_QSL_SENT marks a LoTW-style export: LoTW
         // may then take its received flag from QSL_RCVD, and no paper-card confirmation is read, so
         // that QSL_RCVD is not counted twice.
-        var appLotw = fields.Keys.Any(k => k.StartsWith("APP_LOTW", StringComparison.OrdinalIgnoreCase))
-            && Get(fields, "LOTW_QSL_RCVD").Length == 0 && Get(fields, "LOTW_QSL_SENT").Length == 0;
+        var appLotw = IsLotwStyle(fields);
         var confirmations = new List<AdifConfirmation>();
         Add(confirmations, fields, "lotw", "LOTW_QSL_RCVD", "LOTW_QSL_SENT", appLotw);
         Add(confirmations, fields, "eqsl", "EQSL_QSL_RCVD", "EQSL_QSL_SENT", false);
@@ -66,8 +65,7 @@ public static class AdifLedger
         var fields = new Dictionary<string, string>(qso.Raw, StringComparer.OrdinalIgnoreCase);
         // In a LoTW-style raw set QSL_RCVD holds LoTW's received flag; it moves to LOTW_QSL_RCVD and
         // the other card fields are cleared, so only card confirmations fill them.
-        if (fields.Keys.Any(k => k.StartsWith("APP_LOTW", StringComparison.OrdinalIgnoreCase))
-            && Get(fields, "LOTW_QSL_RCVD").Length == 0 && Get(fields, "LOTW_QSL_SENT").Length == 0)
+        if (IsLotwStyle(fields))
         {
             if (fields.Remove("QSL_RCVD", out var lotwRcvd)) Put(fields, "LOTW_QSL_RCVD", lotwRcvd);
             fields.Remove("QSL_SENT"); fields.Remove("QSLRDATE"); fields.Remove("QSLSDATE");
@@ -334,6 +332,10 @@ public static class AdifLedger
     private static IEnumerable<string> SplitRefs(string value)
         => value.Replace(';', ',').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(v => v.ToUpperInvariant());
+
+    private static bool IsLotwStyle(IReadOnlyDictionary<string, string> fields)
+        => fields.Keys.Any(k => k.StartsWith("APP_LOTW", StringComparison.OrdinalIgnoreCase))
+           && Get(fields, "LOTW_QSL_RCVD").Length == 0 && Get(fields, "LOTW_QSL_SENT").Length == 0;
 
     private static string Get(IReadOnlyDictionary<string, string> fields, string name)
         => fields.TryGetValue(name, out var value) ? value.Trim() : "";
