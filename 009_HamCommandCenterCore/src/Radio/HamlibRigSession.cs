@@ -689,14 +689,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
         {
             // An acknowledged VFO switch updates the cached VFO; FreqA is stored only when the
             // following frequency write is acknowledged.
-            var v = tcp.Execute("V VFOA", CommandTimeoutMs());
-            if (v.Ok)
-            {
-                lock (_gate)
-                    _vfo = RigParam.VfoA;
-                Notify(RigParam.VfoA);
-            }
-
+            SelectVfoA(tcp);
             var r = tcp.Execute("F " + value.ToString(CultureInfo.InvariantCulture), CommandTimeoutMs());
             if (r.Ok)
             {
@@ -711,6 +704,16 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
 
             return r;
         });
+    }
+
+    /// <summary>Selects VFO A; an acknowledged switch updates the cached VFO.</summary>
+    private void SelectVfoA(HamlibTcpClient tcp)
+    {
+        if (!tcp.Execute("V VFOA", CommandTimeoutMs()).Ok)
+            return;
+        lock (_gate)
+            _vfo = RigParam.VfoA;
+        Notify(RigParam.VfoA);
     }
 
     private void WriteFreqB(long value)
@@ -826,13 +829,7 @@ public sealed class HamlibRigSession : IRigControl, IDisposable
                 // VFO A is selected again at the end, whatever VFO was active before.
                 tcp.Execute("V VFOB", CommandTimeoutMs());
                 tcp.Execute("M " + name + " 0", CommandTimeoutMs());
-                var v = tcp.Execute("V VFOA", CommandTimeoutMs());
-                if (v.Ok)
-                {
-                    lock (_gate)
-                        _vfo = RigParam.VfoA;
-                    Notify(RigParam.VfoA);
-                }
+                SelectVfoA(tcp);
             }
 
             return true;
