@@ -897,7 +897,7 @@ public sealed class HamLogClient : IDisposable, IDigiLogMemory
             }
             if (rows.Count > 0)
             {
-                // v0.10.3: persist BEFORE applying slots — a lot palette tap can read SQLite
+                // Persist BEFORE applying slots — a lot palette tap can read SQLite
                 // mid-backfill. Chunk inserts so ~6k rows never hold one writer lock for minutes.
                 for (var off = 0; off < rows.Count; off += 500)
                     IngestRemote(rows.Skip(off).Take(500));
@@ -1127,7 +1127,7 @@ public sealed class HamLogClient : IDisposable, IDigiLogMemory
 
     // --- award slots ---
 
-    /// <summary>Follow-up pulls add new QSOs; never shrink memory (v0.10.6 count-drop bug).</summary>
+    /// <summary>Follow-up pulls add new QSOs; never shrink memory.</summary>
     private void MergeSlots(IReadOnlyList<HamLogRow> rows) => ApplySlots(rows, replace: false);
 
     private void ApplySlots(IReadOnlyList<HamLogRow> rows, bool replace)

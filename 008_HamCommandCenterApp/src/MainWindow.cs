@@ -608,7 +608,7 @@ namespace HamCommandCenter.App
             HandleMessage(kind, root);
         }
 
-        // ============== v1.9.46: UNDOCK — sub-window → main cockpit (same as settings "Dock here") ==============
+        // ============== UNDOCK — sub-window → main cockpit (same as settings "Dock here") ==============
         public void DockModule(string view)
         {
             if (view == "log") App.Services.CloseLogDesk();

@@ -6,7 +6,7 @@ namespace HamCommandCenter.Core;
 
 /// <summary>
 /// Wires the vendored logging engine's neutral boundaries to the app: the localizer, the data root,
-/// geography, and — because the clean engine ships no award model — the Phase-2 award knowledge
+/// geography, and — because the clean engine ships no award model — the award knowledge
 /// injected as the <see cref="IAwardIndex"/> factory, the DXCC entity resolver, and the log-mode
 /// normaliser. <see cref="OnLoad"/> runs before the entry point or any engine access.
 /// </summary>

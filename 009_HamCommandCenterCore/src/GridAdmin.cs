@@ -1,7 +1,7 @@
 namespace HamCommandCenter.Core;
 
 /// <summary>
-/// Spec 232 §2c — maidenhead grid -> country/admin via bundled box table. No external lookup needed.
+/// Maidenhead grid -> country/admin via bundled box table. No external lookup needed.
 /// </summary>
 public static class GridAdmin
 {
@@ -87,7 +87,7 @@ public static class GridAdmin
         new("VE", "NL", 46.5, 60.5, -67.9, -52.5, 50),
     ];
 
-    /// <summary>Country + admin for a maidenhead grid via the bundled box table (§2). Empty
+    /// <summary>Country + admin for a maidenhead grid via the bundled box table. Empty
     /// out-params and false when the grid is unparseable or inside no box.</summary>
     public static bool TryFromGrid(string? grid, out string country, out string admin)
     {
@@ -122,7 +122,7 @@ public static class GridAdmin
     }
 
     /// <summary>
-    /// Standard CQ zone from admin within a country (spec 232 §3c). AK defaults to 1 here;
+    /// Standard CQ zone from admin within a country. AK defaults to 1 here;
     /// unknown admins return 0.
     /// </summary>
     public static int CqZoneOf(string? country, string? admin)

@@ -11,7 +11,7 @@ public static class HamlibNet
     public const string RigName = "Hamlib NET rigctl";
     public const int NetRigCtlModelId = 2;
 
-    // Split verbs (spec 78 §5).
+    // Split verbs.
     public const string SplitVfoSet = "\\set_split_vfo";
     public const string SplitVfoGet = "\\get_split_vfo";
     public const string SplitFreqSet = "\\set_split_freq";
@@ -341,7 +341,7 @@ public static class HamlibNet
         return false;
     }
 
-    /// <summary>Parse Hamlib "Split:" reply (spec 78 O4a). Unparseable → false.</summary>
+    /// <summary>Parse Hamlib "Split:" reply. Unparseable → false.</summary>
     public static bool TryParseSplit(IEnumerable<string> lines, out bool on)
     {
         on = false;
@@ -360,7 +360,7 @@ public static class HamlibNet
         return false;
     }
 
-    /// <summary>Parse Hamlib "Power Status:" reply (\get_powerstat) → PowerStat (spec 102 §2).</summary>
+    /// <summary>Parse Hamlib "Power Status:" reply (\get_powerstat) → PowerStat.</summary>
     public static bool TryParsePowerStat(IEnumerable<string> lines, out PowerStat stat)
     {
         stat = PowerStat.Off;

@@ -1,6 +1,6 @@
 namespace HamCommandCenter.Core;
 
-/// <summary>Onboard.11 §9 — routes shim actions to the spec desk shell (/cockpit.html), not the retired shack UI.</summary>
+/// <summary>Routes shim actions to the spec desk shell (/cockpit.html), not the retired shack UI.</summary>
 public sealed class HeadlessDeckHost : IDeckHost
 {
     /// <summary>
@@ -10,7 +10,7 @@ public sealed class HeadlessDeckHost : IDeckHost
 
     public HeadlessDeckHost(Action<string>? log = null) => _log = log;
 
-    /// <summary>§8.12 Help menu — spec desk help lives at /cockpit.html?onboard=1.</summary>
+    /// <summary>Help menu — spec desk help lives at /cockpit.html?onboard=1.</summary>
     public void OpenHelp() => _log?.Invoke("open-help (headless: open /cockpit.html help in browser)");
 
     public void OpenSetup() => _log?.Invoke("open-setup (headless: use web desk Settings)");

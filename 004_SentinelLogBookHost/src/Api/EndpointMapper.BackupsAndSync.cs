@@ -10,7 +10,7 @@ using SentinelLogBook.Core.Vault;
 namespace SentinelLogBook.Host.Api;
 
 /// <summary>
-/// Functional API surface (spec §3, §13 M2).
+/// Functional API surface.
 /// </summary>
 public static partial class EndpointMapper
 {
@@ -78,7 +78,7 @@ public static partial class EndpointMapper
 
     private static void MapSync(RouteGroupBuilder v1)
     {
-        // LoTW setup pieces (spec §5.6, M11): is TQSL installable, can the
+        // LoTW setup pieces: is TQSL installable, can the
         // operator's certificate sign? None of these upload anything.
         v1.MapGet("/sync/lotw", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
         {
@@ -148,8 +148,8 @@ public static partial class EndpointMapper
         v1.MapPost("/sync/run/{channel}", async (HttpContext http, string channel, SyncCoordinator sync, CancellationToken ct) =>
         {
             ApiKeyAuth.Require(http, "sync");
-            // Manual path triggers run regardless of the period/Schedule toggle
-            // (spec §5.1); the scheduler obeys enabled + period.
+            // Manual path triggers run regardless of the period/Schedule toggle;
+            // the scheduler obeys enabled + period.
             await WriteJsonKeepingAlive(http, sync.RunChannelAsync(channel, ct, respectBreaker: false, userDownload: true), ct);
         });
         v1.MapPost("/settings/test", async (HttpContext http, SyncCoordinator sync, CancellationToken ct) =>
@@ -162,7 +162,7 @@ public static partial class EndpointMapper
             ApiKeyAuth.Require(http, "read");
             return Results.Json(await sync.RunProbeAsync(channel, ct));
         });
-        // Next-run queue (spec §5.7), read from the scheduler's state file.
+        // Next-run queue, read from the scheduler's state file.
         // A missing file (fresh install / scheduler hasn't ticked yet) is not
         // an error.
         v1.MapGet("/sync/schedule", (HttpContext http) =>

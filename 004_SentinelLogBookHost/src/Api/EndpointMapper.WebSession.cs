@@ -304,7 +304,7 @@ public static partial class EndpointMapper
         var http = ctx.HttpContext;
         try
         {
-            // 1.5.19 FIX-6 — refuse endpoints with a uniform 503 while a system
+            // Refuse endpoints with a uniform 503 while a system
             // restore is staging. The staged-in logbook file may not match the
             // SQLite views the endpoint expects; better to fail clean than 500 mid-flight.
             var gate = http.RequestServices.GetRequiredService<SystemRestoreGate>();
@@ -335,7 +335,7 @@ public static partial class EndpointMapper
                 Guid orgId;
                 if (session.HasLog)
                 {
-                    // Log files may predate the Organization seed (1.5.17 pattern).
+                    // Log files may predate the Organization seed.
                     var db = http.RequestServices.GetRequiredService<LogbookDbContext>();
                     try
                     {
@@ -403,7 +403,7 @@ public static partial class EndpointMapper
             ctx.Response.ContentType = "text/html; charset=utf-8";
             // index.html must never be cached: it references content-hashed asset names that
             // change every build, so a stale cached copy points the browser at dead JS and
-            // forces a hard refresh. (1.4.7 hotfix.)
+            // forces a hard refresh.
             ctx.Response.Headers.CacheControl = "no-cache, no-store, must-revalidate";
             await ctx.Response.SendFileAsync(indexFile);
         });

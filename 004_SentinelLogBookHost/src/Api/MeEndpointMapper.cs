@@ -239,7 +239,7 @@ public static class MeEndpointMapper
             });
         });
 
-        // 25.5 Phase E — the signed-in operator's OWN certificate registry.
+        // The signed-in operator's OWN certificate registry.
         g.MapGet("/me/master/stats", async (HttpContext http, MasterDbService master, CancellationToken ct) =>
         {
             var p = ApiKeyAuth.Require(http, new[] { "read" });

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace SentinelLogBook.Host.Auth;
 
-/// <summary>Cookie session for operator accounts (v1.5).</summary>
+/// <summary>Cookie session for operator accounts.</summary>
 public static class AccountAuth
 {
     public const string CookieName = "sentinel.session";

@@ -14,7 +14,7 @@ public interface IApnsSender
     Task SendAsync(AccountDevice device, PushNotice notice, InstallationProfile profile, CancellationToken ct);
 }
 
-/// <summary>Recording fake for tests (§9.2) — no APNs traffic, just what would have been sent.</summary>
+/// <summary>Recording fake for tests — no APNs traffic, just what would have been sent.</summary>
 public sealed class MemoryApnsSender : IApnsSender
 {
     /// <summary>

@@ -31,7 +31,7 @@ public sealed class QsoIngestService
     private readonly ClubLogLiveSync? clubLogLive;
     private readonly UserSendGate? sends;
 
-    // §0.8: in-tab Operator sessions have no AsyncLocal, so master/settings mirrors would use
+    // In-tab Operator sessions have no AsyncLocal, so master/settings mirrors would use
     // BackgroundOperator (empty) and skip entirely. Resolve per-tab HTTP session first, then fall back.
     private OperatorSession? Operator() =>
         (http?.HttpContext is { } ctx ? AccountAuth.Current(ctx) : null)
@@ -274,7 +274,7 @@ public sealed class QsoIngestService
     }
 
     /// <summary>
-    /// Best-effort single-QSO mirror. Skipped when sharing one SQLite with primary (§0.8 single-source).
+    /// Best-effort single-QSO mirror. Skipped when sharing one SQLite with primary.
     /// </summary>
     private async Task MirrorToPrimaryAsync(IReadOnlyDictionary<string, string> fields, string source, CancellationToken ct)
     {
@@ -582,7 +582,7 @@ public sealed class QsoIngestService
         if (!Has(resolved, "STATION_CALLSIGN") && Has(resolved, "APP_LOTW_OWNCALL"))
             resolved["STATION_CALLSIGN"] = resolved["APP_LOTW_OWNCALL"].Trim().ToUpperInvariant();
 
-        // §0.8: a log import may carry no STATION_CALLSIGN. Resolve the operator's
+        // A log import may carry no STATION_CALLSIGN. Resolve the operator's
         // OWNING station so DXCC and view-space have a definite context.
         // Only when unset; an imported call always wins.
         if (!Has(resolved, "STATION_CALLSIGN"))
@@ -667,7 +667,7 @@ public sealed class QsoIngestService
         var conn = await OpenAsync(ct);
         var hot = new QsoHotPath(conn, db.Database.ProviderName ?? "sqlite");
         await hot.PatchAsync(orgId, qsoId, resolved, ct);
-        // §0.8/§0.9: confirm (and any patch) must reach the master aggregate immediately.
+        // Confirm (and any patch) must reach the master aggregate immediately.
         await MirrorToMasterAsync(resolved, "patch", ct);
     }
 
