@@ -597,8 +597,8 @@ public static class QsoQueryCompiler
                 parts.Add(ModeSql(one, args, p + (i++)));
             return parts.Count > 0 ? "(" + string.Join(" OR ", parts) + ")" : "1=0";
         }
-        var one0 = ModeSql(raw, args, p);
-        return cmp == "ne" && one0 != "1=1" ? "NOT (" + one0 + ")" : one0;
+        var modeMatch = ModeSql(raw, args, p);
+        return cmp == "ne" && modeMatch != "1=1" ? "NOT (" + modeMatch + ")" : modeMatch;
     }
 
     private static string ModeSql(string raw, DynamicParameters args, string p)
