@@ -59,7 +59,7 @@ public sealed class HamLogClient : IDisposable, IDigiLogMemory
     public bool HasMode(string entity, string mode) => _awards.HasMode(entity, mode);
     public bool HasFieldRef(string reference) => _awards.HasFieldRef(reference);
 
-    public bool HasCall(string call, string? band = null) => ((IDigiLogMemory)_awards.Digi).HasCall(call, band);
+    public bool HasCall(string call, string? band = null) => _awards.Digi.HasCall(call, band);
     public bool HasCallSlot(string call, string band, string mode) => _awards.Digi.HasCallSlot(call, band, mode);
     public bool HasGrid(string grid, string band, string mode) => _awards.Digi.HasGrid(grid, band, mode);
     public bool HasState(string state, string band) => _awards.Digi.HasState(state, band);

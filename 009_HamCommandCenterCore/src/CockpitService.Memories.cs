@@ -296,7 +296,7 @@ public sealed partial class CockpitService : IDisposable
         {
             case "store":
             {
-                var hz = (long)OperatorDialHz();
+                var hz = OperatorDialHz();
                 // A negative dial reading becomes 0 before the check, so it fails the check
                 // instead of wrapping round in the ulong cast.
                 if (!Geo.IsReceivableHz((ulong)Math.Max(0L, hz)))

@@ -199,7 +199,7 @@ public sealed partial class CockpitService
     }
 
     public Task LoadModulesAsync(IEnumerable<ILorralorModule> modules)
-        => LoadModulesAsync(modules, (IReadOnlySet<string>?)null);
+        => LoadModulesAsync(modules, null);
 
     public string? ModuleFolder(string id)
     {
@@ -247,7 +247,7 @@ public sealed partial class CockpitService
         Modules.Radio = () => new
         {
             connected = _cat.Connected,
-            hz = (long)_cat.FreqHz,
+            hz = _cat.FreqHz,
             mode = _cat.Mode ?? "",
             band = Geo.BandName(_cat.FreqHz / 1000d),
             ptt = _cat.PttOn,

@@ -108,7 +108,7 @@ public sealed partial class CockpitService : IDisposable
     public RadioAudio RadioAudio => _radioAudio ??= NewRadioAudio();
     private RadioAudio NewRadioAudio() => new RadioAudio(
         () => _rig.Settings.UsesRemoteDoor
-            ? (_scuLink != null ? (IFt8AudioIo)new ScuFt8Audio(_scuLink) : new DoorPendingAudio())
+            ? (_scuLink != null ? new ScuFt8Audio(_scuLink) : new DoorPendingAudio())
             : Ft8AudioIoFactory.Create(_settings.Get("ft8.audioIn"),
                                        _settings.Get("ft8.audioOut")))
     {

@@ -121,7 +121,7 @@ public sealed class ScuFt8Audio : IFt8AudioIo
             // ahead of real time.
             var lead = Math.Clamp(_link.TxLeadMs, 50, LeadMs);      // the door's value, guarded where it's used
             var target = (now - _startMs + lead) * Rate / 1000;
-            var count = (int)Math.Min((long)_backlog.Count, Math.Max(0L, target - _sent));
+            var count = (int)Math.Min(_backlog.Count, Math.Max(0L, target - _sent));
             if (count > 0)
             {
                 chunk = new short[count];

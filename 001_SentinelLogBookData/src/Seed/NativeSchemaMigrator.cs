@@ -289,7 +289,7 @@ public static class NativeSchemaMigrator
             {
                 // GetValue returns the stored value's runtime type (string, byte[], long, double),
                 // which ConvertValue dispatches on.
-                object? raw = reader.IsDBNull(i) ? (object?)DBNull.Value : reader.GetValue(i);
+                object? raw = reader.IsDBNull(i) ? DBNull.Value : reader.GetValue(i);
                 insert.Parameters[i].Value = ConvertValue(raw, destCols[i], destNotNull[i]);
             }
             await insert.ExecuteNonQueryAsync(ct);

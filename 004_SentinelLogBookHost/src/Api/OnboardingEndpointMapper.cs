@@ -34,7 +34,7 @@ public static class OnboardingEndpointMapper
             return Results.Json(new
             {
                 adminConfigRequired = true,
-                storageCandidates = (object)installation.StorageCandidates(),
+                storageCandidates = installation.StorageCandidates(),
             });
         });
 

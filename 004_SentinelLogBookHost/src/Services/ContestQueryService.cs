@@ -416,7 +416,7 @@ public sealed class ContestQueryService
             sponsor,
             exchangeKind = exchange,
             qsoCount = counts.GetValueOrDefault(adifId),
-            lastQsoDate = lastQso.TryGetValue(adifId, out var last) ? last.ToString("yyyy-MM-dd") : null as string,
+            lastQsoDate = lastQso.TryGetValue(adifId, out var last) ? last.ToString("yyyy-MM-dd") : null,
         };
 
     /// <summary>

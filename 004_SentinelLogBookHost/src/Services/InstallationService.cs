@@ -195,7 +195,7 @@ public sealed class LogCatalogService
                 // fails the whole list, while sidecar files use FindSoloAsync and just report no
                 // count.
                 var org=await OrganizationQuery.RequireAsync(_dbContext.Organizations.AsNoTracking(),ct);
-                count=await new SentinelLogBook.Data.HotPath.QsoHotPath((System.Data.IDbConnection)conn,_dbContext.Database.ProviderName??"sqlite").CountAsync(org.Id,ct);
+                count=await new SentinelLogBook.Data.HotPath.QsoHotPath(conn,_dbContext.Database.ProviderName??"sqlite").CountAsync(org.Id,ct);
             }else if(System.IO.File.Exists(e.Path)){
                 try{await using var tmp=LogbookContextFactory.OpenSqlite(e.Path);var org=await OrganizationQuery.FindSoloAsync(tmp.Organizations.AsNoTracking(),ct);if(org is not null){await tmp.Database.OpenConnectionAsync(ct);count=await new SentinelLogBook.Data.HotPath.QsoHotPath(tmp.Database.GetDbConnection(),"sqlite").CountAsync(org.Id,ct);}}catch(Exception){count=null;}// count is best-effort; a bad/locked sidecar db must not 500 the whole log list
             }

@@ -99,8 +99,8 @@ public static class AfScopeFrame
         {
             AfSideband.Usb => dialHz + (uint)a,
             AfSideband.Lsb => dialHz > (uint)a ? dialHz - (uint)a : 0u,
-            AfSideband.CwUsb => (int)dialHz + a - pitch > 0 ? (uint)((long)dialHz + a - pitch) : 0u,
-            AfSideband.CwLsb => (int)dialHz - a + pitch > 0 ? (uint)((long)dialHz - a + pitch) : 0u,
+            AfSideband.CwUsb => (int)dialHz + a - pitch > 0 ? (uint)(dialHz + a - pitch) : 0u,
+            AfSideband.CwLsb => (int)dialHz - a + pitch > 0 ? (uint)(dialHz - a + pitch) : 0u,
             _                => 0u,
         };
     }

@@ -160,12 +160,12 @@ public sealed class SdrDsp
         long tuningOffset = dial - lo;
         // Negative rate rotates the dial-minus-LO offset down to zero; e.g. dial 14,074,000 with
         // LO 14,000,000 is a 74 kHz offset, about -0.303 rad per input sample.
-        double corrRadPerSample = -2 * Math.PI * tuningOffset / (double)InputRate;
+        double corrRadPerSample = -2 * Math.PI * tuningOffset / InputRate;
         bool cw = Normalize(mode) is "CW" or "CWR" or "RTTY" or "RTTYR";
         // CW uses +pitch; CWR and RTTY take the opposite sign and RTTYR the positive mark tone, so
         // the beat note lands on the other side of the carrier.
         int bfoHz = Normalize(mode) switch { "CWR" => -pitch, "RTTY" => -RttyMarkHz, "RTTYR" => RttyMarkHz, _ => pitch };   // CWR/RTTY: flip the zero-beat hole across the carrier
-        double bfoRadPerSample = 2 * Math.PI * bfoHz / (double)AudioRate;
+        double bfoRadPerSample = 2 * Math.PI * bfoHz / AudioRate;
         bool am = mode == "AM", fm = mode == "FM";
         // Per-sample one-pole coefficient exp(-1/(384000*75e-6)) = exp(-1/28.8), about 0.966.
         double decay = Math.Exp(-1.0 / (WfmRate * DeemphasisSeconds));   // 75 us de-emphasis at 384 kHz
