@@ -246,9 +246,9 @@ public sealed partial class Ft8RxMonitor : IDisposable
         // Clearing _run lets Start be called again later. Write also stops filling the ring.
         if (!TryOpen(out var hwo)) { _run = false; return; }
 
-        // 48000 / 25 is one ChunkMs of output frames: 1920 frames, or 3840 interleaved samples per
+        // OutRate / 25 is one ChunkMs of output frames: 1920 frames, or 3840 interleaved samples per
         // buffer.
-        int frames = 48000 / 25;                     // 40 ms
+        int frames = OutRate / 25;                     // 40 ms
         int samples = frames * Channels;
         var bufs = new PlayBuf[Buffers];
         for (int i = 0; i < bufs.Length; i++) bufs[i] = new PlayBuf(samples);

@@ -27,8 +27,8 @@ public static class MapTiles
     /// clamped to 0..WorldZoomCap.</summary>
     public static int ZoomForWorldWidth(double widthPx)
     {
-        if (widthPx < 256) return 0;
-        return Math.Clamp((int)Math.Floor(Math.Log(widthPx / 256.0, 2)), 0, WorldZoomCap);
+        if (widthPx < PixelSize) return 0;
+        return Math.Clamp((int)Math.Floor(Math.Log(widthPx / PixelSize, 2)), 0, WorldZoomCap);
     }
 
     public static MapTile At(double lon, double lat, int z)

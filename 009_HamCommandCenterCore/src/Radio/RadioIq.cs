@@ -236,7 +236,7 @@ public sealed class RadioIq : IIqFeed
         /// Stage one decimates 1.536 MHz by 8 to 192 kHz; the IF path then decimates by 4 more to
         /// 48 kHz.
         /// </summary>
-        readonly DecimatingFir _s1 = new(SdrFilters.LowPass(255, 82_000, 1_536_000), 8),
+        readonly DecimatingFir _s1 = new(SdrFilters.LowPass(255, 82_000, SdrDsp.InputRate), 8),
             _s2;
         double _cr = 1, _ci;
         public float[] Output = new float[32784];
@@ -253,7 +253,7 @@ public sealed class RadioIq : IIqFeed
 
         public int Run(ReadOnlySpan<byte> u8, double offsetHz, bool mirror)
         {
-            const double raw = 1_536_000;
+            const double raw = SdrDsp.InputRate;
             // Eight decimation on two bytes per sample gives one output float per 16 input bytes,
             // plus slack.
             var needed = u8.Length / 16 + 4;

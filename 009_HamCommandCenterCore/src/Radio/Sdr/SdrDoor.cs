@@ -36,7 +36,7 @@ public sealed class SdrDoor : IScuDoor, IDisposable, IRfScopeSource
     private string status = "SDR";
 
     private long dial = 14_200_000;
-    private int span = 1_000_000;
+    private int span = DefaultSpanHz;
     private double rf = 0.7;
     private int gainTenths = -1;
     private bool rtlAgc;
@@ -311,7 +311,7 @@ public sealed class SdrDoor : IScuDoor, IDisposable, IRfScopeSource
     /// Where the capture's centre (LO) belongs for this dial: the held LO while it still serves,
     /// otherwise a new one. <paramref name="span"/> selects the held window's width.
     /// </summary>
-    public static long PlanLo(long dial, long lo, int span = 1_000_000)
+    public static long PlanLo(long dial, long lo, int span = DefaultSpanHz)
     {
         // Worked example at the default 1,000,000 Hz span: 672,000 - 500,000 = 172,000 Hz of
         // usable offset, so the dial may sit between 20 kHz and 172 kHz from the LO.
