@@ -2,9 +2,9 @@ namespace SentinelLogBook.Core.Wsjtx;
 
 /// <summary>
 /// Merges the short-lived field sets WSJT-X sends while a QSO is still being
-/// captured into a single record. A newer logged packet supersedes the one
-/// still being held; continuity with an ADIF record is keyed on
-/// call + band + mode + the logging station's callsign.
+/// captured into a single record. A newer logged packet of the same contact
+/// supersedes the one still being held; continuity, also with an ADIF record, is
+/// keyed on call + band + mode + the logging station's callsign.
 /// </summary>
 public sealed class QsoCoalescer
 {
@@ -44,17 +44,21 @@ public sealed class QsoCoalescer
         var key = WsjtxQsoMapper.MergeKey(fields);
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         CancellationTokenSource cts;
+        Pending? finished = null;
 
         lock (_gate)
         {
-            // Only one record is held at a time; any newer logged packet replaces it whatever its
-            // key.
+            // Only one record is held at a time. A newer packet of the same contact replaces it;
+            // the held record of another contact is complete and is played now.
             if (_pending is { } superseded)
             {
                 superseded.Cts.Cancel();
-                // The superseded record is dropped, not emitted, but its task still completes so
-                // its caller can acknowledge.
-                superseded.Done.TrySetResult(); // its caller still needs to ack
+                // A superseded record of the same contact is dropped, not emitted, but its task
+                // still completes so its caller can acknowledge.
+                if (KeysMatch(superseded.Key, key))
+                    superseded.Done.TrySetResult(); // its caller still needs to ack
+                else
+                    finished = superseded;
             }
 
             cts = new CancellationTokenSource();
@@ -62,6 +66,12 @@ public sealed class QsoCoalescer
         }
 
         // Fire and forget; completion and errors surface through done instead of this task.
+        if (finished is not null)
+            _ = Task.Run(async () =>
+            {
+                try { await _emit(finished.Fields).ConfigureAwait(false); finished.Done.TrySetResult(); }
+                catch (Exception ex) { finished.Done.TrySetException(ex); }
+            });
         _ = WaitAsync(key, fields, cts, done);
         return done.Task;
     }
@@ -126,19 +136,15 @@ public sealed class QsoCoalescer
         }
         catch (OperationCanceledException)
         {
-            done.TrySetResult(); // superseded or flushed
-            return;
+            return; // superseded, flushed or played: whoever cancelled completes done
         }
 
         lock (_gate)
         {
             // The reference check catches a newer hold with the same key, which must win over this
-            // expired one.
+            // expired one. Whoever took the hold away completes done.
             if (_pending is null || !KeysMatch(_pending.Key, key) || !ReferenceEquals(_pending.Cts, cts))
-            {
-                done.TrySetResult();
                 return;
-            }
 
             _pending = null;
         }
@@ -146,11 +152,13 @@ public sealed class QsoCoalescer
         try
         {
             await _emit(fields).ConfigureAwait(false);
-        }
-        finally
-        {
-            // done completes even if emit throws, so callers waiting on it never hang.
             done.TrySetResult();
+        }
+        catch (Exception ex)
+        {
+            // done carries the sink's failure, so callers waiting on it never hang and never
+            // acknowledge a record that was not saved.
+            done.TrySetException(ex);
         }
     }
 

@@ -84,6 +84,19 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public async Task Wsjtx_holds_keep_two_contacts_and_a_failed_save_fails_its_offer()
+    {
+        static Dictionary<string, string> Qso(string call) => new() { ["CALL"] = call, ["BAND"] = "20m", ["MODE"] = "FT8" };
+        var saved = new List<string>();
+        var coalescer = new QsoCoalescer(f => { lock (saved) saved.Add(f["CALL"]); }, TimeSpan.FromMilliseconds(50));
+        await Task.WhenAll(coalescer.OfferLogged(Qso("K1AB")), coalescer.OfferLogged(Qso("DL1XY")));
+        Assert.Equal(["DL1XY", "K1AB"], saved.Order());
+
+        var failing = new QsoCoalescer(_ => throw new IOException("disk full"), TimeSpan.FromMilliseconds(50));
+        await Assert.ThrowsAsync<IOException>(() => failing.OfferLogged(Qso("K1AB")));
+    }
+
+    [Fact]
     public void N1mm_contact_xml_becomes_an_adif_record()
     {
         var rec = N1mmParser.ParseXml("<contactinfo><call>dl1abc</call><mycall>K1AB</mycall><band>14</band>" +
