@@ -224,7 +224,7 @@ public static class MeEndpointMapper
             AccountService accounts, CancellationToken ct) =>
         {
             var p = ApiKeyAuth.Require(http, new[] { "read" });
-            var list = await logCatalog.ListAsync(ct);
+            var list = await logCatalog.ListAsync(ct, p.UserId);
             // ListAsync's result is read by reflection for a property named "logs". If that type
             // changes shape or renames the property, logsField becomes null and the response
             // carries logs: null without any error.

@@ -173,12 +173,13 @@ public sealed class LogCatalogService
     private readonly IHttpContextAccessor _http;
     private readonly StationDesk _desk;
     public LogCatalogService(LogRegistry registry,LogbookDbContext db,AccountService accounts,IHttpContextAccessor http,StationDesk desk){_registry=registry;_dbContext=db;_accounts=accounts;_http=http;_desk=desk;}
-    public async Task<object> ListAsync(CancellationToken ct)
+    public async Task<object> ListAsync(CancellationToken ct,Guid? userId=null)
     {
         var op=Operator();
-        // Without an operator session the whole registry is listed; with one, only the logs that
-        // account can reach.
-        var entries=op is null ? _registry.All : await _accounts.ListAccessibleAsync(op.UserId,ct);
+        // Without an operator session or a given user the whole registry is listed; with one,
+        // only the logs that account can reach.
+        var owner=userId ?? op?.UserId;
+        var entries=owner is null ? _registry.All : await _accounts.ListAccessibleAsync(owner.Value,ct);
         var active=op?.Slug ?? _registry.ActiveSlug;
         var rows=new List<object>();
         foreach(var e in entries)
@@ -246,6 +247,10 @@ public sealed class LogCatalogService
             // when none remain.
             return new{ok=true,activeSlug=next.FirstOrDefault()?.Slug};
         }
+        // The typed name or slug confirms the delete here too, as on the account path.
+        var typed=(confirmName??"").Trim();
+        if(_registry.Get(slug) is { } entry&&!typed.Equals(entry.Name,StringComparison.OrdinalIgnoreCase)&&!typed.Equals(entry.Slug,StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException(typed.Length==0?"type the database name to confirm deletion":"typed name does not match this database");
         _registry.Delete(slug);
         return new{ok=true,activeSlug=_registry.ActiveSlug};
     }

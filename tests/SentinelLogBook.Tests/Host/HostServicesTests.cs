@@ -80,6 +80,21 @@ public class HostServicesTests
     }
 
     [Fact]
+    public async Task A_log_is_deleted_only_once_its_name_is_typed()
+    {
+        var dir = Path.Combine(TestRoot.Path, Guid.NewGuid().ToString("N"));
+        var registry = new SentinelLogBook.Core.Logs.LogRegistry(Path.Combine(dir, "logs.json"), dir);
+        registry.Ensure("");
+        var log = registry.Create("Field Day", null);
+        var catalog = new LogCatalogService(registry, null!, null!, new Microsoft.AspNetCore.Http.HttpContextAccessor(), new SentinelLogBook.Host.Auth.StationDesk());
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => catalog.DeleteAsync(log.Slug, "", false, default));
+        Assert.NotNull(registry.Get(log.Slug));
+        await catalog.DeleteAsync(log.Slug, "field day", false, default);
+        Assert.Null(registry.Get(log.Slug));
+    }
+
+    [Fact]
     public async Task Vucc_rolls_up_the_most_worked_band_and_waip_counts_only_italian_provinces()
     {
         var (db, hot, org) = await LogWithQsosAsync();
