@@ -398,7 +398,7 @@ public static class DxccAtlas
     /// <list type="number">
     ///   <item>CTY.DAT atlas (<see cref="CtyCatalog"/>);</item>
     ///   <item>explicit <see cref="PortableIslands"/> blocks;</item>
-    ///   <item>embedded longest-prefix table — only when the atlas is ready.</item>
+    ///   <item>embedded longest-prefix table, also while the atlas is not loaded.</item>
     /// </list>
     /// </summary>
     public static DxccMatch Lookup(string callsign)
@@ -415,11 +415,6 @@ public static class DxccAtlas
         // plain "VP8" row (Falkland Islands) instead of South Georgia.
         if (TryPortableIsland(call, out var island))
             return new DxccMatch(island, true);
-
-        // While the catalogue is not ready, only island calls resolve. Everything else returns the
-        // blank entity with a false flag, and the embedded table is not consulted.
-        if (!CtyCatalog.Ready)
-            return new DxccMatch(new DxccEntity("", "", "", 0d, 0d), false);
 
         // For a slashed call, the part before the first slash can be a location prefix rather than
         // a home call.

@@ -15,6 +15,8 @@ public class LogEngineTests
 
         Assert.True(memory.Digi.HasCallSlot("K1ABC", "20m", "FT8"));
         Assert.False(memory.Digi.HasCallSlot("K1ABC", "40m", "FT8"));
+        // Without a country file the embedded prefix table names the entity.
+        Assert.True(memory.Digi.HasEntity("United States"));
         Assert.False(memory.Digi.HasCall("EA4ABC"));
         Assert.Equal("main", book.GetKv("worked.slots-slug", ""));
 
