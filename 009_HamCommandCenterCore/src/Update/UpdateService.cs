@@ -149,6 +149,10 @@ public sealed class UpdateService
         // "1.2.x" and "1.2.0" compare equal.
         static int[] P(string v) => (v ?? "").Split('+')[0].Split('.', '-')
             .Select(x => int.TryParse(x, out var n) ? n : 0).ToArray();
+        // A pre-release comes before the release of its number: "2.0.0-beta.3" is older than "2.0.0".
+        string ca = (a ?? "").Split('+')[0], cb = (b ?? "").Split('+')[0];
+        if (ca.Contains('-') != cb.Contains('-') && Compare(ca.Split('-')[0], cb.Split('-')[0]) == 0)
+            return ca.Contains('-') ? -1 : 1;
         var pa = P(a); var pb = P(b);
         for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
         {

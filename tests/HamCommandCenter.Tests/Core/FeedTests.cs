@@ -124,6 +124,7 @@ public sealed class FeedTests : IDisposable
         var ready = Assert.Single(updates.Ready);
         Assert.Equal(("core", "3.0.46"), (ready.Entry.Kind, ready.Entry.Version));
         Assert.Equal(ready.Entry.Sha256, UpdateService.Sha256Of(ready.LocalPath));
+        Assert.Single(UpdateService.Plan([ready.Entry], "3.0.46-beta.2", []));
         Assert.Contains("tar -xzf", UpdateService.InstallShellScript(updates.Ready, 42, "/opt/hcc/HamCommandCenter", "/opt/hcc/"));
     }
 }
