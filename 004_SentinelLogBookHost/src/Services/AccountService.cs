@@ -818,7 +818,7 @@ public sealed class AccountService
         var access = await FindAccessAsync(userId, slug, ct) ?? throw new InvalidOperationException("log not found");
         if (!access.IsOwner) throw new InvalidOperationException("only the owner can delete this log");
         if (access.Log.Locked) throw new InvalidOperationException("log is locked");
-        RequireDeleteNameConfirmation(access.Log, confirmName);
+        RequireDeleteNameConfirmation(access.Log.Name, access.Log.Slug, confirmName);
         var user = await _db.Users.FirstAsync(u => u.Id == userId, ct);
         // The log is moved off the selection before anything else happens.
         // SwitchOwnerAwayFromLogAsync throws when no other enabled log exists, so the last usable
@@ -883,15 +883,15 @@ public sealed class AccountService
         }
     }
 
-    private static void RequireDeleteNameConfirmation(AccountLog log, string? confirmName)
+    internal static void RequireDeleteNameConfirmation(string name, string slug, string? confirmName)
     {
         // Either the log's name or its slug confirms the delete, compared case-insensitively after
         // trimming. Empty input is rejected.
         var typed = (confirmName ?? "").Trim();
         if (typed.Length == 0)
             throw new InvalidOperationException("type the database name to confirm deletion");
-        if (typed.Equals(log.Name, StringComparison.OrdinalIgnoreCase)
-            || typed.Equals(log.Slug, StringComparison.OrdinalIgnoreCase))
+        if (typed.Equals(name, StringComparison.OrdinalIgnoreCase)
+            || typed.Equals(slug, StringComparison.OrdinalIgnoreCase))
             return;
         throw new InvalidOperationException("typed name does not match this database");
     }

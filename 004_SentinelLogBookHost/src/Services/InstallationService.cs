@@ -248,9 +248,7 @@ public sealed class LogCatalogService
             return new{ok=true,activeSlug=next.FirstOrDefault()?.Slug};
         }
         // The typed name or slug confirms the delete here too, as on the account path.
-        var typed=(confirmName??"").Trim();
-        if(_registry.Get(slug) is { } entry&&!typed.Equals(entry.Name,StringComparison.OrdinalIgnoreCase)&&!typed.Equals(entry.Slug,StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException(typed.Length==0?"type the database name to confirm deletion":"typed name does not match this database");
+        if(_registry.Get(slug) is { } entry)AccountService.RequireDeleteNameConfirmation(entry.Name,entry.Slug,confirmName);
         _registry.Delete(slug);
         return new{ok=true,activeSlug=_registry.ActiveSlug};
     }
