@@ -67,11 +67,7 @@ public sealed class QsoCoalescer
 
         // Fire and forget; completion and errors surface through done instead of this task.
         if (finished is not null)
-            _ = Task.Run(async () =>
-            {
-                try { await _emit(finished.Fields).ConfigureAwait(false); finished.Done.TrySetResult(); }
-                catch (Exception ex) { finished.Done.TrySetException(ex); }
-            });
+            _ = PlayAsync(finished.Fields, finished.Done);
         _ = WaitAsync(key, fields, cts, done);
         return done.Task;
     }
@@ -149,6 +145,11 @@ public sealed class QsoCoalescer
             _pending = null;
         }
 
+        await PlayAsync(fields, done).ConfigureAwait(false);
+    }
+
+    private async Task PlayAsync(IReadOnlyDictionary<string, string> fields, TaskCompletionSource done)
+    {
         try
         {
             await _emit(fields).ConfigureAwait(false);
